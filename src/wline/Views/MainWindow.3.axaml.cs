@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace wline.Views
+{
+    public partial class MainWindow : Window
+    {
+    }
+}
