@@ -9,6 +9,7 @@ namespace Common
     public class CommonParameters_Class : ICloneable
     {
         public bool isDataBaseEn = true;
+        public CameraDeviceType CameraType = CameraDeviceType.HikRobot;
         public bool isAutoCloseOrders;
         public bool isCameraEn = true;
         public bool isBoxEnable = true;

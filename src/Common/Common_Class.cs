@@ -14,7 +14,6 @@ using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
 using wline;
-using wline.Services;
 using wline.Views;
 using static wline.Views.K_MessageBox;
 

@@ -110,7 +110,18 @@ namespace Common
         ERR_S_IN_close = 107,                   // Перекрыт датчик входа    
         ERR_TCP_stop = 108,                     // Оборвалась связь с ЦМ7
         ERR_EMG_Stop = 109,                     // ANC
-        ERR_timeot_CM7 = 110                    // timeot CM7
+        ERR_timeot_CM7 = 110,                   // timeot CM7
+
+        Error_DoubleQS = 38,                    // Повтор кода маркировки
+        Error_GTIN = 39,                        // GTIN кода не совпадает с продуктом
+
+        // Те же коды брака по весу под именами других версий
+        ErrorMinWeigth = ErrorMinGate,
+        ErrorMaxWeigth = ErrorMaxGate,
+        ErrorHandReject = ErrorMinGate,
+        ErrorSensor = ErrorMaxGate,
+        ErrorProdInfoEmpty = ErrorMinGate,
+        ErrorCameraCheck = ErrorMaxGate
     }
     /// <summary>
     /// Internal, so only this assembly can use it, unlike the public enums around it.

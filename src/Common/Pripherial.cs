@@ -601,7 +601,7 @@ namespace Common
 				// the name is valid as a file name.
 				string cc = string.Format("{0}_{1}", CurrentTime.ToShortDateString(), CurrentTime.ToLongTimeString()).Replace(':', '-').Replace('.', '-').Replace('\\', '-').Replace('/', '-');
 				string excelFileName = Path.Combine(exportFolder, string.Format("Reject_{0}.json", cc));
-				string jsondata = System.Text.Json.JsonSerializer.Serialize<List<Rejecting>>(results);
+				string jsondata = System.Text.Json.JsonSerializer.Serialize<List<Rejecting>>(results, LostDataStore.Options);
 				File.WriteAllText(excelFileName, jsondata);
 			}
 			catch (Exception e)
@@ -618,7 +618,7 @@ namespace Common
 			try
 			{
 				string jsondata = File.ReadAllText(fileName);
-				return System.Text.Json.JsonSerializer.Deserialize<List<Rejecting>>(jsondata);
+				return System.Text.Json.JsonSerializer.Deserialize<List<Rejecting>>(jsondata, LostDataStore.Options);
 			}
 			catch (Exception e)
 			{
@@ -684,7 +684,7 @@ namespace Common
 				DateTime CurrentTime = DateTime.Now;
 				string cc = string.Format("{0}_{1}", CurrentTime.ToShortDateString(), CurrentTime.ToLongTimeString()).Replace(':', '-').Replace('.', '-').Replace('\\', '-').Replace('/', '-');
 				string excelFileName = Path.Combine(exportFolder, string.Format("Reject_{0}.json", cc));
-				string jsondata = System.Text.Json.JsonSerializer.Serialize<List<Rejecting>>(results);
+				string jsondata = System.Text.Json.JsonSerializer.Serialize<List<Rejecting>>(results, LostDataStore.Options);
 				File.WriteAllText(excelFileName, jsondata);
 			}
 			catch (Exception e)
@@ -701,7 +701,7 @@ namespace Common
 			try
 			{
 				string jsondata = File.ReadAllText(fileName);
-				return System.Text.Json.JsonSerializer.Deserialize<List<Rejecting>>(jsondata);
+				return System.Text.Json.JsonSerializer.Deserialize<List<Rejecting>>(jsondata, LostDataStore.Options);
 			}
 			catch (Exception e)
 			{

@@ -1603,7 +1603,7 @@ namespace DB_SQL
                 var query = string.Format("SELECT id  from sCripto where GTIN like '{2}' and isUsed=0 and isCheck=0 and isSend=0 and isEnable=1 and (OrderID={3} or OrderID=0) order by id  LIMIT {1}",
                                             mParam.LineID + 2, CNT, sProd.production.GTIN?.Replace("'", "''"), sProd.order.ID);
 
-                bool bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, $"GetCriptoCodes (4)", out var IdList);
+                bool bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, $"GetCriptoCodes (4)", out List<int> IdList);
 
                 if (!bResult)
                 {
@@ -1765,14 +1765,14 @@ namespace DB_SQL
                 // uuid already stored, or 0 when there is none. Example: max uuid 41 gives new
                 // rows the uuids 42, 43 and so on.
                 string query = string.Format("select  ifnull(max(uuid),0) from sCripto where LineId = {1} and OrderId = {0}  ", sProd.order.ID, mParam.LineID);
-                var bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, "GetUuidCodes", out var iMaxIndex);
+                var bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, "GetUuidCodes", out int iMaxIndex);
                 if (!bResult)
                     return null;
                 // Rows still at isUsed=0 for this order and line count toward the requested
                 // amount. Only the shortfall is inserted. Example: CNT 10 with 3 free rows inserts
                 // 7 new rows.
                 query = string.Format("select ifnull(count(id),0) from sCripto where OrderId = {0} and LineId = {1} and isUsed=0 ", sProd.order.ID, mParam.LineID);
-                bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, "GetUuidCodes (1)", out var NotUsedCount);
+                bResult = SQL_GetSingleIntTransaction(sqConnection, query, System.Data.IsolationLevel.ReadUncommitted, "GetUuidCodes (1)", out int NotUsedCount);
 
                 if (!bResult)
                     return null;

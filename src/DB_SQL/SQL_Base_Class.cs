@@ -129,10 +129,9 @@ namespace DB_SQL
         {
             SQL_TableClass _recordStructur = new SQL_TableClass("sImage", "id", sqlTypes);
             _recordStructur.AddFileld(new SQL_FieldClass("fileName", "TEXT", "TEXT", "VARCHAR(500)", "VARCHAR(500)", "NOT NULL", "''"));
-            // The five-argument form passes types only, with no null rule and no default, unlike
-            // every text and integer column here. Binary data is therefore never forced to a
-            // default value.
-            _recordStructur.AddFileld(new SQL_FieldClass("imgData", "IMAGE", "IMAGE", "MEDIUMBLOB", "BYTEA"));
+            // Types only, with an empty null rule and no default, unlike every text and integer
+            // column here. Binary data is therefore never forced to a default value.
+            _recordStructur.AddFileld(new SQL_FieldClass("imgData", "IMAGE", "IMAGE", "MEDIUMBLOB", "BYTEA", "", ""));
             return _recordStructur;
         }
         /// <summary>
@@ -622,7 +621,7 @@ namespace DB_SQL
             _recordStructur.AddFileld(new SQL_FieldClass("Godex_Name", "TEXT", "TEXT", "VARCHAR(100)", "VARCHAR(100)", "NOT NULL", "''"));
             _recordStructur.AddFileld(new SQL_FieldClass("isUser", "INT", "NOT NULL", "1"));
 
-            _recordStructur.AddFileld(new SQL_FieldClass("fontData", "IMAGE", "IMAGE", "MEDIUMBLOB", "BYTEA"));
+            _recordStructur.AddFileld(new SQL_FieldClass("fontData", "IMAGE", "IMAGE", "MEDIUMBLOB", "BYTEA", "", ""));
             return _recordStructur;
         }
 

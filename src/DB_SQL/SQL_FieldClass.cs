@@ -28,6 +28,17 @@ namespace DB_SQL {
             Comment = _comment;
         }
 
+        public SQL_FieldClass(string _fName, string _fTypeSQL, string _fNull, string _fDefault)
+            : this(_fName, _fTypeSQL, _fNull, _fDefault, "") { }
+
+        public SQL_FieldClass(string _fName, string _fTypeMsSQL, string _fTypeSQLite, string _fTypeMySQL, string _fTypePgSQL,
+            string _fNull, string _fDefault)
+            : this(_fName, _fTypeMsSQL, _fTypeSQLite, _fTypeMySQL, _fTypePgSQL, _fNull, _fDefault, "") { }
+
+        public SQL_FieldClass(string _fName, string _fTypeMsSQL, string _fTypeSQLite, string _fTypeMySQL, string _fTypePgSQL,
+            string _fNull, string _fDefaultMsSQL, string _fDefaultSQLite, string _fDefaultMySQL, string _fDefaultPgSQL)
+            : this(_fName, _fTypeMsSQL, _fTypeSQLite, _fTypeMySQL, _fTypePgSQL, _fNull, _fDefaultMsSQL, _fDefaultSQLite, _fDefaultMySQL, _fDefaultPgSQL, "") { }
+
         /// <summary>
         /// Returns false for an unlisted engine and then leaves fType and fDefault at their
         /// previous values.

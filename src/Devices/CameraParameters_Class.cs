@@ -17,5 +17,9 @@ namespace Devices
     /// Gain has no initializer, so it starts at 0.
     /// </summary>
     public float Gain;
+    public int FocusStepMin = 0;
+    public int FocusStepMax = 0;
+    public int FocusStepInc = 1;
+    public bool FocusStepHasLimits = false;
   }
 }

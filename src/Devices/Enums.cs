@@ -13,6 +13,7 @@ namespace Devices
     {
         V302 = 0,
         V314 = 1,
-        Unknown = 2
+        Unknown = 2,
+        V402 = 3
     }
 }

@@ -191,7 +191,7 @@ namespace Devices
             return _selectedPosition;
         }
 
-        public bool ApplyTimingSettings(TalriRix.EltaDorCommon.TimingSettings timing, bool rejectFromCamera)
+        public bool ApplyTimingSettings(TalriRix.WLineCommon.TimingSettings timing, bool rejectFromCamera)
         {
             if (timing == null) return false;
 

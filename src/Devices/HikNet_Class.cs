@@ -10,7 +10,7 @@ namespace Devices
 {
     using System.Runtime.InteropServices;
     using System.Text;
-    using static Common;
+    using Common;
 
     public class HikCamInfo
     {
@@ -29,7 +29,7 @@ namespace Devices
         }
     }
 
-    class HikNet_Class
+    partial class HikNet_Class : ICameraDevice
     {
 
         private MvCodeReader m_cMyDevice { get; set; } = null;
@@ -47,20 +47,20 @@ namespace Devices
         // Определяем делегат 
         public delegate void DataCallbackFunction(Common.Hik_Data hik_data);
         // Объявляем переменную "хранящую" пользовательский метод, совпадающий по прототипу с делегатом. 
-        public DataCallbackFunction onCameraData;
+        public event Action<Common.Hik_Data> onCameraData;
 
         // Определяем делегат 
         public delegate void LoggingCallbackFunction(string _data, string _error);
         // Объявляем переменную "хранящую" пользовательский метод, совпадающий по прототипу с делегатом. 
-        public LoggingCallbackFunction onCameraLogging;
+        public event Action<string, string> onCameraLogging;
 
         // Определяем делегат 
         public delegate void ResultCallbackFunction(string _data, int _error);
         // Объявляем переменную "хранящую" пользовательский метод, совпадающий по прототипу с делегатом. 
-        public ResultCallbackFunction onCameraResult;
+        public event Action<string, int> onCameraResult;
 
         // Объявляем переменную "хранящую" пользовательский метод обработки ошибок
-        public ResultCallbackFunction onCameraError;
+        public event Action<string, int> onCameraError;
 
 
         static MvCodeReader.cbOutputEx2delegate ImageCallback;
@@ -670,7 +670,7 @@ namespace Devices
             {
                 switch (mode)
                 {
-                    case (CamModes.Cam_Normal):
+                    case (CamModes.Normal):
                         if (isStore)
                         {
                             // The current settings, including the focus position, are saved to the

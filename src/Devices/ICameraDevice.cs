@@ -20,7 +20,7 @@ namespace Devices
         bool TestCamera();
         bool SetPosition(int position);
         int GetSelectedPosition();
-        bool ApplyTimingSettings(TalriRix.EltaDorCommon.TimingSettings timing, bool rejectFromCamera);
+        bool ApplyTimingSettings(TalriRix.WLineCommon.TimingSettings timing, bool rejectFromCamera);
         /// <summary>
         /// The only asynchronous member, and it takes its own timeout.
         /// </summary>

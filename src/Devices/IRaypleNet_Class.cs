@@ -93,7 +93,7 @@ public sealed class IRaypleNet_Class : ICameraDevice
         return _selectedGroup;
     }
 
-    public bool ApplyTimingSettings(EltaDorCommon.TimingSettings timing, bool rejectFromCamera)
+    public bool ApplyTimingSettings(WLineCommon.TimingSettings timing, bool rejectFromCamera)
     {
         // This always returns false.
         Log("IRayple timing settings are not supported for SCALEPLK");
@@ -582,7 +582,7 @@ public sealed class IRaypleNet_Class : ICameraDevice
         var deviceId = firstDevice.deviceID ?? string.Empty;
         createData = !string.IsNullOrWhiteSpace(serialNumber) ? serialNumber : deviceId;
         createType = string.IsNullOrWhiteSpace(serialNumber)
-            ? IRaypleSdk.EidDeviceDataType.eidDeviceDataTypeDeviceID
+            ? IRaypleSdk.EidDeviceDataType.eidDeviceDataTypeID
             : IRaypleSdk.EidDeviceDataType.eidDeviceDataTypeSN;
         return !string.IsNullOrWhiteSpace(createData);
     }

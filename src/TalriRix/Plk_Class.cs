@@ -1,8 +1,7 @@
 using System.Net.Sockets;
 using CommunityToolkit.Mvvm.Input;
-using WLineCommon;
-using static TalriRix.Common;
-using static WLineCommon.Logging;
+using static TalriRix.WLineCommon;
+using static Common.Logging;
 
 namespace TalriRix;
 

@@ -1,5 +1,5 @@
 using System.IO.Ports;
-using WLineCommon;
+using static TalriRix.WLineCommon;
 
 namespace TalriRix
 {

@@ -1,5 +1,6 @@
 using System.IO.Ports;
-using WLineCommon;
+using Common;
+using static TalriRix.WLineCommon;
 
 namespace TalriRix
 {

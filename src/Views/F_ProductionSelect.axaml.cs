@@ -6,7 +6,7 @@ using Common;
 using DynamicData;
 using wline.ViewModels;
 using static wline.ViewModels.F_ProductionSelectModel;
-using wline.Views.K_MessageBox;
+using static wline.Views.K_MessageBox;
 
 
 namespace Views;

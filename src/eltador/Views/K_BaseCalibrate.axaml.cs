@@ -8,8 +8,9 @@ using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Common;
+using wline.Views;
 using TalriRix;
-using static TalriRix.EltaDorCommon;
+using static TalriRix.WLineCommon;
 
 namespace eltador.Views
 {
@@ -18,7 +19,7 @@ namespace eltador.Views
         private bool EepromDataRedraw = true;
         private MainWindow mParent;
         private MainParameters mParam;
-        private EltaDorCommands? mScalePlk = null;
+        private WLineCommands? mScalePlk = null;
         private ScalePlkInfo? mScaleInfo = null;
         private ScaleData? lastScaleData = null;
         private ScalePlkInfo? LastScaleInfo = null;

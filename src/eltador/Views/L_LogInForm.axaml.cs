@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using System.Collections.Generic;
 using Avalonia.Threading;
 using Common;
+using wline.Views;
 
 namespace eltador.Views;
 

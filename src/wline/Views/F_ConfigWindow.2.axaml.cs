@@ -51,7 +51,7 @@ namespace wline.Views
         {
 
 			mParent = _parent;
-			InitializeComponent(useRuntimeXamlLoader: true);
+			InitializeComponent();
 
 			CloseAll();
 
@@ -255,10 +255,9 @@ namespace wline.Views
 				Common.Common_Class.LabelRedo_FilePath = config_lr_filepath_text.Text;
             }
 
-			// Starts from fresh parameters rather than loadParams. Any value not copied by one of
-			// the Update methods below is saved with its default. Only InitDirectory is carried
-			// over explicitly.
-			Common.MainParameters newParam = new Common.MainParameters();
+			// Starts from a copy of loadParams, so a value that no page shows is saved as it was
+			// loaded. The Update methods below overwrite what the pages show.
+			Common.MainParameters newParam = loadParams.Copy();
             newParam.InitDirectory = loadParams.InitDirectory;
 
 			if (!UpdateDbConfig(ref newParam))

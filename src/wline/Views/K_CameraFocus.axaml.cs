@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Common;
 using Devices;
-using K_MessageBox;
+using static wline.Views.K_MessageBox;
 
 namespace wline.Views;
 

@@ -5,37 +5,14 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Devices;
 using System;
-using System.CodeDom.Compiler;
 
 namespace wline.Views;
 
-public class K_CameraSettings : Window
+public partial class K_CameraSettings : Window
 {
     private CameraParameters_Class camParameters;
     private MainWork_Class mainWork;
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal Window CameraSettings;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_frequency;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_exposure_time;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_gain;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_reserv1;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_timeout;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal TextBox camera_focus_step;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal CheckBox camera_code_dmatrix;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal CheckBox camera_code_qr;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal CheckBox camera_code_128;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    internal CheckBox camera_code_ean13;
 
     public K_CameraSettings(MainWork_Class _mainWork)
     {
@@ -172,25 +149,5 @@ public class K_CameraSettings : Window
     {
         Common.ConsoleOut.WriteLine("Отменить");
         Close();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.0.0")]
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        var nameScope = this.FindNameScope();
-        this.CameraSettings = nameScope?.Find<global::Avalonia.Controls.Window>("CameraSettings");
-        this.camera_frequency = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_frequency");
-        this.camera_exposure_time = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_exposure_time");
-        this.camera_gain = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_gain");
-        this.camera_reserv1 = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_reserv1");
-        this.camera_timeout = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_timeout");
-        this.camera_focus_step = nameScope?.Find<global::Avalonia.Controls.TextBox>("camera_focus_step");
-        this.camera_code_dmatrix = nameScope?.Find<global::Avalonia.Controls.CheckBox>("camera_code_dmatrix");
-        this.camera_code_qr = nameScope?.Find<global::Avalonia.Controls.CheckBox>("camera_code_qr");
-        this.camera_code_128 = nameScope?.Find<global::Avalonia.Controls.CheckBox>("camera_code_128");
-        this.camera_code_ean13 = nameScope?.Find<global::Avalonia.Controls.CheckBox>("camera_code_ean13");
     }
 }

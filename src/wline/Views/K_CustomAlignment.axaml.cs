@@ -5,7 +5,7 @@ using System;
 using System.Threading;
 using TalriRix;
 using Common;
-using K_MessageBox;
+using static wline.Views.K_MessageBox;
 
 namespace wline.Views;
 

@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using System;
-using wline.Common;
+using Common;
 
 namespace wline.Views;
 

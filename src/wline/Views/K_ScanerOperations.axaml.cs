@@ -3,8 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia;
 using System;
-using static wline.Common;
-using wline.Devices;
+using Common;
+using Devices;
 
 namespace wline.Views;
 

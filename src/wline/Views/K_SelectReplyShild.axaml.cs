@@ -14,6 +14,8 @@ public partial class K_SelectReplyShild : Window
 {
 	private MainParameters mParam;
 
+	public ManualChoiseSelected selected = ManualChoiseSelected.None;
+
 	public K_SelectReplyShild(MainParameters _param)
 	{
 		// Must run before the named buttons below are used.
@@ -62,9 +64,9 @@ public partial class K_SelectReplyShild : Window
 	// Повтор последней основной этикетки
 	private void RepeatLastMainLabel_Clicked(object sender, RoutedEventArgs args)
 	{
-		// This only logs the request.
 		Console.WriteLine("Повтор последней основной этикетки");
 
+		selected = ManualChoiseSelected.PrintLocalReply;
 		Close();
 	}
 
@@ -73,6 +75,7 @@ public partial class K_SelectReplyShild : Window
 	{
 		Console.WriteLine("Повтор двух последних основных этикеток");
 
+		selected = ManualChoiseSelected.PrintTwoLocalReply;
 		Close();
 	}
 
@@ -82,6 +85,7 @@ public partial class K_SelectReplyShild : Window
 	{
 		Console.WriteLine("Повтор последней этикетки короба");
 
+		selected = ManualChoiseSelected.PrintResumeReply;
 		Close();
 	}
 
@@ -91,6 +95,7 @@ public partial class K_SelectReplyShild : Window
 	{
 		Console.WriteLine("Повтор последней этикетки палеты");
 
+		selected = ManualChoiseSelected.PrintPallettReply;
 		Close();
 	}
 }

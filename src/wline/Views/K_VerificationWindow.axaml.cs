@@ -1,9 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Common;
-using Common_Lib;
+using Common;
 using System;
 using TalriRix;
+using eltador.Views;
 
 
 namespace wline.Views;      // для компиляторов из под десктопа тоже надо указывать namespace wline.Views;

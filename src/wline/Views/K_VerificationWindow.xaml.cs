@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Timer = System.Timers.Timer;
 using Avalonia.Input;
 using Avalonia.VisualTree;
-using wline.Classes;
 using wline.Views;
 using Avalonia.Markup.Xaml;
 

@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Common;
 using DB_SQL;
-using K_MessageBox;
+using static wline.Views.K_MessageBox;
 using System;
 using System.Collections.Generic;
 using static Common.Common_Class;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Npgsql;
-using K_MessageBox;
+using static wline.Views.K_MessageBox;
 using Devices;
 using Common;
 using TalriRix;
@@ -58,7 +58,14 @@ public partial class MainWindow : Window
     }
 
     private async void MainWindow_Loaded(object? sender, RoutedEventArgs e) {
-
+        // Лицензия проверяется до любой работы; без неё программа закрывается
+        if (!await DataLocal.TestForLicense(this, mParemeters))
+        {
+            CloseAppNoAnswer();
+            return;
+        }
+        eltador.Views.L_LogInForm login = new eltador.Views.L_LogInForm(this, Staff_Class.Restore(mParemeters), true, null, mParemeters);
+        await login.ShowDialog(this);
     }
 
     //override

@@ -4,11 +4,10 @@ using Avalonia.Interactivity;
 using System.IO.Ports;
 
 using Common;
-using wline.Common;
-using wline.Converter;
-using wline.OS;
+using Common;
+using wline.Converters;
 using Avalonia.Threading;
-using K_MessageBox;
+using static wline.Views.K_MessageBox;
 
 namespace wline.Views
 {

@@ -1,0 +1,55 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using wline.Views;
+using Xunit;
+
+namespace wline.Tests
+{
+    public class StartTests
+    {
+        const string Cfg = "ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nBOX_ENABLE=1\nPALLETTE_ENABLE=1\nPrinter=127.0.0.1:9\nSCANNER=/dev/null-wline\nSCREENMODE=1\nDATE_CHANGE_EN=1\n";
+
+        [AvaloniaFact]
+        public void MainWindow_LoadsConfig_AndEachMenuButtonShowsItsPanel()
+        {
+            using var dir = new LineFolder(Cfg);
+            var w = new MainWindow();
+            Assert.NotNull(w.GetMainWork());
+            Assert.True(w.order_date_button.IsVisible);   // DATE_CHANGE_EN=1 came from wline.cfg
+            var panels = new Dictionary<string, Control>
+            {
+                ["SCALE"] = w.scale_menu, ["DB"] = w.db_menu, ["CAMERA"] = w.camera_menu,
+                ["PRINTER"] = w.printer_menu, ["BOX"] = w.box_menu, ["PALLET"] = w.pallet_menu,
+                ["SCANER"] = w.scaner_menu, ["SETTINGS"] = w.settings_menu
+            };
+            var buttons = new Dictionary<string, Button>
+            {
+                ["SCALE"] = w.scale_button, ["DB"] = w.db_button, ["CAMERA"] = w.camera_button,
+                ["PRINTER"] = w.printer_button, ["BOX"] = w.box_button, ["PALLET"] = w.pallet_button,
+                ["SCANER"] = w.scaner_button, ["SETTINGS"] = w.settings_button
+            };
+            foreach (var (tag, button) in buttons)
+            {
+                Ui.Click(button);
+                foreach (var (other, panel) in panels)
+                    Assert.Equal(other == tag, panel.IsVisible);
+            }
+            w.CloseAppNoAnswer();
+        }
+
+        [AvaloniaFact]
+        public void Licence_RefusedByKeyStandIn_WritesKeyFile_AndClosesProgram()
+        {
+            using var dir = new LineFolder(Cfg);
+            var w = new MainWindow();
+            bool closed = false;
+            w.Closed += (s, e) => closed = true;
+            w.Show();
+            Assert.True(Ui.Pump(() => Ui.Owned<K_MessageBox>(w) != null));
+            Assert.True(File.Exists(Path.Combine(dir.Dir, "WLine.key")));
+            Ui.Owned<K_MessageBox>(w)!.Close();
+            Assert.True(Ui.Pump(() => closed, 8000));
+        }
+    }
+}
