@@ -11,6 +11,7 @@ namespace TalriRix
     public class WLineCommands : IDisposable
     {
         private ScaleSyrifen_Class? mScaleSyrifen;
+        private Plk_Class? mPlk;
         private bool _disposed;
         private WLineCommon.ScalePlkInfo? lastPlkInfo;
         private WLineCommon.ScaleData? LastScaleStatus;
@@ -53,7 +54,7 @@ namespace TalriRix
             if (disposing)
             {
                 // Очищаем управляемые ресурсы
-                if (mScaleSyrifen != null)
+                if (mScaleSyrifen != null || mPlk != null)
                 {
                     StopPlk();
                 }
@@ -83,7 +84,20 @@ namespace TalriRix
         {
             // A second start while a link exists returns false and leaves the running link as it
             // is.
-            if (mScaleSyrifen != null) return false;
+            if (mScaleSyrifen != null || mPlk != null) return false;
+            // With a PLC in wline.cfg the link is the controller over TCP; otherwise a serial scale
+            // (port name and protocol number).
+            if (mainParam.mCommonParameters.isPlkEnable)
+            {
+                mPlk = new Plk_Class(mainParam);
+                mPlk.onScaleInfo += onScalePlkInfo;
+                mPlk.onScaleStatus += onScalePlkStatus;
+                mPlk.onScaleResult += onScalePlkResult;
+                mPlk.onScaleError += onScalePlkError;
+                mPlk.onPlkParams += onPlkParams;
+                await mPlk.StartAsync(ip_addr, port);
+                return true;
+            }
             mScaleSyrifen = new ScaleSyrifen_Class(mainParam);
 
             // Handlers are attached before StartAsync so that no event raised during start is
@@ -98,6 +112,17 @@ namespace TalriRix
         }
         public async Task StopPlk()
         {
+            if (mPlk != null)
+            {
+                try { await mPlk.StopAsync(); }
+                catch (TimeoutException ex) { onScalePlkError(ex.Message, true, true); }
+                mPlk.onScaleInfo -= onScalePlkInfo;
+                mPlk.onScaleStatus -= onScalePlkStatus;
+                mPlk.onScaleResult -= onScalePlkResult;
+                mPlk.onScaleError -= onScalePlkError;
+                mPlk.onPlkParams -= onPlkParams;
+                mPlk = null;
+            }
             if (mScaleSyrifen == null) return;
             // Handlers stay attached until the stop has finished, so events raised while stopping
             // are still passed on. The field is cleared last, which lets StartPlk create a new
@@ -150,7 +175,7 @@ namespace TalriRix
         }
         public bool SendStartAll(bool _isCamEn, bool _isPrinterEn, bool _isScaleEn, bool _isStopModeNormal)
         {
-
+            if (mPlk != null) return mPlk.SendStartAll(_isCamEn, _isPrinterEn, _isScaleEn, _isStopModeNormal);
             return true;
         }
         public void SetupProduct(Common.ProductionClass _prod)
@@ -160,71 +185,85 @@ namespace TalriRix
         }
         public bool SendStopAll()
         {
-
+            if (mPlk != null) return mPlk.SendStopAll();
             return true;
         }
         public bool SendSetZero()
         {
+            if (mPlk != null) return mPlk.SendSetZero();
             return true;
         }
         public bool SendSetupGroupParams(int _params)
         {
+            if (mPlk != null) return mPlk.SendSetupGroupParams(_params);
             return true;
         }
         public bool SendPlkReload()
         {
+            if (mPlk != null) return mPlk.SendPlkReload();
             return true;
         }
         public bool SendStoreCurrentUserSettings()
         {
+            if (mPlk != null) return mPlk.SendStoreCurrentUserSettings();
             return true;
         }
         public bool SendToAcceptCamera(int _prodId, int _val)
         {
+            if (mPlk != null) return mPlk.SendToAcceptCamera(_prodId, _val);
             return true;
         }
         public bool SendToAcceptSplitter(int _prodId)
         {
+            if (mPlk != null) return mPlk.SendToAcceptSplitter(_prodId);
             return true;
         }
 
 
         public bool SendGroupParamsValues(WLineCommon.TimingSettings tm)
         {
+            if (mPlk != null) return mPlk.SendGroupParamsValues(tm);
             return true;
         }
         public bool SendCalibrateStage(WLineCommon.CalibrateStage stage, double _calWeight)
         {
+            if (mPlk != null) return mPlk.SendCalibrateStage(stage, _calWeight);
             return true;
         }
         public bool SendErrorClear()
         {
+            if (mPlk != null) return mPlk.SendErrorClear();
             return true;
         }
         public bool SendMode(int mode)
         {
+            if (mPlk != null) return mPlk.SendMode(mode);
             return true;
         }
         public bool SendReadEEprom()
         {
+            if (mPlk != null) return mPlk.SendReadEEprom();
             return true;
         }
         public bool SendWriteEEpromCm7(WLineCommon.ScalePlkInfo _info)
         {
+            if (mPlk != null) return mPlk.SendWriteEEpromCm7(_info);
             return true;
         }
         public bool SendWriteEEpromCm4(WLineCommon.ScalePlkInfo _info)
         {
+            if (mPlk != null) return mPlk.SendWriteEEpromCm4(_info);
             return true;
         }
         public WLineCommon.ScaleData? GetLastScaleData()
         {
-            
-            return null;
+            if (mPlk != null) return mPlk.GetLastScaleData();
+            return LastScaleStatus;
         }
         public bool isPlkWorking()
         {
             // Reports false while no link exists, without asking the controller.
+            if (mPlk != null) return mPlk.isWorkEnable;
             if (mScaleSyrifen == null) return false;
             return mScaleSyrifen.isWorkEnable;
         }
