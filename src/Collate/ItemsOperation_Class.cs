@@ -889,9 +889,30 @@ namespace Collate
         {
             if (mParam.mCommonParameters.isPallettEnable == true)
             {
-               
+                // An empty pallet (no closed box in it) produces no record.
+                if ((lastOrderInfo == null) || (lastOrderInfo.order == null) || (lastOrderInfo.production == null) || (mStatistic.pallett_boxes_count == 0))
+                {
+                    return false;
+                }
+                ResultPallett pallett = new ResultPallett(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.pallett_ID, mStatistic.pallett_num,
+                                                          mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, true, (mParam.mPrinterPallett.isUse > 0));
+                listPallettToStore.Add(pallett);
+                //Печать
+                if (onPrintPallett != null)
+                {
+                    onPrintPallett.Invoke(pallett);
+                }
+                //Обнуление статистики мешков и инкремент паллет
+                mStatistic.pallett_boxes_weight = 0;
+                mStatistic.pallett_boxes_count  = 0;
+                mStatistic.pallett_num          ++;
+                mStatistic.pallett_count        ++;
+                mStatistic.pallett_ID           = 0;
+                UpdateVisualPallett();
+                UpdateVisualStatistic();
+                return true;
             }
-            return true;
+            return false;
         }
         //Закрытие операции передачи на сервер===================================================================================
         public bool                                     Close()

@@ -534,11 +534,9 @@ namespace Common
 
                         case "PLC":
                             mParametrs.mPlcInfo.IP_Address = parts[1];
-                            // Just having a PLC line enables the controller, whatever the address
-                            // text is. A disabled ";PLC=" line still reaches this point with
-                            // isActive false, and the flag is set to true anyway, because isActive
-                            // is not checked here.
-                            mParametrs.mCommonParameters.isPlkEnable = true;
+                            // An active PLC line enables the controller; a disabled ";PLC=" line,
+                            // as StoreConfig writes it, keeps the address only.
+                            mParametrs.mCommonParameters.isPlkEnable = isActive;
                             break;
 
                         case "VCFC":
@@ -684,15 +682,8 @@ namespace Common
 
                         case "SCREENMODE":
 
-                            if (parts[1] != "1")
-                            {
-                                break;
-                            }
-
-                            // The value "1" sets isScreenModeFull to false. StoreConfig writes
-                            // isScreenModeFull as 1 or 0 to this same key, so a full-screen
-                            // setting saved as 1 reads back as windowed.
-                            mParametrs.mCommonParameters.isScreenModeFull = false;
+                            // 0 is full screen and 1 a window, the sense StoreConfig writes.
+                            mParametrs.mCommonParameters.isScreenModeFull = parts[1] != "1";
 
                             break;
 
@@ -1031,7 +1022,7 @@ namespace Common
                 lines.Add($"Test_Mode={(mParam.mCommonParameters.isTestMode ? 1 : 0)} ; Режим тестирования");
                 lines.Add($"SQL={(mParam.mCommonParameters.isSqlExternal ? 1 : 0)} ; 0 -- внутренняя БД");
                 lines.Add($"SOUND={(mParam.mCommonParameters.isSound ? 1 : 0)} ; Звуковой сигнал стабилизации веса");
-                lines.Add($"SCREENMODE={(mParam.mCommonParameters.isScreenModeFull ? 1 : 0)} ; Режим отображения окна 0-полноэкранный, 1 -- окно");
+                lines.Add($"SCREENMODE={(mParam.mCommonParameters.isScreenModeFull ? 0 : 1)} ; Режим отображения окна 0-полноэкранный, 1 -- окно");
                 lines.Add($"UPDATE_SRV={mParam.mCommonParameters.UpdateServer} ; Сервер обновлений");
 
 

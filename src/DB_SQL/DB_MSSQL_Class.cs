@@ -497,6 +497,17 @@ namespace DB_SQL
             return DateTime.Now;
         }
 
+        /// <summary>
+        /// A database without sVer is new: the shipped script gives it the version table.
+        /// </summary>
+        private bool CreateNewDatabase(SqlConnection sqConnection)
+        {
+            using SqlCommand sqCommand = new SqlCommand("", sqConnection);
+            foreach (string query in SQL_Base_Class.GetNewDatabaseQueries(SqlTypes.MSSQL))
+                if (!SQL_Exec(sqCommand, query)) return false;
+            return true;
+        }
+
         private bool GetVersion(SqlConnection sqConnection, out int version, out int revision)
         {
             String Ver = "select Version, Revision from sVer";
@@ -566,7 +577,7 @@ namespace DB_SQL
 
         private bool testDB(SqlConnection sqConnection, bool isTestStructure, ref Common.DB_Info_Class info)
         {
-            if (!GetVersion(sqConnection, out int version, out int revision))
+            if (!GetVersion(sqConnection, out int version, out int revision) && !(CreateNewDatabase(sqConnection) && GetVersion(sqConnection, out version, out revision)))
             {
                 info.Message = "Ошибка получения версии БД";
                 return false;

@@ -622,7 +622,7 @@ namespace DB_SQL
         /// <returns>Истина - База совместима с программой</returns>
         private bool testDB(NpgsqlConnection sqConnection,bool isTestStructure, ref Common.DB_Info_Class info)
         {
-            if (!this.GetVersion(sqConnection, out int version, out int revision))
+            if (!this.GetVersion(sqConnection, out int version, out int revision) && !(CreateNewDatabase(sqConnection) && this.GetVersion(sqConnection, out version, out revision)))
             {
                 info.Message = "Ошибка получения версии БД";
                 return false;
@@ -682,6 +682,17 @@ namespace DB_SQL
                     info.Message = string.Format("Версия БД {0} не поддерживается", info.Version);
                     return false;
             }
+            return true;
+        }
+
+        /// <summary>
+        /// A database without sVer is new: the shipped script gives it the version table.
+        /// </summary>
+        private bool CreateNewDatabase(NpgsqlConnection sqConnection)
+        {
+            var command = new NpgsqlCommand("", sqConnection);
+            foreach (string query in SQL_Base_Class.GetNewDatabaseQueries(SqlTypes.PgSQL))
+                if (!PgSQL_Exec(command, query)) return false;
             return true;
         }
 

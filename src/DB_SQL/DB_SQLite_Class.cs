@@ -454,7 +454,7 @@ namespace DB_SQL
         private bool testDB(SqliteConnection sqConnection, bool isTestStructure, ref DB_Info_Class info)
         {
             int majVer = 0, minVer = 0;
-            if (!GetVersion(sqConnection, out majVer, out minVer))
+            if (!GetVersion(sqConnection, out majVer, out minVer) && !(CreateNewDatabase(sqConnection) && GetVersion(sqConnection, out majVer, out minVer)))
             {
                 info.Message = "Ошибка получения версии БД";
                 return false;
@@ -508,6 +508,17 @@ namespace DB_SQL
                     info.Message = string.Format("Версия БД {0} не поддерживается", info.Version);
                     return false;
             }
+            return true;
+        }
+
+        /// <summary>
+        /// A database without sVer is new: the shipped script gives it the version table.
+        /// </summary>
+        private bool CreateNewDatabase(SqliteConnection sqConnection)
+        {
+            var sqCommand = new SqliteCommand("", sqConnection);
+            foreach (string query in SQL_Base_Class.GetNewDatabaseQueries(SqlTypes.SQLite))
+                if (!Sqlite_Exec(sqCommand, query)) return false;
             return true;
         }
 
@@ -2423,7 +2434,7 @@ namespace DB_SQL
                         lQeury.Clear();
                         lQeury.Add($" Update  sPallett set Weight = {pallett.Weigth} ,BoxCount={pallett.BoxCount},isClosed = {(pallett.isClosed ? 1 : 0)} ,PallettDate=  date('now') where id = {pallett.ID}");
                         lQeury.Add($"UPDATE DMatrix SET pallett = (SELECT sPallett.id FROM sPallett WHERE DMatrix.pallett =0 and DMatrix.LineId = {mParam.LineID} and DMatrix.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and DMatrix.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE DMatrix.pallett =0 and DMatrix.LineId = {mParam.LineID} and DMatrix.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and DMatrix.OrderId=sPallett.OrderId )");
-                        lQeury.Add($"UPDATE sBoxes SET pallettId = (SELECT sPallett.id FROM sPallett WHERE sBoxes.pallett =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId )");
+                        lQeury.Add($"UPDATE sBoxes SET pallettId = (SELECT sPallett.id FROM sPallett WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId )");
                         SQL_ExecMultiQueryTransaction(sqConnection, null, lQeury, System.Data.IsolationLevel.ReadUncommitted, "WriteResultBoxProcess (2)");                }
                     else
                     {
@@ -2438,7 +2449,8 @@ namespace DB_SQL
                     lQeury.Clear();
                     lQeury.Add($" insert into  sPallett (LineID,ProdID,OrderID,PallettNum,Weight,BoxCount,isClosed,isPrinted,PallettDate) values  {dKlist}");
                     lQeury.Add($"UPDATE DMatrix SET pallett = (SELECT sPallett.id FROM sPallett WHERE DMatrix.pallett =0 and DMatrix.LineId = {mParam.LineID} and DMatrix.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and DMatrix.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE DMatrix.pallett =0 and DMatrix.LineId = {mParam.LineID} and DMatrix.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and DMatrix.OrderId=sPallett.OrderId )");
-                    lQeury.Add($"UPDATE sBoxes SET pallettId = (SELECT sPallett.id FROM sPallett WHERE sBoxes.pallett =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId )");
+                    lQeury.Add($"UPDATE sBoxes SET pallettId = (SELECT sPallett.id FROM sPallett WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.pallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId)  WHERE EXISTS (  SELECT 1 FROM sPallett  WHERE sBoxes.pallettId =0 and sBoxes.LineId = {mParam.LineID} and sBoxes.PallettNum = sPallett.pallettNum and sPallett.LineId ={mParam.LineID} and sBoxes.OrderId=sPallett.OrderId )");
+                    SQL_ExecMultiQueryTransaction(sqConnection, null, lQeury, System.Data.IsolationLevel.ReadUncommitted, "WriteResultPallettProcess (1)");
                }
                 return result;
             }

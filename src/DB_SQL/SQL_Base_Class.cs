@@ -16,6 +16,25 @@ namespace DB_SQL
         /// </summary>
         public const int Revision = 19;
 
+        /// <summary>
+        /// The statements that make a new, empty database readable by DB_Init (DB_SQL/NewDatabase),
+        /// one per line of the shipped script.
+        /// </summary>
+        public static List<string> GetNewDatabaseQueries(SqlTypes sqlTypes)
+        {
+            List<string> queries = new List<string>();
+            using var stream = typeof(SQL_Base_Class).Assembly.GetManifestResourceStream($"NewDatabase.{sqlTypes}.sql");
+            if (stream == null) return queries;
+            using var reader = new System.IO.StreamReader(stream);
+            string? line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line != "" && !line.StartsWith("--")) queries.Add(line.TrimEnd(';'));
+            }
+            return queries;
+        }
+
         //Пледоставляем список таблиц для создания в базе данных
         public static List<SQL_TableClass> GetSqlTableList(SqlTypes sqlTypes)
         {

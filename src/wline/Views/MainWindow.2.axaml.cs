@@ -350,9 +350,8 @@ public partial class MainWindow : Window
 
         scale_button.IsEnabled = true;
 
-        // The timings button is always disabled here, so the timings menu is never reached from
-        // this button.
-        plk_button.IsEnabled = false;
+        // The timings menu is open when a line controller is configured.
+        plk_button.IsEnabled = mParemeters.mCommonParameters.isPlkEnable;
 
         // Device menu buttons are only ever enabled here, never disabled, so a device turned off
         // in config keeps its button enabled until restart.
@@ -436,11 +435,12 @@ public partial class MainWindow : Window
             case ManualChoiseSelected.ManualItemInformation:
                 mainWork.OpenManualWindow( _modeSelected );
                 break;
-            // The print replay choices are received but lead to no action here.
             case ManualChoiseSelected.PrintResumeReply:
             case ManualChoiseSelected.PrintLocalReply:
             case ManualChoiseSelected.PrintTwoLocalReply:
             case ManualChoiseSelected.PrintPallettReply:
+                if (!mainWork.PrintReply(_modeSelected))
+                    Common_Class.MessageBoxShow(this, "Нет этикетки для повтора или принтер не отвечает", "Повтор печати");
                 break;
         }
     }
@@ -467,8 +467,18 @@ public partial class MainWindow : Window
     }
 
     //закрыть заказ
-    private void CloseOrder_Clicked(object sender, RoutedEventArgs args)
+    private async void CloseOrder_Clicked(object sender, RoutedEventArgs args)
     {
+        int orderId = mainWork.GetCurrentOrderId();
+        if (orderId == 0 || mainWork.GetMainMode())
+        {
+            Common_Class.MessageBoxShow(this, mainWork.GetMainMode() ? "Остановите линию" : "Не выбран заказ", "Завершение задания");
+            return;
+        }
+        if (await Common_Class.MessageBoxShowAsync(this, "Завершить текущее задание?", "Завершение задания", MessageBoxButtons.YesNo, MessageBoxType.Question) != MessageBoxResult.Yes)
+            return;
+        if (mainWork.CloseOrder(orderId))
+            await Common_Class.MessageBoxShowAsync(this, "Задание завершено.", "Завершение задания", MessageBoxButtons.Ok, MessageBoxType.Information);
     }
 
     //Старт-стоп - старт остановка линии

@@ -1,0 +1,106 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Common;
+using Devices;
+using wline.Views;
+using Xunit;
+
+namespace wline.Tests
+{
+    /// <summary>The stand-in line: PLC stand-in, a new database, an order with its product.</summary>
+    public sealed class Line : IDisposable
+    {
+        public readonly StandIn Plc = StandIn.Plc();
+        public readonly NewDb Db;
+        public readonly LineFolder Folder;
+        public MainWindow Window = null!;
+        public MainWork_Class Work => Window.GetMainWork();
+
+        public Line(string engine = "SQLITE", string extraCfg = "")
+        {
+            Db = new NewDb(engine);
+            Folder = new LineFolder($"ID=1\nPLC=127.0.0.1:{Plc.Port}\nCAMERA_ENABLE=0\nBOX_ENABLE=1\nPALLETTE_ENABLE=1\nSCREENMODE=1\n" + Db.CfgLines + extraCfg);
+            Open();
+            // The product and its order, as the label editor puts them in the database
+            Db.Scalar("insert into sProduction (ProdName, GTIN, WinMin, WinMax, isUseQS, isUseUuid, LineID) values ('Сыр', '04600000000017', 100, 1000, 0, 0, 1)");
+            Db.Scalar("insert into sOrders (OrderNum, LineID, OrderName, Production, ItemsInBox, BoxInPallett, isUse, isClosed, Customer) values (7, 1, 'Заказ 7', (select max(id) from sProduction), 2, 2, 1, 0, 'Покупатель')");
+        }
+
+        public void Open()
+        {
+            Window = new MainWindow();
+            Ui.Pump(() => Work.GetPlkHandler().GetLastInfo() != null);
+        }
+
+        public static void Invoke(object target, string handler, object? sender = null)
+            => target.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!
+                .Invoke(target, new object?[] { sender, new RoutedEventArgs() });
+
+        /// <summary>Chooses the first order in F_ProductionSelect, as OrderSelection_Clicked does.</summary>
+        public void ChooseOrder()
+        {
+            var p = new MainParameters(Folder.Dir);
+            Common_Class.LoadConfig(ref p);
+            var select = new global::Views.F_ProductionSelect(Window, p, Work.mSql);
+            Invoke(select, "SetupProduct_Clicked");
+            Assert.True(select._result);
+            Work.SetupNewProduct(select.SelectedProduction!);
+        }
+
+        public void StartStop()
+        {
+            bool was = Work.GetMainMode();
+            Ui.Click(Window.start_stop_btn);
+            Assert.True(Ui.Pump(() => Work.GetMainMode() != was));
+        }
+
+        public void Weigh(double grams)
+        {
+            string before = Window.stat_measured.Text ?? "0";
+            Plc.Command($"weigh {grams}");
+            Assert.True(Ui.Pump(() => Window.stat_measured.Text != before), $"item {grams} g not counted");
+        }
+
+        public long Count(string sql) => Convert.ToInt64(Db.Scalar(sql));
+
+        public void Dispose()
+        {
+            if (Work.GetMainMode()) StartStop();
+            Window.CloseAppNoAnswer();
+            Ui.Pump(() => false, 300);
+            Plc.Dispose();
+            Folder.Dispose();
+            Db.Dispose();
+        }
+    }
+
+    public class RunTests
+    {
+        [AvaloniaFact]
+        public void Run_ItemsFillBoxesAndPallet_RejectCounted_RowsInDatabase()
+        {
+            using var line = new Line();
+            line.ChooseOrder();
+            Assert.True(line.Window.start_stop_btn.IsEnabled);
+            line.StartStop();
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("running").GetBoolean()));
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("timing").GetProperty("MaxGate").GetInt32() == 1000));
+
+            foreach (double g in new[] { 300.0, 310, 50, 320, 330 })
+                line.Weigh(g);
+
+            Assert.Equal("5", line.Window.stat_measured.Text);
+            Assert.Equal("1", line.Window.stat_rejected.Text);
+            Assert.Equal("2", line.Window.order_box.Text);      // a box at every 2 items
+            Assert.Equal("1", line.Window.order_pallet.Text);   // a pallet at 2 boxes
+            line.StartStop();
+            Assert.True(Ui.Pump(() => !line.Plc.Command("state").GetProperty("running").GetBoolean()));
+
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix") == 4 && line.Count("select count(*) from sReject") == 1
+                && line.Count("select count(*) from sBoxes") == 2 && line.Count("select count(*) from sPallett") == 1, 15000));
+            Assert.Equal(1260L, line.Count("select sum(Weight) from DMatrix"));
+        }
+    }
+}
