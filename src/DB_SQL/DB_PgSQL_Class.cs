@@ -2873,9 +2873,9 @@ namespace DB_SQL
                             Csq.Add(string.Format(@" Update  sPallett set Weight = {1} ,BoxCount={2},isClosed = {3} ,PallettDate= now() where id = {0}"
                                     , r.ID, r.Weigth, r.BoxCount, r.isClosed ? 1 : 0));
 
-                            Csq.Add(string.Format(@"UPDATE DMatrix SET pallett = sPallett.id FROM sPallett WHERE DMatrix.pallett = 0 AND DMatrix.LineId = {0} AND DMatrix.OrderId ={1} AND DMatrix.pallettNum = sPallett.boxNum AND SBoxes.LineId = {0} AND DMatrix.OrderId = sPallett.OrderId"
+                            Csq.Add(string.Format(@"UPDATE DMatrix SET pallett = sPallett.id FROM sPallett WHERE DMatrix.pallett = 0 AND DMatrix.LineId = {0} AND DMatrix.OrderId ={1} AND DMatrix.pallettNum = sPallett.PallettNum AND sPallett.LineId = {0} AND DMatrix.OrderId = sPallett.OrderId"
                                 , mParam.LineID, r.OrderId));
-                            Csq.Add(string.Format(@"UPDATE sBoxes SET pallettId = sPallett.id FROM sPallett WHERE sBoxes.pallettId = 0 AND sBoxes.LineId = {0} AND sBoxes.OrderId = {1} AND sBoxes.pallettNum = sPallett.boxNum AND SBoxes.LineId = {0} AND sBoxes.OrderId = sPallett.OrderId"
+                            Csq.Add(string.Format(@"UPDATE sBoxes SET pallettId = sPallett.id FROM sPallett WHERE sBoxes.pallettId = 0 AND sBoxes.LineId = {0} AND sBoxes.OrderId = {1} AND sBoxes.pallettNum = sPallett.PallettNum AND sPallett.LineId = {0} AND sBoxes.OrderId = sPallett.OrderId"
                                 , mParam.LineID, r.OrderId));
 
                             SQL_ExecMultiQueryTransaction(sqConnection, null, Csq,IsolationLevel.ReadUncommitted,
@@ -2895,9 +2895,9 @@ namespace DB_SQL
                         Csq.Add(string.Format(
                                 @" insert into  sPallett (LineID,ProdID,OrderID,PallettNum,Weight,BoxCount,isClosed,isPrinted,PallettDate) values  {0}"
                             , itemsList));
-                        Csq.Add(string.Format(@"UPDATE DMatrix SET pallett = sPallett.id FROM sPallett WHERE DMatrix.pallett = 0 AND DMatrix.LineId = {0} AND DMatrix.pallettNum = sPallett.boxNum AND SBoxes.LineId = {0} AND DMatrix.OrderId = sPallett.OrderId"
+                        Csq.Add(string.Format(@"UPDATE DMatrix SET pallett = sPallett.id FROM sPallett WHERE DMatrix.pallett = 0 AND DMatrix.LineId = {0} AND DMatrix.pallettNum = sPallett.PallettNum AND sPallett.LineId = {0} AND DMatrix.OrderId = sPallett.OrderId"
                                 , mParam.LineID));
-                        Csq.Add(string.Format(@"UPDATE sBoxes SET pallett = sPallett.id FROM sPallett WHERE sBoxes.pallett = 0 AND sBoxes.LineId = {0} AND sBoxes.pallettNum = sPallett.boxNum AND SBoxes.LineId = {0} AND sBoxes.OrderId = sPallett.OrderId"
+                        Csq.Add(string.Format(@"UPDATE sBoxes SET pallettId = sPallett.id FROM sPallett WHERE sBoxes.pallettId = 0 AND sBoxes.LineId = {0} AND sBoxes.pallettNum = sPallett.PallettNum AND sPallett.LineId = {0} AND sBoxes.OrderId = sPallett.OrderId"
                                 , mParam.LineID));
                         SQL_ExecMultiQueryTransaction(sqConnection, null, Csq, IsolationLevel.ReadUncommitted,
                             "WriteResultPallettProcess (2)");

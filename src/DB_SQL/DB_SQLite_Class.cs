@@ -359,7 +359,7 @@ namespace DB_SQL
         /// </summary>
         private static object fromReader(object value, string DataType)
         {
-            if (DataType.ToUpper() == "INTEGER")
+            if (DataType.ToUpper().Contains("INT"))
             {
                 return int.Parse(string.Format("{0}", value));
             }
@@ -2439,7 +2439,7 @@ namespace DB_SQL
                     else
                     {
                         // делаем запись
-                        dKlist += $"( {mParam.LineID}, {pallett.ProdId}, {pallett.OrderId}, {pallett.PallettNum}, {pallett.Weigth}, {pallett.BoxCount}, {(pallett.isClosed ? 1 : 0)}, 0, " + " date('now')),";
+                        dKlist += $"( {mParam.LineID}, {pallett.ProdId}, {pallett.OrderId}, {pallett.PallettNum}, {pallett.Weigth}, {pallett.BoxCount}, {(pallett.isClosed ? 1 : 0)}, {(pallett.isPrinted ? 1 : 0)}, " + " date('now')),";
                     }
                 }
 

@@ -78,10 +78,12 @@ namespace wline.Tests
 
     public class RunTests
     {
-        [AvaloniaFact]
-        public void Run_ItemsFillBoxesAndPallet_RejectCounted_RowsInDatabase()
+        [AvaloniaTheory]
+        [InlineData("SQLITE")]
+        [InlineData("PGSQL")]
+        public void Run_ItemsFillBoxesAndPallet_RejectCounted_RowsInDatabase(string engine)
         {
-            using var line = new Line();
+            using var line = new Line(engine);
             line.ChooseOrder();
             Assert.True(line.Window.start_stop_btn.IsEnabled);
             line.StartStop();
@@ -95,12 +97,42 @@ namespace wline.Tests
             Assert.Equal("1", line.Window.stat_rejected.Text);
             Assert.Equal("2", line.Window.order_box.Text);      // a box at every 2 items
             Assert.Equal("1", line.Window.order_pallet.Text);   // a pallet at 2 boxes
+            // Closing the program is refused while the line runs
+            var ctor = typeof(WindowClosingEventArgs).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0];
+            var closing = (WindowClosingEventArgs)ctor.Invoke(ctor.GetParameters().Select(p => p.ParameterType == typeof(bool) ? (object)true : Enum.ToObject(p.ParameterType, 0)).ToArray());
+            typeof(MainWindow).GetMethod("OnClosing", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(line.Window, new object[] { closing });
+            Assert.True(closing.Cancel);
             line.StartStop();
             Assert.True(Ui.Pump(() => !line.Plc.Command("state").GetProperty("running").GetBoolean()));
 
             Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix") == 4 && line.Count("select count(*) from sReject") == 1
                 && line.Count("select count(*) from sBoxes") == 2 && line.Count("select count(*) from sPallett") == 1, 15000));
             Assert.Equal(1260L, line.Count("select sum(Weight) from DMatrix"));
+        }
+
+        [AvaloniaFact]
+        public void DatabaseDown_RecordsSpooledToLostData_AndWrittenAtNextStart()
+        {
+            using var line = new Line();
+            line.ChooseOrder();
+            line.StartStop();
+            string file = (string)line.Db.GetType().GetField("dir", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Db)! + "/wline.db";
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Move(file, file + ".away");
+            Directory.CreateDirectory(file);                    // the database cannot be opened
+            line.Weigh(400);
+            line.Weigh(20);                                     // a reject too
+            line.StartStop();
+            line.Window.CloseAppNoAnswer();
+            Assert.True(Ui.Pump(() => Directory.GetFiles(Path.Combine(line.Folder.Dir, "LostData"), "Result*.json").Length > 0, 8000));
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(line.Folder.Dir, "LostData"), "Reject*.json"));
+
+            Directory.Delete(file);
+            File.Move(file + ".away", file);
+            line.Open();                                        // the next start restores them
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix") == 1 && line.Count("select count(*) from sReject") == 1, 15000));
+            Assert.Equal(400L, line.Count("select sum(Weight) from DMatrix"));
+            Assert.Empty(Directory.GetFiles(Path.Combine(line.Folder.Dir, "LostData")));
         }
     }
 }
