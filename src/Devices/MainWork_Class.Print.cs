@@ -25,7 +25,7 @@ namespace Devices
         private byte[]? lastBoxJob;
         private byte[]? lastPallettJob;
 
-        private Dictionary<string, string> LabelValues(ProductionOrderInfo prod, DateTime date, int weight, int box, int pallett, int count, string code)
+        internal static Dictionary<string, string> LabelValues(ProductionOrderInfo prod, DateTime date, int weight, int box, int pallett, int count, string code)
         {
             return new Dictionary<string, string>
             {
@@ -147,7 +147,12 @@ namespace Devices
             if (job == null) return false;
             if (isBox) lastBoxJob = job; else lastPallettJob = job;
             L_PrintMessage? message = null;
-            Ui(() => { message = new L_PrintMessage(); message.Show(mParent); });
+            Ui(() =>
+            {
+                if (!mParent.IsVisible) return;
+                message = new L_PrintMessage();
+                message.Show(mParent);
+            });
             bool ok = SendToPrinter(printer.IP_Adress, job);
             Ui(() => message?.Close());
             return ok;

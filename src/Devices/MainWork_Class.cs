@@ -347,6 +347,20 @@ namespace Devices
         /// </summary>
         private void OnScaleResult(WLineCommon.ScaleData data)
         {
+            // The handler runs in the controller's loop: a failure here is logged, not thrown
+            // into the loop.
+            try
+            {
+                ProcessResult(data);
+            }
+            catch (Exception ex)
+            {
+                Logging.LogCatch(mParam, ex, "OnScaleResult");
+            }
+        }
+
+        private void ProcessResult(WLineCommon.ScaleData data)
+        {
             ProductionOrderInfo? prod = mProduct;
             if (!isWork || prod == null || prod.order == null || prod.production == null || mItems == null) return;
 

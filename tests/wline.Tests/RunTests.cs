@@ -111,6 +111,26 @@ namespace wline.Tests
         }
 
         [AvaloniaFact]
+        public void BoxClosedInRun_SendsOneBoxLabelToTheBoxPrinter()
+        {
+            using var printer = StandIn.Printer("127.0.0.2", out string jobs);
+            using var line = new Line("SQLITE", "RESUME=127.0.0.2\nRESUMETYPE=TSC\nRESUMEPPM=8\n");
+            line.Db.Scalar("insert into sShilds (ShildName, SizeXmm, SizeYmm, Gap, isUse) values ('Короб', 58, 40, 2, 1)");
+            line.Db.Scalar("insert into sFields (FieldName, ShildNum, isUse, Type, x, y, sFontSize, sFontName, content) values ('Итог', (select max(id) from sShilds), 1, 1, 2, 2, 10, 'ARIAL', 'Короб {BOX}: {COUNT} шт, {WEIGHT} кг')");
+            line.Db.Scalar("update sProduction set ShildResumeID = (select max(id) from sShilds)");
+            line.ChooseOrder();
+            line.StartStop();
+            line.Weigh(300);
+            line.Weigh(310);
+            Assert.True(Ui.Pump(() => Directory.Exists(jobs) && Directory.GetFiles(jobs, "*.prn").Length == 1, 5000));
+            string job = File.ReadAllText(Directory.GetFiles(jobs, "*.prn")[0]);
+            Assert.Contains("Короб 1: 2 шт, 0.610 кг", job);
+            Assert.Contains("PRINT 1", job);
+            Ui.Pump(() => false, 500);
+            Assert.Single(Directory.GetFiles(jobs, "*.prn"));
+        }
+
+        [AvaloniaFact]
         public void DatabaseDown_RecordsSpooledToLostData_AndWrittenAtNextStart()
         {
             using var line = new Line();

@@ -53,6 +53,13 @@ namespace wline.Tests
             return new StandIn("scale_standin.py", $"--link {link} --control {c}", 0, c);
         }
 
+        /// <summary>A printer on the program's printer port at the given loopback address.</summary>
+        public static StandIn Printer(string host, out string jobsDir)
+        {
+            jobsDir = Path.Combine(Path.GetTempPath(), "wline-jobs-" + Guid.NewGuid().ToString("N"));
+            return new StandIn("printer_standin.py", $"--host {host} --port {Devices.MainWork_Class.PrinterDefaultPort} --dir {jobsDir}", Devices.MainWork_Class.PrinterDefaultPort, 0);
+        }
+
         public JsonElement Command(string line)
         {
             using var c = new TcpClient("127.0.0.1", Control);
