@@ -74,6 +74,8 @@ namespace Devices
         {
             try
             {
+                // A reader that does not answer has no settings to show
+                if (!TestCamera()) return null;
                 CameraParameters_Class d = new CameraParameters_Class();
                 return new CameraParameters_Class
                 {

@@ -248,6 +248,9 @@ public partial class MainWindow : Window
         mainWork.SetCameraMode(CamModes.Calibrate, false);
 
         mParemeters.mCommonParameters.CameraSetting_Opened = true;
+
+        // Параметры считывания кодов
+        new K_CameraSettings(mainWork).ShowDialog(this);
     }
 
     //Клик на кнопке меню Настройки - Камера - записать
