@@ -3072,7 +3072,7 @@ namespace DB_SQL
                     // Any of the seven stored box codes may match; only boxes of the given order
                     // are returned.
                     SqlCommand byMask = new SqlCommand(
-                        string.Format("select b.id from sBoxCodes c, sBoxes b where (c.EAN13 like @RData or c.ITF14 like @RData or c.GS1_128 like @RData or c.GS1_DataBar like @RData or c.SSCC like @RData  or c.QRCode like @RData or c.Code_128 like @RData) and b.id = c.BoxId and b.OrderID = {0}",
+                        string.Format("select b.id from sBoxCodes c, sBoxes b where (c.EAN13 like @RData or c.ITF14 like @RData or c.GS1_128 like @RData or c.GS1_DataBar like @RData or c.SSCC like @RData  or c.QRCode like @RData or c.Code_128 like @RData) and b.BoxNum = c.BoxId and b.OrderID = {0}",
                             OrderId), sqConnection);
 
                     byMask.CommandTimeout = 1000;
@@ -3699,7 +3699,7 @@ namespace DB_SQL
                         LogCatch(sqConnection.DataSource, "DeleteBoxByCryptoId");
                         return -1;
                     }
-                    Common.BoxInfo_Class boxInfo = GetBoxInfo(sqConnection, null, BoxId);
+                    Common.BoxInfo_Class boxInfo = GetBoxInfo(sqConnection, BoxId, false);
                     if (boxInfo == null)
                     {
                         return -30;

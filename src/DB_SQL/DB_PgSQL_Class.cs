@@ -3198,7 +3198,7 @@ namespace DB_SQL
                             var query = string.Format(@"select b.id from sBoxCodes c, sBoxes b where (c.EAN13 like @RData or c.ITF14 like @RData " +
                                 " or c.GS1_128 like @RData or c.GS1_DataBar like @RData or c.SSCC like @RData " +
                                 " or c.QRCode like @RData or c.Code_128 like @RData)" +
-                                " and b.id = c.BoxId and b.OrderID = {0}",
+                                " and b.BoxNum = c.BoxId and b.OrderID = {0}",
                                 OrderId);
                             var sqCommand = new NpgsqlCommand(query, sqConnection);
                             {
@@ -3987,11 +3987,10 @@ namespace DB_SQL
                         LogCatch(sqConnection.ConnectionString, "DeleteBoxByCryptoId");
                         return -1;
                     }
-                    Common.BoxInfo_Class infoClass = GetBoxInfo(sqConnection, null, BoxId,false);
+                    Common.BoxInfo_Class infoClass = GetBoxInfo(sqConnection, BoxId, false);
                     if (infoClass == null) return -30;
 
-                    // Deletion by box id needs a box that is still open (GetBoxInfo finds only
-                    // open ones, else -30), printed (else -31) and in use (else -32).
+                    // Deletion by box id needs a printed box (else -31) that is in use (else -32).
                     if (infoClass.isPrinted == 0) return -31;
                     if (infoClass.isUsed == 0) return -32;
                     var query = string.Format(@"update sBoxes set isUsed = 0 where id = {0}", BoxId);

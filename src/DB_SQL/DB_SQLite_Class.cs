@@ -2691,7 +2691,7 @@ namespace DB_SQL
                     LogCatch(sqConnection.ConnectionString, "GetBoxesFromScannerData");
                     return null;
                 }
-                var sqCommand = new SqliteCommand(string.Format("select b.id from sBoxCodes c, sBoxes b where (c.EAN13 like @RData or c.ITF14 like @RData or c.GS1_128 like @RData or c.GS1_DataBar like @RData or c.SSCC like @RData  or c.QRCode like @RData or c.Code_128 like @RData) and b.id = c.BoxId and b.OrderID = {0}", OrderId), sqConnection) { CommandTimeout = 1000 };
+                var sqCommand = new SqliteCommand(string.Format("select b.id from sBoxCodes c, sBoxes b where (c.EAN13 like @RData or c.ITF14 like @RData or c.GS1_128 like @RData or c.GS1_DataBar like @RData or c.SSCC like @RData  or c.QRCode like @RData or c.Code_128 like @RData) and b.BoxNum = c.BoxId and b.OrderID = {0}", OrderId), sqConnection) { CommandTimeout = 1000 };
                 var pm = new SqliteParameter();
                 pm.ParameterName = "@RData";
                 pm.Value = Data.Replace("\u001D", "");
@@ -3185,8 +3185,8 @@ namespace DB_SQL
                 }
 
 
-                // This overload reads only open boxes.
-                var box = GetBoxInfo(sqConnection, null, BoxId, false);
+                // Any box of that id, closed or open.
+                var box = GetBoxInfo(sqConnection, BoxId, false);
 
                 if (box == null)
                     return -30;

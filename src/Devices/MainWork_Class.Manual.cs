@@ -19,6 +19,14 @@ namespace Devices
                 Common_Class.MessageBoxShow(mParent, "Ручной сканер не подключен", "Операции сканера");
                 return;
             }
+            await CreateManualWindow(mode).ShowDialog(mParent);
+        }
+
+        /// <summary>
+        /// Окно сканирования, каждый код которого выполняет операцию и показывает ответ.
+        /// </summary>
+        public K_ScanerOperations CreateManualWindow(ManualChoiseSelected mode)
+        {
             K_ScanerOperations win = new K_ScanerOperations(mParam, mode, isWork);
             win.onScanerOperationsData += (code, code2, m) => Ui(() =>
             {
@@ -26,7 +34,7 @@ namespace Devices
                 Common_Class.MessageBoxShow(win, answer, "Операции сканера", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Information);
             });
             win.onScanerOperationsError += e => Logging.LogCatch(mParam, e, "OpenManualWindow");
-            await win.ShowDialog(mParent);
+            return win;
         }
 
         /// <summary>

@@ -167,16 +167,18 @@ namespace Devices
             {
                 ShildClass filled = FillShild(prod.mShildResume, values, box.WorkDate);
                 BoxBarCodes codes = new BoxBarCodes(box.BoxNum);
+                // The codes are kept as a scanner reads them: without the AI brackets
                 foreach (FieldClass fld in filled.Fields.Where(f => f.fType == FieldTypes.BarCode))
                 {
                     string format = fld.sFormat.ToUpper();
-                    if (format.Contains("EAN") && format.Contains("13")) codes.EAN13 = fld.Content;
-                    else if (format.Contains("ITF")) codes.ITF14 = fld.Content;
-                    else if (format.Contains("GS1-128")) codes.GS1_128 = fld.Content;
-                    else if (format.Contains("DATABAR")) codes.GS1DataBar = fld.Content;
-                    else if (format.Contains("SSCC")) codes.SSCC = fld.Content;
-                    else if (format.Contains("QR")) codes.QRCode = fld.Content;
-                    else if (format.Contains("128")) codes.Code_128 = fld.Content;
+                    string data = ShildConverter.BarCodes.ReplaceSkb(fld.Content);
+                    if (format.Contains("EAN") && format.Contains("13")) codes.EAN13 = data;
+                    else if (format.Contains("ITF")) codes.ITF14 = data;
+                    else if (format.Contains("GS1-128")) codes.GS1_128 = data;
+                    else if (format.Contains("DATABAR")) codes.GS1DataBar = data;
+                    else if (format.Contains("SSCC")) codes.SSCC = data;
+                    else if (format.Contains("QR")) codes.QRCode = data;
+                    else if (format.Contains("128")) codes.Code_128 = data;
                 }
                 mItems?.AddBoxCodes(codes);
             }

@@ -53,6 +53,14 @@ namespace wline.Tests
             return new StandIn("scale_standin.py", $"--link {link} --control {c}", 0, c);
         }
 
+        /// <summary>The hand scanner on a pty; Link is the port name for SCANNER=.</summary>
+        public static StandIn Scanner(out string link)
+        {
+            int c = FreePort();
+            link = Path.Combine(Path.GetTempPath(), "wline-scanner-tty-" + Guid.NewGuid().ToString("N"));
+            return new StandIn("scanner_standin.py", $"--link {link} --control {c}", 0, c);
+        }
+
         /// <summary>A printer on the program's printer port at the given loopback address.</summary>
         public static StandIn Printer(string host, out string jobsDir)
         {
