@@ -8,7 +8,7 @@ grams is given on the control port and reported in the status block with a new M
 (or 4/5 below/above the gates the program sent). The control port (PORT+1 unless --control) takes
 one command a line and answers one JSON line:
   weigh <grams>   -> {"measure_id": n, "flag": f}
-  state           -> running, mode, group, timings, eeprom, accepted ids, modes, frames
+  state           -> running, mode, group, timings, eeprom, accepted ids, modes, frames, clients
 Usage: plc_standin.py [--port 1111] [--control 1112]
 """
 import argparse, json, socket, struct, threading
@@ -77,6 +77,7 @@ class Plc:
         self.splitter_accepts = []
         self.zero = 0
         self.frames = []
+        self.clients = 0
 
     def status_block(self):
         d = bytearray(254)
@@ -155,7 +156,7 @@ class Plc:
         return {"running": self.running, "mode": self.mode, "modes": self.modes, "group": self.group,
                 "timing": self.groups[self.group], "accepted": self.accepted,
                 "camera_accepts": self.camera_accepts, "splitter_accepts": self.splitter_accepts,
-                "zero": self.zero, "cm4": self.cm4.hex(), "cm7": self.cm7.hex(), "frames": self.frames}
+                "zero": self.zero, "clients": self.clients, "cm4": self.cm4.hex(), "cm7": self.cm7.hex(), "frames": self.frames}
 
 
 def answer(plc, frame):
@@ -181,6 +182,8 @@ def serve_plc(plc, port):
     srv.listen(4)
     while True:
         conn, _ = srv.accept()
+        with plc.lock:
+            plc.clients += 1
         threading.Thread(target=plc_client, args=(plc, conn), daemon=True).start()
 
 
