@@ -72,6 +72,7 @@ class Plc:
         self.measure_id = 0
         self.flag = 0
         self.result = 0
+        self.noise = 0
         self.accepted = []
         self.camera_accepts = []
         self.splitter_accepts = []
@@ -85,6 +86,7 @@ class Plc:
         d[66], d[67] = 3, 17                       # Dlc_PO
         put32(d, 68, self.result if self.flag else 0)   # WeightCurrent, 1/10000 kg
         put16(d, 104, self.flag)
+        put16(d, 106, self.noise)                  # Delta, 1/10 g
         put32(d, 108, self.result)                 # Result, 1/10 g
         put16(d, 134, self.measure_id)
         return d
@@ -144,6 +146,7 @@ class Plc:
         g = self.groups[self.group]
         self.measure_id = (self.measure_id % 65535) + 1
         self.result = int(round(grams * 10))
+        self.noise = 3 + self.measure_id % 3
         if g["MinGate"] and grams < g["MinGate"]:
             self.flag = 4
         elif g["MaxGate"] and grams > g["MaxGate"]:

@@ -351,12 +351,28 @@ namespace Devices
             // into the loop.
             try
             {
+                if (mParam.mCommonParameters.isLogData)
+                    LogMeasurement(data);
                 ProcessResult(data);
             }
             catch (Exception ex)
             {
                 Logging.LogCatch(mParam, ex, "OnScaleResult");
             }
+        }
+
+        /// <summary>
+        /// Журнал измерений Log/dataResult.txt, который читает поверка (CheckResults): вес, шум,
+        /// значение, фильтры и код ошибки через "имя=значение;".
+        /// </summary>
+        private void LogMeasurement(WLineCommon.ScaleData data)
+        {
+            var ci = System.Globalization.CultureInfo.InvariantCulture;
+            string dir = Path.Combine(mParam.InitDirectory, "Log");
+            Directory.CreateDirectory(dir);
+            File.AppendAllText(Path.Combine(dir, "dataResult.txt"), string.Format(ci,
+                "W={0}; N={1:0.0}; V={2:0.0}; F1={3:0.0}; F2={4:0.0}; E={5}\r\n",
+                (int)Math.Round(data.Result), data.Delta, data.Result, data.Flt1, data.Flt2, data.ErrorWeight));
         }
 
         private void ProcessResult(WLineCommon.ScaleData data)

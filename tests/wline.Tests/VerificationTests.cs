@@ -1,0 +1,139 @@
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Common;
+using TalriRix;
+using wline.Views;
+using Xunit;
+
+namespace wline.Tests
+{
+    public class VerificationTests
+    {
+        [Fact]
+        public void CheckResults_Calculate_OnKnownWeights()
+        {
+            var p = new MainParameters(Path.Combine(Path.GetTempPath(), "wline-chk-" + Guid.NewGuid().ToString("N")));
+            Directory.CreateDirectory(Path.Combine(p.InitDirectory, "Log"));
+            File.WriteAllLines(Path.Combine(p.InitDirectory, "Log", "dataResult.txt"), new[]
+            {
+                "W=100; N=1.0; V=100.0; F1=0; F2=0; E=0",
+                "W=102; N=3.0; V=102.0; F1=0; F2=0; E=0",
+                "W=0; N=0.0; V=0.0; F1=0; F2=0; E=7",        // no weight: an error
+                "broken line",
+            });
+            var r = CheckResults.Calculate(p, "шаг")!;
+            Assert.Equal(4, r.FullMeasureCount);
+            Assert.Equal(2, r.FullErrors);
+            Assert.Equal(101.0, r.WeightAvg, 3);
+            Assert.Equal(2.0, r.WeightDelta, 3);
+            Assert.Equal(2.0, r.Sigma, 3);
+            Assert.Equal(2.0, r.SigmsDelta, 3);
+            Assert.Equal(1.0, r.SigmaSKO, 3);
+            Assert.Equal("0; 0.0; 0.0; 81", r.dataResult[3]);
+            CheckResults.DeleteResults(p);
+            Assert.Null(CheckResults.Calculate(p, "шаг"));
+        }
+
+        [Theory]
+        [InlineData(15, 100, 1, 5, 15, 20)]      // up to 500 e: the division as it is
+        [InlineData(15, 3000, 1, 10, 30, 80)]    // above 2000: doubled
+        [InlineData(15, 1000, 2, 4, 12, 32)]     // two ranges: the lower range's division, load scaled to it
+        public void GateRules_OnKnownWeights(int npv, int weight, int diaps, double e, double max, double delta)
+        {
+            var g = Gate_Class.GetDeltas(npv, weight, diaps, false);
+            Assert.Equal(e, g.Gate_e);
+            Assert.Equal(max, g.Gate_Max);
+            Assert.Equal(delta, g.Gate_Delta);
+        }
+
+        [Fact]
+        public void Latitude_CorrectsTheAlignmentWeight()
+        {
+            Assert.Equal(5.0, Latitude.GetLatWeight(5.0, 54, 54), 9);
+            // gravity grows towards the pole: a weight aligned further south is set heavier
+            Assert.True(Latitude.GetLatWeight(5.0, 54, 43) > 5.0);
+            Assert.Equal(5.0 * 9.81453 / 9.80478, Latitude.GetLatWeight(5.0, 54, 43), 3);
+        }
+
+        static void Click(object w, string handler) => Line.Invoke(w, handler);
+
+        [AvaloniaFact]
+        public void VerificationSteps_WithWeightsFromThePlc_WriteTheReport()
+        {
+            using var line = new Line();
+            var param = (MainParameters)typeof(MainWindow).GetField("mParemeters", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Window)!;
+            string report = Path.Combine(line.Folder.Dir, "Log", "check.txt");
+            var ver = new K_VerificationWindow(line.Window, param, line.Work.GetScaleInfoCopy());
+            ver.Show();
+            Ui.Pump(() => ver.verification_type_scale_2.ItemCount > 0);
+            Click(ver, "CleanFileClicked");
+
+            // start data
+            ver.verification_serial_num_2.Text = "SN-77";
+            Click(ver, "RespondClicked");
+            Assert.Equal(2, ver.MainTabControl.SelectedIndex);
+            Assert.Contains("Модель = ЧВ-02-C-15, SN = SN-77", File.ReadAllText(report));
+
+            // corners: each button takes the controller's weight
+            line.Plc.Command("weigh 5000");
+            Assert.True(Ui.Pump(() => line.Work.GetPlkHandler().GetLastScaleData()?.WeightCurrent == 5.0));
+            ver.verification_step3_weight.Text = "5";
+            Assert.True(Ui.Pump(() => ver.verification_step3_weight_lat.Text == "5"));   // TextChanged comes after the change
+            foreach (var h in new[] { "SetAngleC_Clicked", "SetAngle1_Clicked", "SetAngle2_Clicked", "SetAngle3_Clicked", "SetAngle4_Clicked" })
+                Click(ver, h);
+            Assert.Equal("5.0000", ver.verification_step3_weight_s4.Text);
+            Click(ver, "RespondClicked");
+            Assert.Contains("Угол 4 =5.0000 кг", File.ReadAllText(report));
+
+            // minimum load: measurements logged while the window is open, computed, stored
+            Assert.Equal(3, ver.MainTabControl.SelectedIndex);
+            foreach (var g in new[] { 101, 103, 102 })
+            {
+                line.Plc.Command($"weigh {g}");
+                Assert.True(Ui.Pump(() => File.Exists(Path.Combine(line.Folder.Dir, "Log", "dataResult.txt")) &&
+                    File.ReadAllLines(Path.Combine(line.Folder.Dir, "Log", "dataResult.txt")).Any(l => l.StartsWith($"W={g};"))));
+            }
+            ver.verification_step4_weight.Text = "0.1";
+            Assert.True(Ui.Pump(() => ver.verification_step4_weight_lat.Text == "0.1"));
+            Click(ver, "CalculateStep4_Clicked");
+            Assert.Equal("3", ver.verification_step4_measure_count.Text);
+            Click(ver, "RespondClicked");
+            string text = File.ReadAllText(report);
+            Assert.Contains("Проверка на минимальном весе.", text);
+            Assert.Contains("Среднее значение веса: 0.1020 кг", text);
+            Assert.Contains("Разброс веса веса: 2.00 гр", text);
+            Assert.Equal(4, ver.MainTabControl.SelectedIndex);
+
+            // skip moves on without storing
+            Click(ver, "SkipStep_Clicked");
+            Assert.Equal(5, ver.MainTabControl.SelectedIndex);
+            Assert.Equal(text, File.ReadAllText(report));
+            ver.CloseWin();
+        }
+
+        [AvaloniaFact]
+        public void AlignmentStages_ReachTheControllerAsModeFrames()
+        {
+            using var line = new Line();
+            var param = (MainParameters)typeof(MainWindow).GetField("mParemeters", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Window)!;
+            var align = new K_CustomAlignment(line.Window, param, line.Work.GetPlkHandler(), 0, 0);
+            align.Show();
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 40)));
+            var plk = line.Work.GetPlkHandler();
+            foreach (var stage in new[] { WLineCommon.CalibrateStage.Calibrate_0, WLineCommon.CalibrateStage.Calibrate_Angle_1 })
+            {
+                Assert.True(plk.SendCalibrateStage(stage, 0));
+                Ui.Pump(() => false, 300);
+            }
+            Assert.True(plk.SendCalibrateStage(WLineCommon.CalibrateStage.CalibrateWeight, 5000.5));
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Select(m => m.GetInt32()).Contains(44)));
+            var modes = line.Plc.Command("state").GetProperty("modes").EnumerateArray().Select(m => m.GetInt32()).ToList();
+            Assert.Equal(new[] { 40, 41, 42, 44 }, modes.Where(m => m >= 40).Take(4));
+            // the weight goes in tenths of a gram, word-swapped: 50005 = 0x0000C355
+            string frame = line.Plc.Command("state").GetProperty("frames").EnumerateArray().Select(f => f.GetString()!).Last(f => f.StartsWith("0040:002c"));
+            Assert.StartsWith("0040:002c0000c3550000", frame);
+            Line.Invoke(align, "Cancel_Clicked");
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 11)));
+        }
+    }
+}
