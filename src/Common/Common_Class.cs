@@ -1144,6 +1144,11 @@ namespace Common
           return MessageBoxShow(_parent, msg, caption, K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error);
         }
 
+        public static K_MessageBox.MessageBoxResult MessageBoxShow(Window _parent, string msg)
+        {
+            return MessageBoxShow(_parent, msg, "Ошибка", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error);
+        }
+
         public static K_MessageBox.MessageBoxResult MessageBoxShow(Window _parent, string msg, string caption)
         {
             return MessageBoxShow(_parent, msg, caption, K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Error);

@@ -30,7 +30,9 @@ namespace Common
         ScanWithInspector = 1,
         InspectorOnly = 2,
         Applicator = 3,
-        ScanOnly = 4
+        ScanOnly = 4,
+        RejectOnly = 5,
+        StaticCameraPrinter = 6
     }
 
     /// <summary>Тип поверки весов.</summary>

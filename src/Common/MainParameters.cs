@@ -30,6 +30,7 @@ public class MainParameters: ICloneable
     public DB_Info_Class mSqlInfo = new DB_Info_Class();
     public bool isNoCorrectWeight;
     public Statistic_Class mStatistic = new Statistic_Class();
+    public Unload_Params mUnloadParam = new Unload_Params();
     /// <summary>
     /// mUsingInfo, mStatistic, mTiming and FixedFilter are not re-copied in Copy, so the copy
     /// shares them with this instance.

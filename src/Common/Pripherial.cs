@@ -1068,6 +1068,7 @@ namespace Common
 		public string Serial = "";
 		public int isUseScale = 1;
 		public int isUsePrinterLocal = 1;
+		public int isUseCamera = 0;
 		public string OrderFld1 = "",
 					  OrderFld2 = "",
 					  OrderFld3 = "",

@@ -20,6 +20,13 @@ public class Unload_Params
   public string DirPath    = ""; 
   public string fileType   = "";
 
+  // Параметры выгрузки дочернего
+  public int dMatrix;
+  public int sReject;
+  public int sBoxCodes;
+  public int sBoxes;
+  public int sPallett;
+
   /// <summary>
   /// Database export: sets connection fields only, leaving DirPath and fileType empty.
   /// </summary>

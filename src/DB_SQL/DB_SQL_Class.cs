@@ -13,7 +13,7 @@ namespace DB_SQL
     /// call returns null, false, -1 or an empty list when that backend was never created. Write
     /// operations run on dedicated threads, one slot per target.
     /// </summary>
-    public class DB_SQL_Class
+    public partial class DB_SQL_Class
     {
         public const int CRIPTO_CODES_STEK = 50;
         public const int CRIPTO_CODES_STEK_MIN = 10;

@@ -107,6 +107,19 @@ namespace wline.Tests
             Assert.Equal(1, sql.GetPallettInfo(pallett, false)!.PallettNum);
             Assert.Equal(2, sql.ReadOrder(order, 1, true)!.ItemsCount);
 
+            // the unload counts of the order and its unload to files
+            var unload = sql.GetUnloadInfo(order)!;
+            Assert.Equal((2, 1, 1, 1, 1), (unload.dMatrix, unload.sReject, unload.sBoxes, unload.sBoxCodes, unload.sPallett));
+            string outDir = Path.Combine(dir.Dir, "unload");
+            Assert.True(sql.UnloadDataToFile(order, "Заказ 7", new Unload_Params("FILE", outDir, "CSV")));
+            Assert.Equal(3, File.ReadAllLines(Path.Combine(outDir, "Заказ 7_DMatrix.csv")).Length);
+
+            // the staff list round trip
+            var staff = new List<Staff_Class> { new Staff_Class("op1") { FullName = "Оператор", Permission = 255 }, new Staff_Class("op2") };
+            Assert.True(sql.UpdateStaff(ref staff));
+            Assert.Equal(new[] { ("op1", "Оператор", 255), ("op2", "", 0) }, sql.GetStaffList()!.Select(s => (s.Login, s.FullName, s.Permission)));
+            Assert.True(staff[1].ID > staff[0].ID);
+
             var stat = sql.GetOrderStatistic(order)!;
             Assert.Equal(2, stat.items_full_readed);
             Assert.Equal(1, stat.items_full_reject);

@@ -133,6 +133,14 @@ namespace wline.Tests
             string frame = line.Plc.Command("state").GetProperty("frames").EnumerateArray().Select(f => f.GetString()!).Last(f => f.StartsWith("0040:002c"));
             Assert.StartsWith("0040:002c0000c3550000", frame);
             Line.Invoke(align, "Cancel_Clicked");
+
+            // the controller's parameters edited in K_PLKParamWindow reach its CM4 EEPROM
+            var edit = new K_PLKParamWindow(line.Window, param, line.Work.GetScaleInfoCopy());
+            edit.plk_param_RejectorDistance.Text = "75";
+            Line.Invoke(edit, "StoreClicked");
+            Assert.True(edit.result);
+            Assert.True(plk.SendWriteEEpromCm4(edit.newScaleInfo!));
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm4").GetString()!.Substring(56, 4) == "004b"));
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 11)));
         }
     }

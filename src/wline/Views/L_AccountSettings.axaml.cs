@@ -6,6 +6,7 @@ using static wline.Views.K_MessageBox;
 using System;
 using System.Collections.Generic;
 using static Common.Common_Class;
+using eltador.Views;
 
 namespace wline.Views;
 

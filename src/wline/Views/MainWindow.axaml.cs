@@ -34,5 +34,22 @@ namespace wline.Views
         private K_VerificationWindow VerWindow;
         private Avalonia.Threading.Dispatcher mainDispatcher;
         private K_AdditionallyWindow OptionsSelect;
+
+        /// <summary>
+        /// Modal dialog over owner; the owner is dimmed until the dialog closes.
+        /// </summary>
+        public async System.Threading.Tasks.Task ShowDialogWithOverlayAsync(Window dialog, Window owner)
+        {
+            double opacity = owner.Opacity;
+            owner.Opacity = 0.5;
+            try
+            {
+                await dialog.ShowDialog(owner);
+            }
+            finally
+            {
+                owner.Opacity = opacity;
+            }
+        }
     }
 }

@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace wline.Views
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
