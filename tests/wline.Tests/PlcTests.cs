@@ -74,6 +74,24 @@ namespace wline.Tests
             Assert.Equal(1, results[0].Flag);
         }
 
+        [Avalonia.Headless.XUnit.AvaloniaFact]
+        public void PlkPage_ValuesGoToTheController_GroupReadBackRefillsThePage()
+        {
+            using var line = new Line();
+            line.Plc.Command("state");
+            Assert.True(line.Window.plk_button.IsEnabled);           // a PLC is configured
+            line.Window.plk_camera_delay.Value = 45;                  // PLKCameraDelay_Changed
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("timing").GetProperty("CamTriggerDelay").GetInt32() == 45));
+            Ui.Pump(() => false, 600);                                // the controller's read-back of the values
+            Assert.Equal(45, line.Window.plk_camera_delay.Value);
+            line.Window.plk_group.SelectedIndex = 2;                  // PLKParamChange_Clicked: group 3
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("group").GetInt32() == 3));
+            // group 3 is empty in the controller: its read-back refills the page
+            Assert.True(Ui.Pump(() => line.Window.plk_camera_delay.Value == 0 && line.Window.plk_group.SelectedIndex == 2));
+            Assert.True(line.Window.bGroupParemChangeEnable);
+            Assert.Equal(0, line.Plc.Command("state").GetProperty("timing").GetProperty("CamTriggerDelay").GetInt32());
+        }
+
         [Fact]
         public void Crc16Modbus_KnownFrames()
         {
