@@ -106,6 +106,10 @@ namespace Common
                     if (line.Length > 0 && line[0] == ';') continue;
 
 
+                    // The comment after ';' is dropped first, so an empty value such as
+                    // "SQL_LOCALDB= ; Файл" does not take the comment's first word.
+                    line = line.Split(';')[0];
+
                     // Обработка строчки с параметром
                     char[] delimeters = { '=', ' ', ';' };
 

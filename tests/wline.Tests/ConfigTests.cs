@@ -53,6 +53,7 @@ namespace wline.Tests
             Assert.True(Common_Class.LoadConfig(ref p));
             Assert.True(p.mCommonParameters.isDataBaseEn);
             Assert.Equal("PGSQL", p.mSqlInfo.DBType);
+            Assert.Equal("", p.mSqlInfo.LocalDBase);               // an empty value is not read from its comment
             Assert.Equal(("127.0.0.1", "wline", "op", "pw"), (p.mSqlInfo.Server, p.mSqlInfo.DBase, p.mSqlInfo.Login, p.mSqlInfo.PWD));
             Assert.Equal((4, 30), (p.mSqlInfo.DbUpdateTime, p.mSqlInfo.DbClearTime));
             Assert.Equal((1, "127.0.0.1", "GODEX", 12, 4, 9, 0), (p.mPrinterLocal.isUse, p.mPrinterLocal.IP_Adress, p.mPrinterLocal.Model, p.mPrinterLocal.PPM, p.mPrinterLocal.Speed, p.mPrinterLocal.Density, p.mPrinterLocal.Direction));
