@@ -178,11 +178,15 @@ def answer(plc, frame):
     return None
 
 
-def serve_plc(plc, port):
+def listen(port):
     srv = socket.socket()
     srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
     srv.bind(("127.0.0.1", port))
     srv.listen(4)
+    return srv
+
+
+def serve_plc(plc, srv):
     while True:
         conn, _ = srv.accept()
         with plc.lock:
@@ -221,11 +225,7 @@ def plc_client(plc, conn):
                     conn.sendall(reply)
 
 
-def serve_control(plc, port):
-    srv = socket.socket()
-    srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    srv.bind(("127.0.0.1", port))
-    srv.listen(4)
+def serve_control(plc, srv):
     while True:
         conn, _ = srv.accept()
         threading.Thread(target=control_client, args=(plc, conn), daemon=True).start()
@@ -254,9 +254,10 @@ def main():
     ap.add_argument("--control", type=int, default=0)
     a = ap.parse_args()
     plc = Plc()
-    threading.Thread(target=serve_control, args=(plc, a.control or a.port + 1), daemon=True).start()
+    srv, control = listen(a.port), listen(a.control or a.port + 1)
+    threading.Thread(target=serve_control, args=(plc, control), daemon=True).start()
     print("plc stand-in on 127.0.0.1:%d" % a.port, flush=True)
-    serve_plc(plc, a.port)
+    serve_plc(plc, srv)
 
 
 if __name__ == "__main__":

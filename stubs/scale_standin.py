@@ -102,11 +102,7 @@ def serve_port(scale, master):
             os.write(master, scale.reply(cmd) if cmd >= 0 else frame(40, bytes([11])))
 
 
-def control(scale, port):
-    srv = socket.socket()
-    srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    srv.bind(("127.0.0.1", port))
-    srv.listen(4)
+def control(scale, srv):
     while True:
         conn, _ = srv.accept()
         threading.Thread(target=control_client, args=(scale, conn), daemon=True).start()
@@ -142,7 +138,11 @@ def main():
         os.remove(a.link)
     os.symlink(os.ttyname(slave), a.link)
     scale = Scale()
-    threading.Thread(target=control, args=(scale, a.control), daemon=True).start()
+    srv = socket.socket()
+    srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+    srv.bind(("127.0.0.1", a.control))
+    srv.listen(4)
+    threading.Thread(target=control, args=(scale, srv), daemon=True).start()
     print("scale stand-in on %s" % a.link, flush=True)
     serve_port(scale, master)
 
