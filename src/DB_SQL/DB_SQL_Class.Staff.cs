@@ -106,6 +106,42 @@ namespace DB_SQL
         }
 
         /// <summary>
+        /// Изделия заказа, чей код (DMatrix.Code) совпадает с отсканированным без учёта
+        /// разделителей GS и префикса символики.
+        /// </summary>
+        public List<Results>? GetInfoFromScannerData(int lineId, long orderId, string scannerData, bool isDeleted)
+        {
+            try
+            {
+                using DbConnection? c = OpenConnection(DBType, mParam.mSqlInfo);
+                if (c == null) return null;
+                string Plain(string s) => ShildConverter.BarCodes.NormalizeGs1(s).Replace("\u001D", "");
+                string wanted = Plain(scannerData);
+                List<Results> found = new List<Results>();
+                using DbDataReader r = Command(c, "select id, Prod, OrderId, Weight, LineID, Box, BoxNum, Pallett, PallettNum, Cripto, Code, DateWork from DMatrix where LineID = @l and OrderId = @o and isDeleted = @d",
+                    ("@l", lineId), ("@o", (int)orderId), ("@d", isDeleted ? 1 : 0)).ExecuteReader();
+                while (r.Read())
+                {
+                    string code = r.GetValue(10)?.ToString() ?? "";
+                    if (wanted == "" || Plain(code) != wanted) continue;
+                    found.Add(new Results
+                    {
+                        ID = Convert.ToInt32(r.GetValue(0)), ProdId = Convert.ToInt32(r.GetValue(1)), OrderId = Convert.ToInt32(r.GetValue(2)),
+                        Weigth = Convert.ToInt32(r.GetValue(3)), LineId = Convert.ToInt32(r.GetValue(4)), BoxID = Convert.ToInt32(r.GetValue(5)),
+                        BoxNum = Convert.ToInt32(r.GetValue(6)), PallettID = Convert.ToInt32(r.GetValue(7)), PallettNum = Convert.ToInt32(r.GetValue(8)),
+                        CriptoId = Convert.ToInt32(r.GetValue(9)), CameraData = code, DateWork = r.GetValue(11)?.ToString() ?? ""
+                    });
+                }
+                return found;
+            }
+            catch (Exception ex)
+            {
+                onSqlError?.Invoke(ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Число записей задания в таблицах выгрузки (коды коробов - по коробам задания).
         /// </summary>
         public Unload_Params? GetUnloadInfo(int orderId)

@@ -42,12 +42,9 @@ namespace Devices
         /// </summary>
         private List<Results> FindItems(string code)
         {
-            List<Results> found = new List<Results>();
-            if (mSql == null || mProduct?.order == null || mProduct.production == null) return found;
-            List<int>? ids = mSql.GetCriptoIdFromScannerData(code, mProduct.production.isUseUuid == 0 && mProduct.production.isUseQS > 0, mProduct.order.ID);
-            foreach (int id in ids ?? new List<int>())
-                found.AddRange(mSql.GetInfoFromGS(id) ?? new List<Results>());
-            return found.Where(r => r.OrderId == mProduct.order.ID).ToList();
+            if (mSql == null || mProduct == null) return new List<Results>();
+            ManualScannerLookupResult found = ManualScannerResolver.FindItemInCurrentOrder(mParam, mSql, mProduct, code, false);
+            return found.State == ManualScannerLookupState.Ok ? new List<Results> { found.Result } : new List<Results>();
         }
 
         /// <summary>
@@ -124,7 +121,9 @@ namespace Devices
                             answer = "Вложение заменено";
                             break;
                         }
-                        int r = mSql.DeleteItemByCryptoId(item.CriptoId, item.Weigth, true);
+                        // An item with a marking code is deleted through it; one with only the camera's
+                        // code by its own record
+                        int r = item.CriptoId > 0 ? mSql.DeleteItemByCryptoId(item.CriptoId, item.Weigth, true) : (mSql.UpdateDMatrix(item, true, false) ? 1 : -1);
                         answer = r > 0 ? "Вложение удалено" : $"Ошибка удаления вложения ({r})";
                         break;
                     }

@@ -415,7 +415,7 @@ namespace Devices
                     MeasureId = data.MeasureID,
                     CriptoId = criptoId,
                     CameraData = code,
-                    DateWork = prod.WorkDate.ToString("dd.MM.yyyy"),
+                    DateWork = prod.WorkDate.ToString("dd-MM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                 };
                 bool isPrinted = PrintItem(prod, result);
                 result.isPrinted = isPrinted ? 1 : 0;

@@ -14,6 +14,8 @@ namespace Devices
 	    ResultMany = 4,       // 결과 여러 개
 	    Gs1NotFound = 5,      // GS1 없음
 	    Gs1Many = 6,          // GS1 여러 개
-	    DbError = 7           // DB 오류
+	    DbError = 7,          // DB 오류
+	    NotFoundInSelectedOrder = 8,
+	    NotFoundInSelectedOrderButGs1Exists = 9
     }
 }

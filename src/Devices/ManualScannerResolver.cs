@@ -47,7 +47,7 @@ namespace Devices
 
                 if (result.CriptoCodeID > 0)
                 {
-                    List<GS1_Content> cripto = mSql.GetCroptoCodes(result.CriptoCodeID);
+                    List<GS1_Content> cripto = mSql.GetCroptoCodes((int)result.CriptoCodeID);
                     if (cripto == null)
                     {
                         result.State = ManualScannerLookupState.DbError;
@@ -81,7 +81,7 @@ namespace Devices
 
             // Not in the order: checks whether the code exists elsewhere so the caller can tell an
             // unknown code from one that belongs to another order.
-            List<long> criptoId = mSql.GetCriptoIdFromScannerData(scannerData, !isQS, idOrder);
+            List<int> criptoId = mSql.GetCriptoIdFromScannerData(scannerData, !isQS, (int)idOrder);
             if (criptoId == null)
             {
                 result.State = ManualScannerLookupState.DbError;

@@ -44,6 +44,11 @@ namespace wline.Tests
             line.StartStop();
             Assert.True(Ui.Pump(() => line.Count("select count(*) from sReject") == 4 && line.Count("select count(*) from DMatrix") == 1, 15000));
             Assert.Equal(Good, line.Db.Scalar("select Code from DMatrix"));
+            // the hand scanner finds the item by the camera's code (scanned with its symbology prefix)
+            Assert.Contains("вес 0.300 кг", line.Work.ManualOperation("]d2" + Good, "", Common.ManualChoiseSelected.ManualItemInformation));
+            Assert.Equal("Вложение удалено", line.Work.ManualOperation(Good, "", Common.ManualChoiseSelected.ManualDeleteSingleItem));
+            Assert.Equal(1L, line.Count("select isDeleted from DMatrix"));
+            Assert.Equal("Код не найден в текущем заказе", line.Work.ManualOperation(Good, "", Common.ManualChoiseSelected.ManualItemInformation));
             Assert.Equal(4L, line.Count("select count(*) from sReject where RejectCode in (3, 38, 39)"));
             // the controller was told each verdict
             var accepts = line.Plc.Command("state").GetProperty("camera_accepts");
