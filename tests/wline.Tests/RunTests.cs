@@ -86,6 +86,7 @@ namespace wline.Tests
             using var line = new Line(engine);
             line.ChooseOrder();
             Assert.True(line.Window.start_stop_btn.IsEnabled);
+            line.Window.order_calendar.SelectedDate = new DateTime(2026, 1, 15);   // the work date
             line.StartStop();
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("running").GetBoolean()));
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("timing").GetProperty("MaxGate").GetInt32() == 1000));
@@ -108,6 +109,7 @@ namespace wline.Tests
             Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix") == 4 && line.Count("select count(*) from sReject") == 1
                 && line.Count("select count(*) from sBoxes") == 2 && line.Count("select count(*) from sPallett") == 1, 15000));
             Assert.Equal(1260L, line.Count("select sum(Weight) from DMatrix"));
+            Assert.Equal(4L, line.Count("select count(*) from DMatrix where DateWork like '15-01-2026%'"));
         }
 
         [AvaloniaFact]
