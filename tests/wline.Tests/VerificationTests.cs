@@ -143,5 +143,24 @@ namespace wline.Tests
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm4").GetString()!.Substring(56, 4) == "004b"));
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 11)));
         }
+
+        [AvaloniaFact]
+        public void BaseCalibration_WritesTheDlcEeprom_AndStoresIt()
+        {
+            using var line = new Line();
+            var param = (MainParameters)typeof(MainWindow).GetField("mParemeters", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Window)!;
+            var calibrate = new eltador.Views.K_BaseCalibrate(line.Window, param, line.Work.GetScaleInfoCopy());
+            calibrate.Show();
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 37)));
+            Assert.True(Ui.Pump(() => calibrate.base_npv.SelectedIndex == 2));          // NPV 15 read from the EEPROM
+            calibrate.base_npv.SelectedIndex = 3;                                        // 30 kg
+            calibrate.base_wcal.Text = "10";
+            Line.Invoke(calibrate, "Calibrate_0_Clicked");
+            // NPV is the fourth word of the CM7 block
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm7").GetString()!.Substring(12, 4) == "001e"));
+            Line.Invoke(calibrate, "Calibrate_EepromStore_Clicked");
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 38)));
+            calibrate.Close();
+        }
     }
 }
