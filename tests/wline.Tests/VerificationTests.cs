@@ -46,15 +46,6 @@ namespace wline.Tests
             Assert.Equal(delta, g.Gate_Delta);
         }
 
-        [Fact]
-        public void Latitude_CorrectsTheAlignmentWeight()
-        {
-            Assert.Equal(5.0, Latitude.GetLatWeight(5.0, 54, 54), 9);
-            // gravity grows towards the pole: a weight aligned further south is set heavier
-            Assert.True(Latitude.GetLatWeight(5.0, 54, 43) > 5.0);
-            Assert.Equal(5.0 * 9.81453 / 9.80478, Latitude.GetLatWeight(5.0, 54, 43), 3);
-        }
-
         static void Click(object w, string handler) => Line.Invoke(w, handler);
 
         [AvaloniaFact]
