@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Common;
@@ -110,6 +111,24 @@ namespace wline.Tests
                 && line.Count("select count(*) from sBoxes") == 2 && line.Count("select count(*) from sPallett") == 1, 15000));
             Assert.Equal(1260L, line.Count("select sum(Weight) from DMatrix"));
             Assert.Equal(4L, line.Count("select count(*) from DMatrix where DateWork like '15-01-2026%'"));
+        }
+
+        [AvaloniaFact]
+        public void QuickMenu_ClosesTheCurrentBoxAndPallet()
+        {
+            using var line = new Line();
+            line.ChooseOrder();
+            line.StartStop();
+            line.Weigh(300);
+            Ui.Click(line.Window.start_stop_btn.Parent!.GetLogicalChildren().OfType<Avalonia.Controls.Button>().First(b => (b.Content as Avalonia.Controls.TextBlock)?.Text == "Закрыть короб"));
+            Assert.Equal("2", line.Window.info_box_num.Text);              // the next box
+            Assert.Equal("1", line.Window.info_pallett_items.Text);        // the closed box is on the pallet
+            Ui.Click(line.Window.start_stop_btn.Parent!.GetLogicalChildren().OfType<Avalonia.Controls.Button>().First(b => (b.Content as Avalonia.Controls.TextBlock)?.Text == "Закрыть паллету"));
+            Assert.True(Ui.Pump(() => line.Window.info_pallett_num.Text == "2"));
+            Assert.Equal("1", line.Window.order_pallet.Text);
+            line.StartStop();
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from sBoxes where Quantity = 1 and isClosed = 1") == 1
+                && line.Count("select count(*) from sPallett where BoxCount = 1 and isClosed = 1") == 1, 15000));
         }
 
         [AvaloniaFact]
