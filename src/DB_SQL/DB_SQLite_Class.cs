@@ -2632,7 +2632,7 @@ namespace DB_SQL
                 {
                     // With QS, a code matches when its serial, GTIN and CRIPTO93 all appear in the
                     // scanned text. Group separators (0x1D) are removed from the scan first.
-                    var sqCommand = new SqliteCommand(string.Format("select id from sCripto where isUsed = 1 and (OrderId=0 or OrderId = {0})  and CHARINDEX(Serial,@RData ,0 )> 0  and CHARINDEX(GTIN,@RData ,0 )> 0 and CHARINDEX(CRIPTO93, @RData ,0 )> 0", OrderId), sqConnection) { CommandTimeout = 1000 };
+                    var sqCommand = new SqliteCommand(string.Format("select id from sCripto where isUsed = 1 and (OrderId=0 or OrderId = {0})  and instr(@RData, Serial) > 0  and instr(@RData, GTIN) > 0 and instr(@RData, CRIPTO93) > 0", OrderId), sqConnection) { CommandTimeout = 1000 };
                     var pm = new SqliteParameter();
                     pm.ParameterName = "@RData";
                     pm.Value = Data.Replace("\u001D", "");
@@ -2652,7 +2652,7 @@ namespace DB_SQL
                     return lres;
                 }
 
-                var queryCr = new SqliteCommand(string.Format("select cripto from dmatrix where orderId = {0} and code like @RData  COLLATE Latin1_General_CS_AS ", OrderId), sqConnection) { CommandTimeout = 1000 };
+                var queryCr = new SqliteCommand(string.Format("select cripto from dmatrix where orderId = {0} and code like @RData ", OrderId), sqConnection) { CommandTimeout = 1000 };
                 var pm1 = new SqliteParameter();
                 pm1.ParameterName = "@RData";
                 pm1.Value = Data.Replace("\u001D", "");

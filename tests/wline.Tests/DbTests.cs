@@ -96,6 +96,8 @@ namespace wline.Tests
             Write(sql, WriteAsyncTarget.Pallettes, () => sql.WriteResPallettAsinc(p, new List<ResultPallett> { new ResultPallett(1, order, prod, 0, 1, 1, 1200, DateTime.Now, true, true) }));
             Write(sql, WriteAsyncTarget.Orders, () => sql.WriteUpdateOrderAsinc(p, new ResultOrderUpdate { Id = order, ItemsTotal = 2, WeightTotal = 1200, BoxTotal = 1, PallettTotal = 1, isUpdate = true }));
 
+            // the hand scanner's code finds its marking code, and the item through it
+            Assert.Equal(new List<int> { cripto }, sql.GetCriptoIdFromScannerData("0104600000000017" + "21ABC", true, order));
             var item = Assert.Single(sql.GetInfoFromGS(cripto));
             Assert.Equal(500, item.Weigth);
             Assert.Equal(box, item.BoxID);                       // linked to its box by number
