@@ -97,17 +97,15 @@ namespace Devices
         }
 
         /// <summary>
-        /// Отправляет задание принтеру по адресу "ip" или "ip:порт"; недоступный принтер
+        /// Отправляет задание принтеру по его IP на PrinterDefaultPort; недоступный принтер
         /// сообщается в журнал и даёт false, не задерживая линию дольше тайм-аута.
         /// </summary>
         public bool SendToPrinter(string address, byte[] job)
         {
-            string[] parts = address.Split(':');
-            int port = parts.Length > 1 && int.TryParse(parts[1], out int p) ? p : PrinterDefaultPort;
             try
             {
                 using var client = new TcpClient();
-                if (!client.ConnectAsync(parts[0], port).Wait(PrinterTimeoutMs) || !client.Connected)
+                if (!client.ConnectAsync(address, PrinterDefaultPort).Wait(PrinterTimeoutMs) || !client.Connected)
                 {
                     Logging.LogCatch(mParam, $"Принтер {address} не отвечает", "SendToPrinter");
                     return false;

@@ -10,6 +10,17 @@ namespace wline.Tests
     {
         const string NoDevices = "ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\n";
 
+        /// <summary>The facade of a window built in dir, initialised on db.</summary>
+        static (MainWindow, MainParameters, DB_SQL_Class) Init(LineFolder dir, NewDb db)
+        {
+            var w = new MainWindow();
+            var p = new MainParameters(dir.Dir);
+            db.Apply(p);
+            var sql = new DB_SQL_Class(w);
+            Assert.True(sql.DB_Init(p));
+            return (w, p, sql);
+        }
+
         [AvaloniaTheory]
         [InlineData("SQLITE")]
         [InlineData("PGSQL")]
@@ -17,11 +28,7 @@ namespace wline.Tests
         {
             using var dir = new LineFolder(NoDevices);
             using var db = new NewDb(engine);
-            var w = new MainWindow();
-            var p = new MainParameters(dir.Dir);
-            db.Apply(p);
-            var sql = new DB_SQL_Class(w);
-            Assert.True(sql.DB_Init(p));
+            var (w, p, sql) = Init(dir, db);
             Assert.Equal($"{SQL_Base_Class.Version}.{SQL_Base_Class.Revision}", sql.GetInfo()!.Version);
             Assert.Equal(1L, Convert.ToInt64(db.Scalar("select count(*) from sVer")));
             Assert.NotNull(sql.GetLineInfo(1));
@@ -71,11 +78,7 @@ namespace wline.Tests
         {
             using var dir = new LineFolder(NoDevices);
             using var db = new NewDb(engine);
-            var w = new MainWindow();
-            var p = new MainParameters(dir.Dir);
-            db.Apply(p);
-            var sql = new DB_SQL_Class(w);
-            Assert.True(sql.DB_Init(p));
+            var (w, p, sql) = Init(dir, db);
             db.Scalar("insert into sProduction (ProdName, GTIN, LineID) values ('Сыр', '04600000000017', 1)");
             db.Scalar("insert into sOrders (OrderNum, LineID, OrderName, Production, isUse, isClosed) values (7, 1, 'Заказ 7', (select max(id) from sProduction), 1, 0)");
             int order = Convert.ToInt32(db.Scalar("select max(id) from sOrders"));

@@ -80,9 +80,9 @@ namespace wline.Tests
             using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\n");
             var w = new MainWindow();
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            Assert.False(w.GetMainWork().SendToPrinter($"127.0.0.1:{StandIn.FreePort()}", new byte[] { 1, 2, 3 }));
+            Assert.False(w.GetMainWork().SendToPrinter("127.0.0.9", new byte[] { 1, 2, 3 }));
             Assert.True(sw.ElapsedMilliseconds < 3000);
-            Assert.Contains($"Принтер 127.0.0.1", File.ReadAllText(Path.Combine(dir.Dir, "Log", "LogCatch.txt")));
+            Assert.Contains("Принтер 127.0.0.9", File.ReadAllText(Path.Combine(dir.Dir, "Log", "LogCatch.txt")));
             w.CloseAppNoAnswer();
         }
     }
