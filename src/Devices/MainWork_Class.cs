@@ -35,14 +35,19 @@ namespace Devices
             mParent = _parent;
             mParam = _param;
             mScalePlk = new WLineCommands(mParam);
+            mScalePlk.onStartInfoEvent += OnScaleInfo;
+            mScalePlk.onScaleStatus += OnScaleStatus;
+            mScalePlk.onScaleResult += OnScaleResult;
+            mScalePlk.onPlkPosition += OnPlkPosition;
+            mScalePlk.onError += OnScaleError;
             mParent.order_calendar.SelectedDatesChanged += OnWorkDateChanged;
-            InitDevices();
         }
 
         /// <summary>
         /// Запуск того, что разрешено в wline.cfg: БД, учёт изделий, весы или ПЛК, камера.
+        /// MainWindow вызывает его после проверки лицензии, ResetDevices - после остановки.
         /// </summary>
-        private void InitDevices()
+        public void InitDevices()
         {
             if (mParam.mCommonParameters.isDataBaseEn)
             {
@@ -60,12 +65,6 @@ namespace Devices
             if (mProduct != null)
                 mItems.SetupProduct(mProduct, mStatistic);
 
-            mScalePlk = new WLineCommands(mParam);
-            mScalePlk.onStartInfoEvent += OnScaleInfo;
-            mScalePlk.onScaleStatus += OnScaleStatus;
-            mScalePlk.onScaleResult += OnScaleResult;
-            mScalePlk.onPlkPosition += OnPlkPosition;
-            mScalePlk.onError += OnScaleError;
             _ = StartScaleAsync();
 
             if (mParam.mCommonParameters.isCameraEn)
@@ -419,14 +418,22 @@ namespace Devices
                 };
                 bool isPrinted = PrintItem(prod, result);
                 result.isPrinted = isPrinted ? 1 : 0;
-                mItems.AddStatMeasured(isPrinted, false, 0);
-                mItems.AddToSendBufer(result, null);
+                // The controller's loop runs on its own thread: the counts of boxes and pallets
+                // change on the UI thread only, as the hand close does.
+                Dispatcher.UIThread.Invoke(() =>
+                {
+                    mItems.AddStatMeasured(isPrinted, false, 0);
+                    mItems.AddToSendBufer(result, null);
+                });
             }
             else
             {
                 Rejecting reject = new Rejecting(mParam.LineID, prod.order.ID, prod.production.ID, index, prod.WorkDate, error, weight, false);
-                mItems.AddStatMeasured(false, false, 0);
-                mItems.AddToSendBufer(null, reject);
+                Dispatcher.UIThread.Invoke(() =>
+                {
+                    mItems.AddStatMeasured(false, false, 0);
+                    mItems.AddToSendBufer(null, reject);
+                });
             }
         }
 

@@ -547,7 +547,9 @@ internal class Plk_Class
         if (_scaleTask != null && !_scaleTask.IsCompleted)
             throw new InvalidOperationException("Предыдущий процесс ещё не остановлен");
         _cts = new CancellationTokenSource();
-        _scaleTask = ScalewProcess(mParam,ip,port, _cts.Token);
+        // The loop blocks (Thread.Sleep, socket reads): it runs on its own pool thread, not the caller's.
+        CancellationToken token = _cts.Token;
+        _scaleTask = Task.Run(() => ScalewProcess(mParam, ip, port, token));
     }
 
     /// <summary>

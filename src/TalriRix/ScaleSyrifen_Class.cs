@@ -66,10 +66,12 @@ namespace TalriRix
 
       // The task is stored without awaiting, so StartAsync returns once the loop has started;
       // protocol 0 selects Prot100, every other value selects Prot3.
-      _scaleTask =
+      // The loop blocks on the port, so it runs on a pool thread, not the caller's.
+      CancellationToken token = _cts.Token;
+      _scaleTask = Task.Run(() =>
           _protokol == 0
-              ? SyrifenScaleProcessProt100(mParam, _port, _cts.Token)
-              : SyrifenScaleProcessProt3(mParam, _port, _cts.Token);
+              ? SyrifenScaleProcessProt100(mParam, _port, token)
+              : SyrifenScaleProcessProt3(mParam, _port, token));
     }
 
     public async Task StopAsync()

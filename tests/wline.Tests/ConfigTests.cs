@@ -13,7 +13,7 @@ namespace wline.Tests
         public void EachPage_StoredAndReadBack_ThroughStoreConfigAndLoadConfig()
         {
             using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\nPLC=127.0.0.1:1111\nPHOTOLENGTH=300\n");
-            var w = new MainWindow();
+            var w = Ui.Started();
             var cfg = new F_ConfigWindow(w, new MainParameters(dir.Dir));
             // DB
             cfg.config_db_use_db.IsChecked = true;

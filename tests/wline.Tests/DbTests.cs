@@ -13,7 +13,7 @@ namespace wline.Tests
         /// <summary>The facade of a window built in dir, initialised on db.</summary>
         static (MainWindow, MainParameters, DB_SQL_Class) Init(LineFolder dir, NewDb db)
         {
-            var w = new MainWindow();
+            var w = Ui.Started();
             var p = new MainParameters(dir.Dir);
             db.Apply(p);
             var sql = new DB_SQL_Class(w);
@@ -44,7 +44,7 @@ namespace wline.Tests
             using var dir = new LineFolder(NoDevices);
             using var db = new NewDb("SQLITE");
             db.Scalar($"create table sVer (id INTEGER PRIMARY KEY AUTOINCREMENT, Version INT NOT NULL, Revision INT NOT NULL); insert into sVer (Version, Revision) values ({version}, {revision})");
-            var w = new MainWindow();
+            var w = Ui.Started();
             var p = new MainParameters(dir.Dir);
             db.Apply(p);
             var sql = new DB_SQL_Class(w);

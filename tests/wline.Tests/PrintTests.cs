@@ -78,7 +78,7 @@ namespace wline.Tests
         public void PrinterNotListening_IsReported_NotHungOn()
         {
             using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\n");
-            var w = new MainWindow();
+            var w = Ui.Started();
             var sw = System.Diagnostics.Stopwatch.StartNew();
             Assert.False(w.GetMainWork().SendToPrinter("127.0.0.9", new byte[] { 1, 2, 3 }));
             Assert.True(sw.ElapsedMilliseconds < 3000);

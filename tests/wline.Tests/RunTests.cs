@@ -31,7 +31,7 @@ namespace wline.Tests
 
         public void Open()
         {
-            Window = new MainWindow();
+            Window = Ui.Started();
             Ui.Pump(() => Work.GetPlkHandler().GetLastInfo() != null);
         }
 

@@ -14,7 +14,7 @@ namespace wline.Tests
         public void MainWindow_LoadsConfig_AndEachMenuButtonShowsItsPanel()
         {
             using var dir = new LineFolder(Cfg);
-            var w = new MainWindow();
+            var w = Ui.Started();
             Assert.NotNull(w.GetMainWork());
             Assert.True(w.order_date_button.IsVisible);   // DATE_CHANGE_EN=1 came from wline.cfg
             var panels = new Dictionary<string, Control>
@@ -39,9 +39,12 @@ namespace wline.Tests
         }
 
         [AvaloniaFact]
-        public void Licence_RefusedByKeyStandIn_WritesKeyFile_AndClosesProgram()
+        public void Licence_RefusedByKeyStandIn_WritesKeyFile_AndClosesProgram_BeforeAnyDeviceStarts()
         {
-            using var dir = new LineFolder(Cfg);
+            var plc = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            plc.Start();
+            int port = ((System.Net.IPEndPoint)plc.LocalEndpoint).Port;
+            using var dir = new LineFolder($"ID=1\nSQL_EN=1\nSQL_TYPE=SQLITE\nSQL_LOCALDB=wline.db\nPLC=127.0.0.1:{port}\nCAMERA_ENABLE=0\nSCREENMODE=1\n");
             var w = new MainWindow();
             bool closed = false;
             w.Closed += (s, e) => closed = true;
@@ -50,6 +53,10 @@ namespace wline.Tests
             Assert.True(File.Exists(Path.Combine(dir.Dir, "WLine.key")));
             Ui.Owned<K_MessageBox>(w)!.Close();
             Assert.True(Ui.Pump(() => closed, 8000));
+            // Refused, the program made no database and opened no link to the controller
+            Assert.False(File.Exists(Path.Combine(dir.Dir, "wline.db")));
+            Assert.False(plc.Pending());
+            plc.Stop();
         }
     }
 }

@@ -64,6 +64,7 @@ public partial class MainWindow : Window
             CloseAppNoAnswer();
             return;
         }
+        mainWork.InitDevices();
         eltador.Views.L_LogInForm login = new eltador.Views.L_LogInForm(this, Staff_Class.Restore(mParemeters), true, null, mParemeters);
         await login.ShowDialog(this);
     }
