@@ -5,7 +5,9 @@ Answers Plk_Class's Modbus-RTU-over-TCP frames on 127.0.0.1:PORT: reads of CM4 E
 CM7 EEPROM (0x0020), group parameters (0x0080) and the status block (0x00A0), and FC16 writes
 (start/stop, group, modes, timings, EEPROM, accepts). Items are weighed on request: a weight in
 grams is given on the control port and reported in the status block with a new MeasureID, Flag 1
-(or 4/5 below/above the gates the program sent). The control port (PORT+1 unless --control) takes
+(or 4/5 below/above the gates the program sent); the item stays on the platform, and the sensors'
+ADC counts and weights follow from that load (half on each of two sensors) and the CM7
+calibration, as a strain-gauge controller's would. The control port (PORT+1 unless --control) takes
 one command a line and answers one JSON line:
   weigh <grams>   -> {"measure_id": n, "flag": f}
   state           -> running, mode, group, timings, eeprom, accepted ids, modes, frames, clients
@@ -45,6 +47,14 @@ def get16(buf, i):
     return (buf[i] << 8) | buf[i + 1]
 
 
+def get32(buf, i):
+    return get16(buf, i) | (get16(buf, i + 2) << 16)
+
+
+ADC_ZERO = (100000, 100100)   # the two sensors' counts with an empty platform
+ADC_PER_KG = 60000            # counts per kg of the whole load, half of it on each sensor
+
+
 TIMING = ["Position", "Velocity", "PrintLocalFirstDelay", "PrintLocalSecondDelay", "CamTriggerDelay",
           "PlkRejectDelay", "PlkRejectDuration", "SplitterDelay", "AntiBounce"]
 GATES = ["TareWeight", "MinGate", "MaxGate", "FixWeight"]
@@ -56,7 +66,7 @@ class Plc:
         self.cm7 = bytearray(64)
         for i, v in ((6, 15), (8, 4), (10, 1)):   # NPV 15 kg, 4 sensors, 1 range
             put16(self.cm7, i, v)
-        for i, v in ((16, 100000), (20, 100100), (24, 900000), (28, 900100), (32, 7)):
+        for i, v in ((16, 100000), (20, 100100), (24, 900000), (28, 900000), (32, 7)):
             put32(self.cm7, i, v)
         self.cm4 = bytearray(64)
         put16(self.cm4, 2, 0x0104)                 # Plk_PO
@@ -77,11 +87,28 @@ class Plc:
         self.camera_accepts = []
         self.splitter_accepts = []
         self.zero = 0
+        self.load = 0.0                            # grams on the platform
+        self.tare = [0.0, 0.0]                     # kg per sensor, set by zero
         self.frames = []
         self.clients = 0
 
+    def sensors(self):
+        """ADC counts, base and user weights (kg, before zero) of the two sensors."""
+        npv, out = get16(self.cm7, 6), []
+        for i in (0, 1):
+            adc = ADC_ZERO[i] + int(ADC_PER_KG * self.load / 2000)
+            u0, umax = get32(self.cm7, 16 + 4 * i), get32(self.cm7, 24 + 4 * i)
+            base = (adc - u0) * npv / umax if umax else 0.0
+            uu0, uumax = get32(self.cm7, 36 + 4 * i), get32(self.cm7, 44 + 4 * i)
+            out.append((adc, base, (adc - uu0) * npv / uumax if uumax else base))
+        return out
+
     def status_block(self):
         d = bytearray(254)
+        for i, (adc, base, user) in enumerate(self.sensors()):
+            put32(d, 72 + 4 * i, adc)
+            put32(d, 80 + 4 * i, round(base * 10000))
+            put32(d, 88 + 4 * i, round((user - self.tare[i]) * 10000))
         put16(d, 0, 1 if self.running else 0)
         d[66], d[67] = 3, 17                       # Dlc_PO
         put32(d, 68, self.result if self.flag else 0)   # WeightCurrent, 1/10000 kg
@@ -141,11 +168,13 @@ class Plc:
                 self.camera_accepts.append([get16(data, 20), data[23]])
             if len(data) > 11 and data[11] == 1:
                 self.zero += 1
+                self.tare = [user for _, _, user in self.sensors()]
 
     def weigh(self, grams):
         g = self.groups[self.group]
         self.measure_id = (self.measure_id % 65535) + 1
         self.result = int(round(grams * 10))
+        self.load = grams
         self.noise = 3 + self.measure_id % 3
         if g["MinGate"] and grams < g["MinGate"]:
             self.flag = 4

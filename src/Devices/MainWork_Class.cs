@@ -190,6 +190,7 @@ namespace Devices
                 return;
             }
             mAlignment = new K_CustomAlignment(mParent, mParam, mScalePlk, LatCal, LatUser);
+            mAlignment.SetWeight(null!, null!);   // the next reading fills the code panel
             try
             {
                 await mAlignment.ShowDialog(mParent);
@@ -204,6 +205,9 @@ namespace Devices
         {
             Ui(() =>
             {
+                mParam.mScaleParam.Pmax = info.NPV;
+                mParam.mScaleParam.Diap = info.Diaps;
+                mAlignment?.SetWeight(null!, null!);
                 mParent.scale_info.Text = info.isPlkDisable
                     ? $"Весы: {info.Dlc_PO} SN {info.Dlc_SN}\r\nНПВ {info.NPV_Str} кг, e = {info.e} г"
                     : $"ПЛК: ПО {info.Plk_PO}, ДЛК SN {info.Dlc_SN}\r\nНПВ {info.NPV} кг, e = {info.e} г";

@@ -732,7 +732,8 @@ internal class Plk_Class
                     Flags -= ReadEepromCm7Flag;
                     if (mTcp != null)
                     {
-                        if (ReadEEPROM_CM7(mTcp, ref scaleInfo))
+                        // CM7's decoder makes a new info: CM4 is read into it again, as at the start.
+                        if (ReadEEPROM_CM7(mTcp, ref scaleInfo) && ReadEEPROM_CM4(mTcp, ref scaleInfo))
                         {
                             if (onScaleInfo != null)
                                 onScaleInfo(scaleInfo);
@@ -870,12 +871,14 @@ internal class Plk_Class
                         tryStep = 84;
                         Flags -= StoreEepromCm7Flag;
                         dataToSend = GetDataToSetEepromCm7(_scaleInfo);
+                        Flags |= ReadEepromCm7Flag;   // read back what the controller holds
                     }
                     else if ((Flags & StoreEepromCm4Flag) > 0)
                     {
                         tryStep = 84;
                         Flags -= StoreEepromCm4Flag;
                         dataToSend = GetDataToSetEepromCm4(_scaleInfo);
+                        Flags |= ReadEepromCm7Flag;   // read back what the controller holds
                     }
                     else if ((Flags & SetMode) > 0)
                     {

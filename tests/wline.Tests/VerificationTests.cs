@@ -124,15 +124,60 @@ namespace wline.Tests
             string frame = line.Plc.Command("state").GetProperty("frames").EnumerateArray().Select(f => f.GetString()!).Last(f => f.StartsWith("0040:002c"));
             Assert.StartsWith("0040:002c0000c3550000", frame);
             Line.Invoke(align, "Cancel_Clicked");
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 11)));
+        }
 
-            // the controller's parameters edited in K_PLKParamWindow reach its CM4 EEPROM
-            var edit = new K_PLKParamWindow(line.Window, param, line.Work.GetScaleInfoCopy());
+        [AvaloniaFact]
+        public void Alignment_ShowsTheControllersMaximumCodeAndLoad_AndZeroes()
+        {
+            using var line = new Line();
+            line.Plc.Command("weigh 6000");
+            // SetModeCalibrate's dialog needs MainWindow shown, which only the licence allows: the
+            // window is joined to the line as it joins it, and the controller's info read again
+            var param = (MainParameters)typeof(MainWindow).GetField("mParemeters", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Window)!;
+            var align = new K_CustomAlignment(line.Window, param, line.Work.GetPlkHandler(), 0, 0);
+            typeof(Devices.MainWork_Class).GetField("mAlignment", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(line.Work, align);
+            align.Show();
+            line.Work.GetPlkHandler().SendReadEEprom();
+            Assert.True(Ui.Pump(() => align.cust_align_custalign.Text == "000007"));
+            Assert.Equal("НПВ=15кг, 1 диапазона", align.cust_align_0.Text);   // the maximum its 1/3 check reads
+            Assert.Equal("BaseUmax_1 = 900000", align.cust_align_3.Text);
+            Assert.True(Ui.Pump(() => align.cust_align_main_value.Text == "6.0000 кг"));
+            Assert.Equal("3.0000 кг", align.cust_align_value0.Text);      // half the load on each sensor
+
+
+            Line.Invoke(align, "SetZero_Clicked");                          // >0<
+            Assert.True(Ui.Pump(() => align.cust_align_main_value.Text == "0.0000 кг"));
+            Assert.Equal(1, line.Plc.Command("state").GetProperty("zero").GetInt32());
+            Line.Invoke(align, "Cancel_Clicked");
+        }
+
+        [AvaloniaFact]
+        public void ControllerParameters_WrittenFromVerification_AreReadBack_AndShownWhenReopened()
+        {
+            using var line = new Line();
+            var param = (MainParameters)typeof(MainWindow).GetField("mParemeters", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(line.Window)!;
+            var ver = new K_VerificationWindow(line.Window, param, line.Work.GetScaleInfoCopy());
+            ver.Show();
+            K_PLKParamWindow Open()
+            {
+                Line.Invoke(ver, "PLKOpen_Clicked");
+                K_PLKParamWindow? w = null;
+                Assert.True(Ui.Pump(() => (w = Ui.Owned<K_PLKParamWindow>(ver)) != null));
+                return w!;
+            }
+            var edit = Open();
+            Assert.Equal("50", edit.plk_param_RejectorDistance.Text);
             edit.plk_param_RejectorDistance.Text = "75";
             Line.Invoke(edit, "StoreClicked");
-            Assert.True(edit.result);
-            Assert.True(plk.SendWriteEEpromCm4(edit.newScaleInfo!));
+            // the write reaches the CM4 EEPROM, and the program reads it back
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm4").GetString()!.Substring(56, 4) == "004b"));
-            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 11)));
+            Assert.True(Ui.Pump(() => line.Work.GetScaleInfoCopy().RejectorDistance == 75));
+            Assert.Equal(15, line.Work.GetScaleInfoCopy().NPV);             // CM7's part is kept
+            Assert.True(Ui.Pump(() => Ui.Owned<K_MessageBox>(ver) != null));
+            Ui.Owned<K_MessageBox>(ver)!.Close();
+            Assert.Equal("75", Open().plk_param_RejectorDistance.Text);
+            ver.CloseWin();
         }
 
         [AvaloniaFact]
@@ -149,6 +194,11 @@ namespace wline.Tests
             Line.Invoke(calibrate, "Calibrate_0_Clicked");
             // NPV is the fourth word of the CM7 block
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm7").GetString()!.Substring(12, 4) == "001e"));
+            // 10 kg on the platform: each sensor rises 300000 counts, Umax = 600000 * 30 / 10
+            line.Plc.Command("weigh 10000");
+            Assert.True(Ui.Pump(() => calibrate.base_adc_1.Text == "400000"));
+            Line.Invoke(calibrate, "Calibrate_Max_Clicked");
+            Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm7").GetString()!.Substring(48, 16) == "7740001b7740001b"));
             Line.Invoke(calibrate, "Calibrate_EepromStore_Clicked");
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 38)));
             calibrate.Close();

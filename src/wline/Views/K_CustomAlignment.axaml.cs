@@ -65,6 +65,7 @@ public partial class K_CustomAlignment : Window
 
     void SetZero_Clicked(object sender, RoutedEventArgs args)
     {
+        mScalePlk.SendSetZero();
     }
 
     /// <summary>

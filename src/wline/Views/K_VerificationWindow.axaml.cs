@@ -151,6 +151,8 @@ public partial class K_VerificationWindow : Window
 
     private async void PLKOpen_Clicked(object? sender, RoutedEventArgs args)
     {
+        // The controller's parameters as last read back from it
+        mScaleInfo = mParent?.GetMainWork().GetScaleInfoCopy() ?? mScaleInfo;
         K_PLKParamWindow win = new K_PLKParamWindow(mParent, mParam, mScaleInfo);
         await win.ShowDialog(this);
 
