@@ -849,13 +849,13 @@ namespace Collate
                         {
                             isSplit = true;
                         }
-                        // The pallet is queued even when its limit is not reached, with isSplit
-                        // false and no print. When it is not split, its counters stay as they are.
+                        // The pallet is queued and printed only when its limit is reached, as in the
+                        // automatic split. When it is not split, its counters stay as they are.
                         ResultPallett pallett = new ResultPallett(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.pallett_ID, mStatistic.pallett_num,
                                                                   mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, isSplit, (isSplit &&(mParam.mPrinterPallett.isUse > 0)));
-                        listPallettToStore.Add(pallett);
                         if (isSplit == true)
                         {
+                            listPallettToStore.Add(pallett);
                             //Печать
                             if (onPrintPallett != null)
                             {
@@ -865,6 +865,7 @@ namespace Collate
                             mStatistic.pallett_boxes_weight = 0;
                             mStatistic.pallett_boxes_count  = 0;
                             mStatistic.pallett_num++;
+                            mStatistic.pallett_count++;
                             //По умолчанию нулевое
                             mStatistic.pallett_ID = 0;
                         }
@@ -872,12 +873,12 @@ namespace Collate
                     //Обнуление статистики мешков и инкремент ящиков
                     mStatistic.box_items_weight = 0;
                     mStatistic.box_items_count  = 0;
-                    // Unlike the automatic split, box_count and pallett_count are not incremented
-                    // here.
                     mStatistic.box_num          ++;
+                    mStatistic.box_count        ++;
                     //По умолчанию нулевое
                     mStatistic.box_ID           = 0;
                     UpdateVisualBox();
+                    UpdateVisualStatistic();
                     return true;
                 }
                 return false;

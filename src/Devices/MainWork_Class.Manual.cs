@@ -70,7 +70,13 @@ namespace Devices
                         if (boxes.Count != 1)
                             return boxes.Count == 0 ? "Код не найден в текущем заказе" : "Код найден в нескольких коробах";
                         if (mode == ManualChoiseSelected.ManualBoxReply)
-                            return PrintReply(ManualChoiseSelected.PrintResumeReply) ? "Этикетка короба отправлена на печать" : "Ошибка печати";
+                        {
+                            // The label of the box found, as stored
+                            BoxInfo_Class? box = mSql.GetBoxInfo(boxes[0], false);
+                            return box != null && box.ID > 0 && PrintGroup(mProduct.mShildResume, mParam.mPrinterResume,
+                                LabelValues(mProduct, mProduct.WorkDate, box.WeightBox, box.BoxNum, box.PallettNum, box.Quantity, ""), mProduct.WorkDate, true)
+                                ? "Этикетка короба отправлена на печать" : "Ошибка печати";
+                        }
                         // Удаление короба освобождает коды вложений, расформирование оставляет их
                         int res = mSql.DeleteBoxById(boxes[0], mode == ManualChoiseSelected.ManualDeleteBox);
                         answer = res > 0 ? "Короб удален" : $"Ошибка удаления короба ({res})";
@@ -87,7 +93,9 @@ namespace Devices
                         if (pallett == null || pallett.ID <= 0)
                             return "Палета не найдена в текущем заказе";
                         if (mode == ManualChoiseSelected.ManualPallettReply)
-                            return PrintReply(ManualChoiseSelected.PrintPallettReply) ? "Этикетка палеты отправлена на печать" : "Ошибка печати";
+                            return PrintGroup(mProduct.mShildPallett, mParam.mPrinterPallett,
+                                LabelValues(mProduct, mProduct.WorkDate, pallett.PallettWeight, 0, pallett.PallettNum, pallett.BoxQuantity, ""), mProduct.WorkDate, false)
+                                ? "Этикетка палеты отправлена на печать" : "Ошибка печати";
                         int res = mSql.DeletePallettById(pallett.ID, true);
                         answer = res > 0 ? "Палета удалена" : $"Ошибка удаления палеты ({res})";
                         break;

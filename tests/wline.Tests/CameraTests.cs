@@ -78,5 +78,33 @@ namespace wline.Tests
             Assert.Contains("Ошибка камеры", other.Window.camera_info.Text);
             Assert.Null(other.Work.GetCameraCurrentSettings());
         }
+
+        [AvaloniaTheory]
+        [InlineData("SQLITE")]
+        [InlineData("PGSQL")]
+        public void ScannedItemOfAnEarlierBox_ReprintsThatBoxsLabel(string engine)
+        {
+            int camPort = StandIn.FreePort();
+            Environment.SetEnvironmentVariable("WLINE_CAMERA_PORT", camPort.ToString());
+            using var printer = StandIn.Printer("127.0.0.2", out string jobs);
+            using var line = new Line(engine, "CAMERA_ENABLE=1\nHikRobot=127.0.0.1\nRESUME=127.0.0.2\nRESUMETYPE=TSC\n");
+            line.Db.Scalar("insert into sShilds (ShildName, SizeXmm, SizeYmm, Gap, isUse) values ('Короб', 58, 40, 2, 1)");
+            line.Db.Scalar("insert into sFields (FieldName, ShildNum, isUse, Type, x, y, sFontSize, sFontName, content) values ('Итог', (select max(id) from sShilds), 1, 1, 2, 2, 10, 'ARIAL', 'Короб {BOX}: {COUNT} шт, {WEIGHT} кг')");
+            line.Db.Scalar("update sProduction set ShildResumeID = (select max(id) from sShilds)");
+            line.ChooseOrder();
+            line.StartStop();
+            string Code(int n) => $"01046000000000172100000{n}\u001D93ab";
+            for (int n = 1; n <= 4; n++)                                  // boxes 1 and 2, two items each
+            {
+                Frame(camPort, Code(n));
+                Ui.Pump(() => false, 300);
+                line.Weigh(300 + n);
+            }
+            line.StartStop();
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix where Box > 0") == 4 && Directory.GetFiles(jobs, "*.prn").Length == 2, 15000));
+            Assert.Equal("Этикетка короба отправлена на печать", line.Work.ManualOperation(Code(2), "", Common.ManualChoiseSelected.ManualBoxReply));
+            Assert.True(Ui.Pump(() => Directory.GetFiles(jobs, "*.prn").Length == 3));
+            Assert.Contains("Короб 1: 2 шт, 0.603 кг", File.ReadAllText(Directory.GetFiles(jobs, "*.prn").OrderBy(f => f).Last()));
+        }
     }
 }

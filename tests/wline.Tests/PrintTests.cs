@@ -77,7 +77,8 @@ namespace wline.Tests
         [AvaloniaFact]
         public void PrinterNotListening_IsReported_NotHungOn()
         {
-            using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\n");
+            // No scale either: its loop would write the same log from its own thread
+            using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\nSCALE=\n");
             var w = Ui.Started();
             var sw = System.Diagnostics.Stopwatch.StartNew();
             Assert.False(w.GetMainWork().SendToPrinter("127.0.0.9", new byte[] { 1, 2, 3 }));

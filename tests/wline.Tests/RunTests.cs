@@ -113,22 +113,32 @@ namespace wline.Tests
             Assert.Equal(4L, line.Count("select count(*) from DMatrix where DateWork like '15-01-2026%'"));
         }
 
-        [AvaloniaFact]
-        public void QuickMenu_ClosesTheCurrentBoxAndPallet()
+        [AvaloniaTheory]
+        [InlineData("SQLITE")]
+        [InlineData("PGSQL")]
+        public void QuickMenu_ClosesBoxesAndPallet_CountedAndStoredOnce(string engine)
         {
-            using var line = new Line();
+            using var line = new Line(engine);
+            line.Db.Scalar("update sOrders set BoxInPallett = 3");            // the pallet is closed by hand
             line.ChooseOrder();
             line.StartStop();
-            line.Weigh(300);
-            Ui.Click(line.Window.start_stop_btn.Parent!.GetLogicalChildren().OfType<Avalonia.Controls.Button>().First(b => (b.Content as Avalonia.Controls.TextBlock)?.Text == "Закрыть короб"));
-            Assert.Equal("2", line.Window.info_box_num.Text);              // the next box
-            Assert.Equal("1", line.Window.info_pallett_items.Text);        // the closed box is on the pallet
-            Ui.Click(line.Window.start_stop_btn.Parent!.GetLogicalChildren().OfType<Avalonia.Controls.Button>().First(b => (b.Content as Avalonia.Controls.TextBlock)?.Text == "Закрыть паллету"));
+            Avalonia.Controls.Button Quick(string text) => line.Window.start_stop_btn.Parent!.GetLogicalChildren().OfType<Avalonia.Controls.Button>().First(b => (b.Content as Avalonia.Controls.TextBlock)?.Text == text);
+            foreach (string box in new[] { "2", "3" })
+            {
+                line.Weigh(300);
+                Ui.Click(Quick("Закрыть короб"));
+                Assert.Equal(box, line.Window.info_box_num.Text);          // the next box
+            }
+            Assert.Equal("2", line.Window.order_box.Text);                 // both hand-closed boxes counted
+            Assert.Equal("2", line.Window.info_pallett_items.Text);        // and on the pallet
+            Ui.Click(Quick("Закрыть паллету"));
             Assert.True(Ui.Pump(() => line.Window.info_pallett_num.Text == "2"));
             Assert.Equal("1", line.Window.order_pallet.Text);
             line.StartStop();
-            Assert.True(Ui.Pump(() => line.Count("select count(*) from sBoxes where Quantity = 1 and isClosed = 1") == 1
-                && line.Count("select count(*) from sPallett where BoxCount = 1 and isClosed = 1") == 1, 15000));
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from sBoxes where Quantity = 1 and isClosed = 1") == 2
+                && line.Count("select count(*) from sPallett where BoxCount = 2 and isClosed = 1") == 1, 15000));
+            Ui.Pump(() => false, 3500);                                    // one more write cycle
+            Assert.Equal(1L, line.Count("select count(*) from sPallett"));
         }
 
         [AvaloniaFact]
