@@ -94,14 +94,17 @@ namespace wline.Tests
             line.ChooseOrder();
             line.StartStop();
             string Code(int n) => $"01046000000000172100000{n}\u001D93ab";
-            for (int n = 1; n <= 4; n++)                                  // boxes 1 and 2, two items each
+            void Item(int n)
             {
                 Frame(camPort, Code(n));
                 Ui.Pump(() => false, 300);
                 line.Weigh(300 + n);
             }
-            line.StartStop();
-            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix where Box > 0") == 4 && Directory.GetFiles(jobs, "*.prn").Length == 2, 15000));
+            for (int n = 1; n <= 4; n++) Item(n);                         // boxes 1 and 2, two items each
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix") == 4 && Directory.GetFiles(jobs, "*.prn").Length == 2, 15000));
+            Item(5);
+            line.StartStop();                                             // the open box 3 is written and links the items
+            Assert.True(Ui.Pump(() => line.Count("select count(*) from DMatrix where BoxNum = 1 and Box > 0") == 2, 15000));
             Assert.Equal("Этикетка короба отправлена на печать", line.Work.ManualOperation(Code(2), "", Common.ManualChoiseSelected.ManualBoxReply));
             Assert.True(Ui.Pump(() => Directory.GetFiles(jobs, "*.prn").Length == 3));
             Assert.Contains("Короб 1: 2 шт, 0.603 кг", File.ReadAllText(Directory.GetFiles(jobs, "*.prn").OrderBy(f => f).Last()));
