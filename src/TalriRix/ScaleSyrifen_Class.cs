@@ -64,9 +64,8 @@ namespace TalriRix
       _cts = new CancellationTokenSource();
       isGlobalStop = false;
 
-      // The task is stored without awaiting, so StartAsync returns once the loop has started;
+      // The loop blocks on the port, so it runs on a pool thread and StartAsync returns at once;
       // protocol 0 selects Prot100, every other value selects Prot3.
-      // The loop blocks on the port, so it runs on a pool thread, not the caller's.
       CancellationToken token = _cts.Token;
       _scaleTask = Task.Run(() =>
           _protokol == 0
