@@ -210,12 +210,18 @@ namespace Collate
             if (mStatistic.box_items_count > 0)
             {
                 ResultBox       box = new ResultBox(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.box_ID, mStatistic.box_num, mStatistic.box_items_count, mStatistic.box_items_weight, mStatistic.pallett_num, lastOrderInfo.WorkDate, false, false);
-                listBoxToStore.Add(box);
+                lock (listBoxToStore)
+                {
+                    listBoxToStore.Add(box);
+                }
             }
             if (mStatistic.pallett_boxes_count > 0)
             {
                 ResultPallett   pallett = new ResultPallett(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.pallett_ID, mStatistic.pallett_num, mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, false, false);
-                listPallettToStore.Add(pallett);
+                lock (listPallettToStore)
+                {
+                    listPallettToStore.Add(pallett);
+                }
             }
             return true;
         }
@@ -686,7 +692,10 @@ namespace Collate
                         }
                         ResultBox box       = new ResultBox(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.box_ID, mStatistic.box_num, mStatistic.box_items_count, 
                             mStatistic.box_items_weight, mStatistic.pallett_num, lastOrderInfo.WorkDate, true, (mParam.mPrinterResume.isUse > 0));
-                        listBoxToStore.Add(box);
+                        lock (listBoxToStore)
+                        {
+                            listBoxToStore.Add(box);
+                        }
                         if (onPrintBox != null)
                         {
                             onPrintBox.Invoke(box);
@@ -706,7 +715,10 @@ namespace Collate
                             {
                                 ResultPallett pallett   = new ResultPallett(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.pallett_ID, 
                                     mStatistic.pallett_num, mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, true, (mParam.mPrinterPallett.isUse > 0));
-                                listPallettToStore.Add(pallett);
+                                lock (listPallettToStore)
+                                {
+                                    listPallettToStore.Add(pallett);
+                                }
                                 //Печать
                                 if (onPrintPallett != null)
                                 {
@@ -808,8 +820,11 @@ namespace Collate
         //Добавление параметров кодов для ящика=================================================================================
         public bool                                     AddBoxCodes(BoxBarCodes boxCodes)
         {
-            // Codes are added without the lock taken by the timer and by onSqlErrorStore.
-            listBoxBarCodesToStore.Add(boxCodes);
+            // Codes are added under the same lock taken by the timer and by onSqlErrorStore.
+            lock (listBoxBarCodesToStore)
+            {
+                listBoxBarCodesToStore.Add(boxCodes);
+            }
             return true;
         }
         //Ручная команда закрыть ящик===========================================================================================
@@ -829,7 +844,10 @@ namespace Collate
                     // AddToSendBufer, so an order must already be set.
                     ResultBox box = new ResultBox(mParam.LineID, lastOrderInfo!.order.ID, lastOrderInfo.production.ID, mStatistic.box_ID, mStatistic.box_num, mStatistic.box_items_count,
                                                   mStatistic.box_items_weight, mStatistic.pallett_num, lastOrderInfo.WorkDate, true, (mParam.mPrinterResume.isUse > 0));
-                    listBoxToStore.Add(box);
+                    lock (listBoxToStore)
+                    {
+                        listBoxToStore.Add(box);
+                    }
                     if (onPrintBox != null)
                     {
                         onPrintBox.Invoke(box);
@@ -855,7 +873,10 @@ namespace Collate
                                                                   mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, isSplit, (isSplit &&(mParam.mPrinterPallett.isUse > 0)));
                         if (isSplit == true)
                         {
-                            listPallettToStore.Add(pallett);
+                            lock (listPallettToStore)
+                            {
+                                listPallettToStore.Add(pallett);
+                            }
                             //Печать
                             if (onPrintPallett != null)
                             {
@@ -897,7 +918,10 @@ namespace Collate
                 }
                 ResultPallett pallett = new ResultPallett(mParam.LineID, lastOrderInfo.order.ID, lastOrderInfo.production.ID, mStatistic.pallett_ID, mStatistic.pallett_num,
                                                           mStatistic.pallett_boxes_count, mStatistic.pallett_boxes_weight, lastOrderInfo.WorkDate, true, (mParam.mPrinterPallett.isUse > 0));
-                listPallettToStore.Add(pallett);
+                lock (listPallettToStore)
+                {
+                    listPallettToStore.Add(pallett);
+                }
                 //Печать
                 if (onPrintPallett != null)
                 {
