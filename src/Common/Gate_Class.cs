@@ -46,9 +46,9 @@ class Gate_Class
                 }
                 else
                 {
-                    // Here the division switches at 1200 while the range switches at 1500.
+                    // Here the division and the range both switch at 1200 (6 of 15 kg).
                     divE = (realWeight > 1200) ? 5 : 2;
-                    if (realWeight <= 1500)
+                    if (realWeight <= 1200)
                     {
                         OldNpv = 6;
                     }
