@@ -135,7 +135,7 @@ namespace Common
                     new MetrologyGate(0, 200, 2.0, 6.0, 8.0, 16.0, 6.0),
                     new MetrologyGate(201, 800, 3.0, 9.0, 16.0, 32.0, 12.0),
                     new MetrologyGate(801, 1200, 4.0, 12.0, 32.0, 64.0, 24.0),
-                    new MetrologyGate(1201, 1500, 10.0, 30.0, 80.0, 160.0, 60.0),
+                    new MetrologyGate(1201, 1500, 7.5, 22.5, 40.0, 80.0, 30.0),
                     new MetrologyGate(1501, 2000, 7.5, 22.5, 40.0, 80.0, 30.0),
                     new MetrologyGate(2001, int.MaxValue, 10.0, 30.0, 80.0, 160.0, 60.0)
                 }
@@ -150,7 +150,7 @@ namespace Common
                     new MetrologyGate(0, 200, 3.0, 9.0, 12.0, 24.0, 9.0),
                     new MetrologyGate(201, 800, 5.0, 13.5, 24.0, 48.0, 18.0),
                     new MetrologyGate(801, 1200, 7.0, 18.0, 48.0, 96.0, 36.0),
-                    new MetrologyGate(1201, 1500, 17.5, 45.0, 120.0, 240.0, 90.0),
+                    new MetrologyGate(1201, 1500, 12.5, 33.75, 60.0, 120.0, 45.0),
                     new MetrologyGate(1501, 2000, 12.5, 33.75, 60.0, 120.0, 45.0),
                     new MetrologyGate(2001, int.MaxValue, 17.5, 45.0, 120.0, 240.0, 90.0)
                 }
