@@ -316,7 +316,12 @@ namespace Common
 		/// </summary>
 		public FieldClass Copy(bool isReset)
 		{
-			FieldClass fd = (FieldClass)this.Clone();
+			FieldClass fd = new FieldClass
+			{
+				id = id, fType = fType, Addin = Addin, Name = Name, ShildID = ShildID, isUse = isUse,
+				Xmm = Xmm, Ymm = Ymm, Wmm = Wmm, Hmm = Hmm, Angle = Angle, sFormat = sFormat,
+				FontSize = FontSize, FontName = FontName, Content = Content, isUpdate = isUpdate, image = image
+			};
 			if (image != null)
 			{
 				fd.image = image.ToArray();
