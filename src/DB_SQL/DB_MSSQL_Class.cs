@@ -158,7 +158,7 @@ namespace DB_SQL
                 }
             } while (Cnt++ < 3);
             iUpdate = -1;
-            return true;
+            return false;
         }
 
         private SqlDataReader SQL_ExecTransactionReader(SqlConnection sqConnection, string query, IsolationLevel iLevel, string source)
@@ -742,11 +742,12 @@ namespace DB_SQL
                                 // default constraint, drop the old column, re-add it with the new
                                 // definition, copy the data back, and drop temp_cl. Each step runs
                                 // only if the previous one succeeded. The final drop of temp_cl
-                                // always runs, so a half-done change does not leave the helper
-                                // column behind.
+                                // is skipped only when the old column is already dropped and the
+                                // data was not copied back, since temp_cl then holds the only copy.
                                 if (item.fType.ToUpper() != type_t.ToUpper())
                                 {
                                     isUpdate = true;
+                                    bool isDropped = false;
                                     bool isLog = SQL_Exec(sqCommand, string.Format("ALTER TABLE {0} ADD {1} {2} ", tData.tName, "temp_cl", item.fType));
                                     if (isLog)
                                     {
@@ -781,6 +782,7 @@ namespace DB_SQL
                                     if (isLog)
                                     {
                                         isLog = SQL_Exec(sqCommand, string.Format("ALTER TABLE {0} drop column {1}  ", tData.tName, item.fName));
+                                        isDropped = isLog;
                                     }
                                     if (isLog)
                                     {
@@ -791,7 +793,10 @@ namespace DB_SQL
                                     {
                                         isLog = SQL_Exec(sqCommand, string.Format("Update {0}  set {1}=temp_cl   ", tData.tName, item.fName));
                                     }
-                                    isLog = SQL_Exec(sqCommand, string.Format("ALTER TABLE {0} drop column {1}  ", tData.tName, "temp_cl"));
+                                    if (isLog || !isDropped)
+                                    {
+                                        isLog = SQL_Exec(sqCommand, string.Format("ALTER TABLE {0} drop column {1}  ", tData.tName, "temp_cl"));
+                                    }
                                 }
                             }
                             else
@@ -1949,7 +1954,11 @@ namespace DB_SQL
                 // been read. If the read above fails, the rows stay marked LineID + 2 and the next
                 // call on this line collects them again.
                 query = string.Format("update sCripto set isUsed = 1 where isUsed ={0}", mParam.LineID + 2);
-                SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetCriptoCodes (4)", out ii);
+                if (!SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetCriptoCodes (4)", out ii))
+                {
+                    lResult = null;
+                    return false;
+                }
 
                 StepCount = 3;
 
@@ -2054,7 +2063,7 @@ namespace DB_SQL
                 }
                 StepCount = 1;
                 // Резервируем генерированные коды
-                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1}", mParam.LineID + 2, mParam.LineID);
+                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1} and OrderId = {2}", mParam.LineID + 2, mParam.LineID, sProd.order.ID);
                 if (!SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetUuidCodes (3)", out int iResult))
                 {
                     return null;
@@ -2109,6 +2118,11 @@ namespace DB_SQL
                         return null;
                     }
                 } while (Cnt++ < 3 && !isDone);
+
+                if (!isDone)
+                {
+                    return null;
+                }
 
                 // Commits the batch as used. A failure here returns null while the rows keep the
                 // private marker, so the next call on this line picks them up again.
