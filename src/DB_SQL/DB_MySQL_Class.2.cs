@@ -57,7 +57,7 @@ namespace DB_SQL
                         return false;
                     }
                 }
-                string sets = $"ALTER TABLE {table.tName} ALTER COLUMN {field.fName} SET NOT NULL";
+                string sets = $"ALTER TABLE {table.tName} MODIFY COLUMN {field.fName} {field.fType} NOT NULL{(defaultValue != "" ? " DEFAULT " + defaultValue : "")}";
                 if (!SQL_ExecTransaction(sqConnection, null, sets, IsolationLevel.ReadUncommitted, $"MySqlApplyFieldConstraints.SetNotNull {table.tName}.{field.fName}"))
                     return false;
             }
@@ -133,8 +133,9 @@ namespace DB_SQL
                         // A new table starts with only its identity key. Each field is then added
                         // by its own ALTER, and the results of those statements are not checked
                         // here.
-                        query = $"CREATE TABLE {table.tName}({table.tIdentity} BIGINT PRIMARY KEY generated always as identity NOT NULL)";
+                        query = $"CREATE TABLE {table.tName}({table.tIdentity} BIGINT PRIMARY KEY AUTO_INCREMENT NOT NULL)";
                         b = MySQL_Exec(cmd, query);
+                        if (!b) return false;
                         foreach (SQL_FieldClass field in table.listFields)
                             b = MySQL_Exec(cmd, $"ALTER TABLE {table.tName} ADD {field.fName} {field.fType} {field.fNull}  {(field.fDefault == "" ? "" : "default " + field.fDefault)}");
                         foreach (string s in table.listFieldInitQuery)
@@ -192,7 +193,7 @@ namespace DB_SQL
                                     b = MySqlApplyFieldConstraints(sqConnection, table, field);
                                 else
                                 {
-                                    string upd = $"ALTER TABLE {table.tName} ALTER COLUMN {field.fName} DROP NOT NULL";
+                                    string upd = $"ALTER TABLE {table.tName} MODIFY COLUMN {field.fName} {field.fType} NULL{(string.IsNullOrEmpty(field.fDefault) ? "" : " DEFAULT " + field.fDefault)}";
                                     b = SQL_ExecTransaction(sqConnection, null, upd, IsolationLevel.ReadUncommitted, $"CreateOrTestDB.DropNotNull {table.tName}.{field.fName}");
                                 }
                                 if (!b) return false;
@@ -550,7 +551,7 @@ namespace DB_SQL
                         LogCatch(GetConnectionErrorText(sqConnection));
                         return false;
                     }
-                    string qClosed = isClosed ? "isClosed = 1 ," : "";
+                    string qClosed = isClosed ? $"isClosed = CASE WHEN id = {OrderId} THEN 1 ELSE isClosed END ," : "";
                     int rows;
                     // With isWork, one statement sets inWork to 1 for this order and to 0 for
                     // every other order on the line. At most one order per line is therefore
@@ -615,14 +616,14 @@ namespace DB_SQL
                 if (isAll)
                 {
                     query = OrderId <= 0 ?
-                        $"SELECT * FROM sOrders where  isUse=1 and  LineId={LineId}  order by inWork desc, CreateDate desc" :
-                        $"SELECT * FROM sOrders where  isUse=1 and ID = {OrderId} and  LineId={LineId}";
+                        $"SELECT * FROM sOrders where  isUse=1 and  (LineId={LineId} or LineId=0)  order by inWork desc, CreateDate desc" :
+                        $"SELECT * FROM sOrders where  isUse=1 and ID = {OrderId} and  (LineId={LineId} or LineId=0)";
                 }
                 else
                 {
                     query = OrderId <= 0 ?
-                        $"SELECT * FROM sOrders where isClosed=0 and isUse=1 and  LineId={LineId}  order by inWork desc, CreateDate desc" :
-                        $"SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {OrderId} and LineId={LineId}";
+                        $"SELECT * FROM sOrders where isClosed=0 and isUse=1 and  (LineId={LineId} or LineId=0)  order by inWork desc, CreateDate desc" :
+                        $"SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {OrderId} and (LineId={LineId} or LineId=0)";
                 }
             }
             else
@@ -812,6 +813,10 @@ namespace DB_SQL
                 {
                     LogCatch(sqlEx, "ReadOrders");
                     transaction.Rollback();
+                    if (attempt < 3)
+                        transaction = sqConnection.BeginTransaction(LineId >= 0
+                            ? IsolationLevel.ReadUncommitted
+                            : IsolationLevel.ReadCommitted, "");
 
                 }
                 catch (Exception ex)
