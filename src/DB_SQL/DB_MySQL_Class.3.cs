@@ -909,6 +909,7 @@ namespace DB_SQL
                             write_log = true;
                             lResult = null;
                             Thread.Sleep(20);
+                            return false;
                         }
                         catch (Exception ex)
                         {
