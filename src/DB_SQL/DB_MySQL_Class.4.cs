@@ -108,10 +108,10 @@ namespace DB_SQL
                 }
 
                 StepCount = 1;
-                // Marks every unused row of this line with LineID + 2 as its claim marker. The
-                // filter is by line only, so unused rows of other orders on the same line are
-                // claimed too.
-                sqQuery = String.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1}", mParam.LineID + 2, mParam.LineID);
+                // Marks every unused row of this line and order with LineID + 2 as its claim
+                // marker. The filter is by line and order, so unused rows of other orders on the
+                // same line are left alone.
+                sqQuery = String.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1} and OrderId = {2}", mParam.LineID + 2, mParam.LineID, sProd.order.ID);
                 if (!SQL_ExecTransaction(sqConnection, null, sqQuery, IsolationLevel.ReadUncommitted, "GetUuidCodes (3)", out iRowsCount))
                 {
                     return null;
@@ -127,6 +127,7 @@ namespace DB_SQL
                     MySqlTransaction mTrans = sqConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                     try
                     {
+                        res.Clear();
                         // Reads every row carrying this line's marker, ordered by id, so the codes
                         // come back in insertion order.
                         sqQuery = String.Format("select * from sCripto where isUsed ={0} order by id", mParam.LineID + 2);
