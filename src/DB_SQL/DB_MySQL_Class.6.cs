@@ -234,7 +234,8 @@ namespace DB_SQL
                         os.box_items_weight = box_items_weight;
                         // The open box has been counted among the distinct box numbers but is not
                         // finished, so one is removed.
-                        os.box_count--;
+                        if (curr_box_num > 0 && curr_box_num == dmatrix_box_num)
+                            os.box_count--;
                     }
                     else
                     {
