@@ -179,7 +179,7 @@ namespace DB_SQL
                 // the order, this one becomes 4, and for an order with no numbered pallets it
                 // becomes 1. The max is taken inside the update statement itself rather than by a
                 // separate read before writing.
-                sql_SP = $"update sPallett set PallettNum =1+ (Select  COALESCE( max(PallettNum),0) from sPallett where OrderId = {sProd.order.ID}) where id = {sPb.ID} ";
+                sql_SP = $"update sPallett set PallettNum =1+ (Select mx from (Select  COALESCE( max(PallettNum),0) as mx from sPallett where OrderId = {sProd.order.ID}) as t) where id = {sPb.ID} ";
                 SQL_ExecTransaction(sqConnection, null, sql_SP, IsolationLevel.ReadCommitted, "GetPallettInfo (7)", out Int32 rows_SpallettLimit);
                 sql_SP = $"select PallettNum from sPallett where id = {sPb.ID} ";
                 // The number is read back from the database because the update did not return it.
