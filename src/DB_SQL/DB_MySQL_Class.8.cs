@@ -324,18 +324,19 @@ namespace DB_SQL
                     }
 
                     // Вставка новых и обновление существующих записей
+                    bool isOk = true;
                     for (int i = 0; i < listStaff.Count; i++)
                     {
                         Common.Staff_Class staffData = listStaff[i];
                         // IDs of zero or below mark entries not yet stored; InsertStaff writes the
                         // new ID back into its local copy.
                         if (staffData.ID > 0)               // если запись существует - обновляем
-                            UpdateStaff(sqConnection, staffData);
+                            isOk &= UpdateStaff(sqConnection, staffData);
                         else
-                            InsertStaff(sqConnection, ref staffData);   // если записи нет - вставляем её
+                            isOk &= InsertStaff(sqConnection, ref staffData);   // если записи нет - вставляем её
                     }
 
-                    return true;
+                    return isOk;
                 }
             }
             catch (Exception ex)
@@ -347,7 +348,7 @@ namespace DB_SQL
 
         /// <summary>
         /// Inserts a row with only the login to get an id, then fills the remaining columns through
-        /// UpdateStaff. Returns true even when the insert produced no id.
+        /// UpdateStaff. Returns false when the insert produced no id or the update failed.
         /// </summary>
         private bool InsertStaff(MySqlConnection sqConnection, ref Common.Staff_Class sdata)
         {
@@ -373,10 +374,10 @@ namespace DB_SQL
                 if (dbID > 0)
                 {
                     sdata.ID = dbID;
-                    UpdateStaff(sqConnection, sdata);
+                    return UpdateStaff(sqConnection, sdata);
                 }
 
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
