@@ -451,6 +451,7 @@ namespace DB_SQL
 				catch (Exception ex)
 				{
 					LogCatch(ex, string.Format("SQL_ExecTransaction:{0}:{1}", source, query));
+					sqTransaction.Rollback();
 					iUpdate = -1;
 				}
 
@@ -656,6 +657,7 @@ namespace DB_SQL
 				catch (Exception ex)
 				{
 					LogCatch(ex, string.Format("SQL_GetSingleIntTransaction:{0}:{1}", source, query));
+					sqTransaction.Rollback();
 				}
 				if (cnt >= 3)
 				{
