@@ -9,7 +9,7 @@ namespace Devices
     public class BarcodeScannerFinder
     {
         /// <summary>
-        /// Probes every port and baud-rate pair at once and returns the first port that delivers
+        /// Probes every port at once, trying its baud rates in turn, and returns the first port that delivers
         /// testBarcode. Returns null on timeout, on cancellation, or when no ports exist.
         /// </summary>
         public static async Task<string?> FindBarcodeScannerPortAsync(string testBarcode, int timeoutSeconds = 10, int[]? baudRates = null, CancellationToken cancellationToken = default)
@@ -25,12 +25,9 @@ namespace Devices
 
             foreach (var portName in portNames)
             {
-                foreach (var baudRate in baudRates)
-                {
-                    // Probes that fail to open return null, so one busy or missing port does not
-                    // end the search.
-                    tasks.Add(SafeCheckPortAsync(portName, baudRate, testBarcode, cts.Token));
-                }
+                // Probes that fail to open return null, so one busy or missing port does not
+                // end the search. Each port tries its rates one after another, sharing the timeout.
+                tasks.Add(SafeCheckPortRatesAsync(portName, baudRates, testBarcode, TimeSpan.FromSeconds((double)timeoutSeconds / baudRates.Length), cts.Token));
             }
 
             while (tasks.Count > 0)
@@ -63,6 +60,19 @@ namespace Devices
             {
                 return null;
             }
+        }
+
+        private static async Task<string?> SafeCheckPortRatesAsync(string portName, int[] baudRates, string testBarcode, TimeSpan slice, CancellationToken token)
+        {
+            foreach (var baudRate in baudRates)
+            {
+                if (token.IsCancellationRequested) return null;
+                using var rateCts = CancellationTokenSource.CreateLinkedTokenSource(token);
+                rateCts.CancelAfter(slice);
+                var result = await SafeCheckPortAsync(portName, baudRate, testBarcode, rateCts.Token);
+                if (result != null) return result;
+            }
+            return null;
         }
 
         private static async Task<string?> CheckPortAsync(string portName, int baudRate, string testBarcode, CancellationToken token)
