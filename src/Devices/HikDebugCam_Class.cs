@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
@@ -265,7 +266,7 @@ namespace Devices
                     if (stream == null || client == null || !client.Connected) break;
                     // Polls every 50 ms instead of blocking in Read, so the stop flag is checked
                     // regularly.
-                    if (!stream.DataAvailable)
+                    if (!stream.DataAvailable && !client.Client.Poll(0, SelectMode.SelectRead))
                     {
                         Thread.Sleep(50);
                         continue;
@@ -274,8 +275,7 @@ namespace Devices
                     int len = stream.Read(data, 0, data.Length);
                     if (len <= 0)
                     {
-                        Thread.Sleep(50);
-                        continue;
+                        throw new IOException("TCP camera: connection closed by emulator");
                     }
 
                     ReceiveComplete(data, len);
