@@ -62,6 +62,7 @@ public sealed class IRaypleNet_Class : ICameraDevice
             return true;
         }
 
+        Stop(saveNormalMode: false);
         var ok = OpenCamera();
         sLog = ok ? "IRayple connected" : _lastLog;
         return ok;
