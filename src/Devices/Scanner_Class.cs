@@ -39,11 +39,14 @@ namespace Devices
 
         public bool StartReading()
         {
+            // Stops any earlier reader loop first, so only one task ever reads the port.
+            StopReading();
 
-            if (_serialPort == null)
+            if (_serialPort == null || _serialPort.IsOpen == false)
             {
                 try
                 {
+                    _serialPort?.Dispose();
                     _serialPort = new SerialPort(portName, baudRate)
                     {
                         ReadTimeout = 500,
@@ -65,8 +68,6 @@ namespace Devices
                 }
             }
 
-            // Stops any earlier reader loop first, so only one task ever reads the port.
-            StopReading();
             if (_serialPort == null || _serialPort.IsOpen == false) return false;
 
 
