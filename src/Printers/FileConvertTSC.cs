@@ -358,7 +358,7 @@ namespace Printers
                                                 fld.Hmm * PPM,
                                                 fld.FontSize,
                                                     size,
-                                                fld.Content);
+                                                fld_content);
                                         }
                                         bFldx.AddRange(cp866.GetBytes(flds));
                                     }
