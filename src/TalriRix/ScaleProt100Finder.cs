@@ -42,14 +42,13 @@ namespace TalriRix
       cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
 
       foreach (var port in ports)
-        foreach (var baud in baudRates)
-        {
-          var thisPort = port;
-          var thisBaud = baud;
+      {
+        var thisPort = port;
 
-          // One probe is started for each port and speed pair, all running at the same time.
-          tasks.Add(SafeCheckPortAsync(thisPort, thisBaud, cts.Token));
-        }
+        // One probe is started for each port, all ports running at the same time; the speeds of one
+        // port are tried one after another.
+        tasks.Add(CheckPortBaudRatesAsync(thisPort, baudRates, cts.Token));
+      }
 
       // Ждём первую завершённую задачу, проверяем результат,
       // при успехе отменяем остальные и возвращаем результат.
@@ -83,8 +82,19 @@ namespace TalriRix
     /// Возвращает имя порта при успешной связи, пустую строку или null – при неудачной.
     /// </summary>
     /// <param name="portName">Имя COM‑порта (например, COM5 или /dev/ttyUSB0).</param>
-    /// <param name="baudRate">Скорость соединения.</param>
+    /// <param name="baudRates">Скорости соединения, по очереди.</param>
     /// <param name="token">Токен отмены операции.</param>
+    private static async Task<string?> CheckPortBaudRatesAsync(string portName, int[] baudRates, CancellationToken token)
+    {
+      foreach (var baud in baudRates)
+      {
+        var result = await SafeCheckPortAsync(portName, baud, token);
+        if (!string.IsNullOrEmpty(result))
+          return result;
+      }
+      return null;
+    }
+
     private static async Task<string?> SafeCheckPortAsync(string portName, int baudRate, CancellationToken token)
     {
       // Turns cancellation and port exceptions into null so that one bad port cannot fault the
