@@ -368,20 +368,20 @@ namespace TalriRix
         public int Level_4D;
 
         /// <summary>
-        /// Copies references, not clones. Later changes to the scale's objects, including the
-        /// Scale_IDs list, show up in this store too.
+        /// Copies clones, not references. Later changes to the scale's objects, including the
+        /// Scale_IDs list, do not show up in this store.
         /// </summary>
         public void StoreScaleData(ScalesSyrifenLocal _scale)
         {
-            mConnection = _scale.mConnection;
-            ScaleMain_Par = _scale.ScaleMain_Par;
-            Weight_Par = _scale.Weight_Par;
-            ScaleStatus = _scale.ScaleStatus;
-            ETH_Par = _scale.ETH_Par;
-            WiFi_Par = _scale.WiFi_Par;
-            Scale_IDs = _scale.Scale_IDs;
-            Metrologic_Par = _scale.Metrologic_Par;
-            RealDLCData = _scale.RealDLCData;
+            mConnection = (Scale_Connection)_scale.mConnection.Clone();
+            ScaleMain_Par = (Scale_Main)_scale.ScaleMain_Par.Clone();
+            Weight_Par = (Weight_Main)_scale.Weight_Par.Clone();
+            ScaleStatus = (Scale_Status)_scale.ScaleStatus.Clone();
+            ETH_Par = (EthernetParam)_scale.ETH_Par.Clone();
+            WiFi_Par = (WifiParam)_scale.WiFi_Par.Clone();
+            Scale_IDs = _scale.Scale_IDs.ConvertAll(d => (Dev_info)d.Clone());
+            Metrologic_Par = (Metrologic)_scale.Metrologic_Par.Clone();
+            RealDLCData = (Real_DLC_Data)_scale.RealDLCData.Clone();
         }
         /// <summary>
         /// Writes back every object except mConnection, so the scale keeps its current connection
