@@ -1159,10 +1159,12 @@ namespace TalriRix
                         WiFi_Par.WiFi_PWD = t[1].Trim('\r');
                         WiFi_Par.WiFi_IsUse = true;
                     }
+                    ErrorCode = 0;
                     break;
                 case CMD_TCP_ACK_SERIAL:
                     ScaleMain_Par.SerialID = (indata[9] << 24) + (indata[8] << 16) + (indata[7] << 8) + indata[6];
                     mConnection.ActiveInterface = -1;
+                    ErrorCode = 0;
                     break;
                 case CMD_ASK_INFO:
                     ScaleMain_Par.ScaleType = string.Format("{0:X2}{1:X2}{2:X2}", indata[8], indata[9], indata[10]);
