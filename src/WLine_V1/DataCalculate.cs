@@ -553,7 +553,7 @@ namespace WLine_V1
 
 
             if (Diap > 1)
-                for (int count1 = 0; (m[k2_n] - Zero > MIN_LOAD && k2_n > 1) || count1 < 10; k2_n--)
+                for (int count1 = 0; k2_n >= 0 && ((m[k2_n] - Zero > MIN_LOAD && k2_n > 1) || count1 < 10); k2_n--)
                 {
                     int curD = (int)(((m[k2_n] - (double)Zero - Tare) - 1) * Metr.INTERVALS_7500(NPV) / NPV);
                     if (curD >= 0 && curD < Metr.MAX_INTERVALS_7500(NPV, Diap))
@@ -629,8 +629,12 @@ namespace WLine_V1
                 {
                     for (int ii = 0; ii < Metr.MAX_INTERVALS_15000(NPV); ii++)
                     {
-                        // b3000 is still 0 here, so every bin with any count above zero is
-                        // averaged into the 15000 estimate.
+                        if (b3000 < d15000[ii])
+                            b3000 = d15000[ii];
+                    }
+                    for (int ii = 0; ii < Metr.MAX_INTERVALS_15000(NPV); ii++)
+                    {
+                        // Every bin above half the peak is averaged into the 15000 estimate.
                         if (d15000[ii] > b3000 / 2.0)
                         {
                             SC3000 += ii;
@@ -896,6 +900,11 @@ namespace WLine_V1
                     CalN15000 = 0;
                     if (Diap > 2)
                     {
+                        for (int ii = 0; ii < Metr.MAX_INTERVALS_15000(NPV); ii++)
+                        {
+                            if (b3000 < d15000[ii])
+                                b3000 = d15000[ii];
+                        }
                         for (int ii = 0; ii < Metr.MAX_INTERVALS_15000(NPV); ii++)
                         {
                             if (d15000[ii] > b3000 / 2.0)
