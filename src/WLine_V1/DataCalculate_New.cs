@@ -237,7 +237,7 @@ namespace WLine_V1
                         dataResult.Result = 0; dataResult.isOverflow = dataResult.isError = true; dataResult.Step = 71;
                     }
                     //Проверка отклонения результата от значения фильтра:
-                    if (Math.Abs(DataIndicator - FilterIndicator) / scale > Math.Max(dataResult.Delta_e, 2))
+                    if (Math.Abs(DataIndicator - FilterIndicator) > Math.Max(dataResult.Delta_e, 2))
                     {
                         dataResult.Result = 0; dataResult.isError = true; dataResult.Step = 72;
                     }
