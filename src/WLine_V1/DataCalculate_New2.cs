@@ -134,11 +134,10 @@ namespace WLine_V1
                 dataResult.Result = 0;
                 return false;
             }
-            // The subtraction is done in integers. se only goes on to be tested against negative
-            // bounds through Math.Abs, so a large negative gap still counts as a one-step
-            // correction.
+            // The subtraction is done in integers. The gap is rejected in either direction once
+            // it exceeds 8 steps.
             double se = (dataResult.Statistic_AVG - dataResult.AVG_Filter) / e;
-            if (se > 8)
+            if (Math.Abs(se) > 8)
             {
                 dataResult.Result = 0;
                 return false;
