@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Timers;
 using Avalonia;
@@ -97,6 +98,8 @@ namespace eltador.Views
 
         protected override void OnClosing(WindowClosingEventArgs e)
         {
+            if (timerToReadData != null)
+                timerToReadData.Stop();
             if (mScalePlk != null)
                 mScalePlk.SendMode(0);
 
@@ -245,8 +248,8 @@ namespace eltador.Views
                     return;
             }
             // The text is tried with a comma and then with a dot as the decimal mark.
-            if (!double.TryParse(base_wcal.Text?.Replace('.', ','), out double wcal))
-                if (!double.TryParse(base_wcal.Text?.Replace(',', '.'), out wcal))
+            if (!double.TryParse(base_wcal.Text?.Replace('.', ','), NumberStyles.Float, CultureInfo.CurrentCulture, out double wcal))
+                if (!double.TryParse(base_wcal.Text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.CurrentCulture, out wcal))
                     { Common_Class.MessageBoxShow(this, "Ошибка ввода веса калибровки", "Ошибка"); return; }
             // Minimum is a fifth of NPV, e.g. 3 kg for NPV 15. This also keeps wcal at 0.6 or
             // more, so the division in the Umax step never divides by zero.
@@ -335,8 +338,8 @@ namespace eltador.Views
                     Common_Class.MessageBoxShow(this, "Не задан максимальный вес", "Ошибка");
                     return;
             }
-            if (!double.TryParse(base_wcal.Text?.Replace('.', ','), out double wcal))
-                if (!double.TryParse(base_wcal.Text?.Replace(',', '.'), out wcal))
+            if (!double.TryParse(base_wcal.Text?.Replace('.', ','), NumberStyles.Float, CultureInfo.CurrentCulture, out double wcal))
+                if (!double.TryParse(base_wcal.Text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.CurrentCulture, out wcal))
                     { Common_Class.MessageBoxShow(this, "Ошибка ввода веса калибровки", "Ошибка"); return; }
             if (wcal < (tempScale.NPV / 5.0))
             {
