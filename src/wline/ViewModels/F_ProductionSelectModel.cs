@@ -42,7 +42,7 @@ public class F_ProductionSelectModel : ReactiveObject
     }
     public void SelectNextOrder()
     {
-        if (SelectedOrder == null) return;
+        if (SelectedOrder == null || Orders.Count == 0) return;
         // An order missing from Orders gives index -1, so next moves to the first order.
         var __index = Orders.IndexOf(SelectedOrder);
 
@@ -59,7 +59,7 @@ public class F_ProductionSelectModel : ReactiveObject
     }
     public void SelectPreviousOrder()
     {
-        if (SelectedOrder == null) return;
+        if (SelectedOrder == null || Orders.Count == 0) return;
         var __index = Orders.IndexOf(SelectedOrder);
         // Index 0 or -1 wraps the selection to the last order.
         if (__index > 0)
