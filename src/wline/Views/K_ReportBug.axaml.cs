@@ -16,6 +16,7 @@ public partial class K_ReportBug : Window
 {
     private MainWindow mParent;
     private MainParameters mParam;
+    private List<string> mSelectedFiles = new List<string>();
     public K_ReportBug(MainWindow _parent, MainParameters _param)
     {
         mParent = _parent;
@@ -50,6 +51,7 @@ public partial class K_ReportBug : Window
         // Cancelling the picker leaves the previous count shown.
         if (filest.Count > 0)
         {
+            mSelectedFiles = filest;
             files_count.Text = "выбрано: " + filest.Count;
         }
     }
@@ -126,6 +128,14 @@ public partial class K_ReportBug : Window
                 // Throws if the target file already exists; the exception text is shown, and the
                 // window still closes.
                 ZipFile.CreateFromDirectory(Path.Combine(mParam.InitDirectory, "Log"), filePath);
+                using (var archive = ZipFile.Open(filePath, ZipArchiveMode.Update))
+                {
+                    foreach (var f in mSelectedFiles)
+                    {
+                        var localPath = Uri.UnescapeDataString(f);
+                        archive.CreateEntryFromFile(localPath, Path.GetFileName(localPath));
+                    }
+                }
                 Common.Common_Class.MessageBoxShow(mParent, string.Format("Файл {0} сохранен", filePath), "Сообщение об ошибке", K_MessageBox.MessageBoxButtons.Ok, K_MessageBox.MessageBoxType.Information);
 
             }
