@@ -106,7 +106,7 @@ public partial class K_UnloadTaskWindow : Window
     {
         bool res = false;
         Common.ConsoleOut.WriteLine("Жми на рычаг кронк!");
-        if (mTask == null || mTask.order == null)
+        if (mTask == null || mTask.order == null || mSql == null)
         {
             Common_Class.MessageBoxShow(mParent, "Ошибка выгрузки задания.");
             return;
