@@ -26,6 +26,9 @@ public partial class MainWindow : Window
     //общедоступные параметры
     public bool bGroupParemChangeEnable = true;      //разрешение измемения ПЛК паараметров меню
 
+    private bool bDevicesDeInitStarted = false;      //остановка устройств при закрытии начата
+    private bool bDevicesDeInitDone = false;         //устройства остановлены, окно можно закрыть
+
     public MainWindow()
     {
         InitializeComponent();
@@ -72,6 +75,17 @@ public partial class MainWindow : Window
     //override
     protected override async void OnClosing(WindowClosingEventArgs e)
     {
+        if (bDevicesDeInitDone)
+        {
+            base.OnClosing(e);
+            return;
+        }
+        if (bDevicesDeInitStarted)
+        {
+            e.Cancel = true;
+            return;
+        }
+
         // While the line is running, closing is refused outright with no prompt; the line must be
         // stopped first.
         if (mainWork.GetMainMode())
@@ -97,15 +111,17 @@ public partial class MainWindow : Window
             VerWindow = null;
         }
 
-        // Devices are shut down with the window still open; the handler is async void, so the base
-        // close below runs only after this await resumes.
+        // Devices are shut down with the window still open; this close is cancelled and repeated
+        // once the await below resumes.
+        e.Cancel = true;
+        bDevicesDeInitStarted = true;
         await mainWork.DeInit(false);
 
-        // Blocks the UI thread for one second after device shutdown and before the window finishes
-        // closing.
-        Thread.Sleep(1000);
+        // Waits one second after device shutdown and before the window finishes closing.
+        await Task.Delay(1000);
 
-        base.OnClosing(e); //продолжи закрытие окна
+        bDevicesDeInitDone = true;
+        Close(); //продолжи закрытие окна
 
     }
 
