@@ -234,7 +234,7 @@ namespace DB_SQL
             } while (++Cnt <= 3);
 
             iUpdate = -1;
-            return true;
+            return false;
         }
 
         /// <summary>

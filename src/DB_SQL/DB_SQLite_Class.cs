@@ -146,7 +146,7 @@ namespace DB_SQL
             }
             while (Count++ < 3);
             iUpdate = -1;
-            return true;
+            return false;
         }
         // получение данных
         private bool SQL_GetSingleIntTransaction(SqliteConnection sqConnection, string query, System.Data.IsolationLevel iLevel, string source, out int iResult)
