@@ -792,6 +792,7 @@ namespace DB_SQL
                                     // temp_cl with the new type, copy the data, drop the old
                                     // column, re-add it with type, nullability and default, copy
                                     // back. Each step runs only if the one before succeeded.
+                                    bool isDropped = false;
                                     var rslt = PgSQL_Exec(command, string.Format("ALTER TABLE {0} ADD {1} {2} ", t.tName, "temp_cl", f.fType));
                                     if (rslt)
                                     {
@@ -800,6 +801,7 @@ namespace DB_SQL
                                     if (rslt)
                                     {
                                         rslt = PgSQL_Exec(command, string.Format("ALTER TABLE {0} drop column {1}  ", t.tName, f.fName));
+                                        isDropped = rslt;
                                     }
                                     if (rslt)
                                     {
@@ -810,10 +812,11 @@ namespace DB_SQL
                                     {
                                         rslt = PgSQL_Exec(command, string.Format("Update {0}  set {1}=temp_cl   ", t.tName, f.fName));
                                     }
-                                    // temp_cl is dropped whatever the earlier steps returned, so
-                                    // it does not remain after a partial run.
-                                    rslt = PgSQL_Exec(command, string.Format("ALTER TABLE {0} drop column {1}  ",
-                                        t.tName, "temp_cl"));
+                                    // temp_cl is dropped unless the old column is already dropped
+                                    // and the data was not copied back: it then holds the only copy.
+                                    if (rslt || !isDropped)
+                                        rslt = PgSQL_Exec(command, string.Format("ALTER TABLE {0} drop column {1}  ",
+                                            t.tName, "temp_cl"));
                                 }
                             }
                             else

@@ -594,6 +594,7 @@ namespace DB_SQL
                             if (sqField.fType.ToUpper() != srtType.ToUpper())
                             {
                                 isUpdate = true;
+                                bool isDropped = false;
                                 // создаем временное поле
                                 var isSQLite = Sqlite_Exec(sqCommand,
                                         string.Format("ALTER TABLE {0} ADD {1} {2} ",
@@ -609,7 +610,7 @@ namespace DB_SQL
                                             sqField.fName));
                                 // удаляем проблемное поле
                                 if (isSQLite)
-                                    isSQLite = Sqlite_Exec(sqCommand,
+                                    isSQLite = isDropped = Sqlite_Exec(sqCommand,
                                         string.Format("ALTER TABLE {0} DROP {1}  ",
                                         sqTable.tName,
                                         sqField.fName));
@@ -631,8 +632,9 @@ namespace DB_SQL
                                         sqTable.tName,
                                         sqField.fName));
 
-                                // удаляем временное поле
-                                isSQLite = Sqlite_Exec(sqCommand,
+                                // удаляем временное поле, если в нём не единственная копия данных
+                                if (isSQLite || !isDropped)
+                                    isSQLite = Sqlite_Exec(sqCommand,
                                         string.Format("ALTER TABLE {0} DROP {1}  ",
                                         sqTable.tName,
                                         "temp_cl"));
