@@ -2028,7 +2028,11 @@ namespace DB_SQL
                 // Tagged rows become 1 (taken) only after they have been read into memory. A
                 // failure before this point leaves them with the line marker, not free.
                 query = string.Format("update sCripto set isUsed = 1 where isUsed ={0}", mParam.LineID + 2);
-                SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetCriptoCodes (4)", out iUpdate);
+                if (!SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetCriptoCodes (4)", out iUpdate))
+                {
+                    lResult = null;
+                    return false;
+                }
 
                 StepCount = 3;
                 lResult = tlCripto;

@@ -1712,6 +1712,11 @@ namespace DB_SQL
                 // устанавливаем статус использовано
                 query = string.Format("update sCripto set isUsed = 1 where isUsed ={0}", mParam.LineID + 2);
                 bResult = SQL_ExecTransaction(sqConnection, null, query, System.Data.IsolationLevel.ReadUncommitted, $"GetCriptoCodes (4)", out iUpdate);
+                if (!bResult)
+                {
+                    lResult = null;
+                    return false;
+                }
 
                 iStep = 3;
                 lResult = resultList;
