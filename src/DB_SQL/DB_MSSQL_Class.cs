@@ -1887,6 +1887,7 @@ namespace DB_SQL
                     SqlTransaction transaction = sqConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                     try
                     {
+                        lGscStack.Clear();
                         // Reads back every row holding this line's marker rather than the id list
                         // selected earlier. Rows lost to another line between select and update
                         // are therefore never returned, and rows still marked from an earlier
@@ -2080,6 +2081,7 @@ namespace DB_SQL
                     SqlTransaction transaction = sqConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                     try
                     {
+                        lResult.Clear();
                         query = string.Format("select id, GTIN, uuid  from sCripto where isUsed ={0}", mParam.LineID + 2);
                         using (SqlCommand sqCommand = new SqlCommand(query, sqConnection, transaction))
                         {

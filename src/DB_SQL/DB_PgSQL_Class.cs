@@ -1963,6 +1963,7 @@ namespace DB_SQL
                     var transaction = sqConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                     try
                     {
+                        tlCripto.Clear();
                         // The read-back selects by marker, not by the picked ids. Rows still
                         // tagged from an earlier run that stopped before the final step are
                         // therefore picked up again here.
@@ -2146,9 +2147,9 @@ namespace DB_SQL
 
                 }
                 StepCount = 1;
-                // Every still-free row on this line is tagged, not just this order's. The
-                // read-back below then returns all of them.
-                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1}", mParam.LineID + 2,mParam.LineID);
+                // Every still-free row of this order on this line is tagged. The read-back below
+                // then returns all of them.
+                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1} and OrderId = {2}", mParam.LineID + 2,mParam.LineID, sProd.order.ID);
                 if (!SQL_ExecTransaction(sqConnection, null, query, IsolationLevel.ReadUncommitted, "GetUuidCodes (3)", out int iUpdate))
                 {
                     return null;
@@ -2164,6 +2165,7 @@ namespace DB_SQL
                     var transaction = sqConnection.BeginTransaction(IsolationLevel.ReadUncommitted);
                     try
                     {
+                        cripto.Clear();
                         query = string.Format(@"select id, GTIN, uuid  from sCripto where isUsed ={0}", mParam.LineID+2);
                         using (var reader = new NpgsqlCommand(query, sqConnection,transaction).ExecuteReader())
                         {
@@ -2199,7 +2201,10 @@ namespace DB_SQL
                         return null;
                     }
                 } while (++Cnt2 <= 3 && (!rslt1));
-
+                if (!rslt1)
+                {
+                    return null;
+                }
 
                 // As with crypto codes, the marker becomes 1 only after the rows are in memory.
                 query = string.Format("update sCripto set isUsed = 1 where isUsed ={0}", mParam.LineID + 2);

@@ -1653,6 +1653,7 @@ namespace DB_SQL
                     SqliteTransaction trans = sqConnection.BeginTransaction(System.Data.IsolationLevel.ReadUncommitted);
                     try
                     {
+                        resultList.Clear();
                         // The read selects by the line marker rather than by the id list. So it
                         // also returns rows this line had marked earlier but never finished, not
                         // only the ids just reserved.
@@ -1812,7 +1813,7 @@ namespace DB_SQL
 
                 StepCount = 1;
                 // помечаем 
-                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1}", mParam.LineID + 2, mParam.LineID);
+                query = string.Format("update sCripto set isUsed={0} where isUsed =0 and LineId = {1} and OrderId = {2}", mParam.LineID + 2, mParam.LineID, sProd.order.ID);
                 bResult = SQL_ExecTransaction(sqConnection, null, query, System.Data.IsolationLevel.ReadUncommitted, $"GetUuidCodes (3)", out var iUpdate);
 
                 if (!bResult)
@@ -1828,6 +1829,7 @@ namespace DB_SQL
                     SqliteTransaction trans = sqConnection.BeginTransaction(System.Data.IsolationLevel.ReadUncommitted);
                     try
                     {
+                        resultList.Clear();
                         query = string.Format("select id, GTIN, uuid  from sCripto where isUsed ={0}", mParam.LineID + 2);
                         using (var sqCommand = new SqliteCommand(query, sqConnection, trans))
                         {
@@ -1866,6 +1868,8 @@ namespace DB_SQL
 
                 } while (Count++ < 3 && !bFinishCommit);
 
+                if (!bFinishCommit)
+                    return null;
                 // помечаем 
                 query = string.Format("update sCripto set isUsed = 1 where isUsed ={0}", mParam.LineID + 2);
                 bResult = SQL_ExecTransaction(sqConnection, null, query, System.Data.IsolationLevel.ReadUncommitted, $"GetUuidCodes (3)", out iUpdate);
