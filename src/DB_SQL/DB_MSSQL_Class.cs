@@ -1137,7 +1137,7 @@ namespace DB_SQL
                         return false;
                     }
 
-                    string qC = isClosed ? "isClosed = 1 ," : "";
+                    string qC = isClosed ? string.Format("isClosed = CASE WHEN id = {0} THEN 1 ELSE isClosed END ,", OrderId) : "";
                     // Putting an order in work clears inWork on every other order of the line in
                     // the same statement, so at most one order per line is in work. Taking an
                     // order out of work touches only that order. When isClosed is set, the order
@@ -1202,13 +1202,13 @@ namespace DB_SQL
                 if (isAll)
                 {
                     // Without a specific order, orders in work come first, then the newest.
-                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where  isUse=1 and  LineId={0} order by inWork desc, CreateDate desc", LineId) :
-                                        string.Format("SELECT * FROM sOrders where  isUse=1 and ID = {0} and LineId={1}", OrderId, LineId);
+                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where  isUse=1 and  (LineId={0} or LineId=0) order by inWork desc, CreateDate desc", LineId) :
+                                        string.Format("SELECT * FROM sOrders where  isUse=1 and ID = {0} and (LineId={1} or LineId=0)", OrderId, LineId);
                 }
                 else
                 {
-                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and  LineId={0}  order by inWork desc, CreateDate desc", LineId) :
-                                    string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and  LineId={1}", OrderId, LineId);
+                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and  (LineId={0} or LineId=0)  order by inWork desc, CreateDate desc", LineId) :
+                                    string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and  (LineId={1} or LineId=0)", OrderId, LineId);
                 }
             }
             else
@@ -1414,6 +1414,8 @@ namespace DB_SQL
                 {
                     LogCatch(ex2, "ReadOrders");
                     transaction.Rollback();
+                    if (Cnt < 3)
+                        transaction = sqConnection.BeginTransaction(LineId >= 0 ? IsolationLevel.ReadCommitted : IsolationLevel.ReadUncommitted);
                 }
                 catch (Exception ex)
                 {

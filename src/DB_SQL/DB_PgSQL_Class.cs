@@ -1177,7 +1177,7 @@ namespace DB_SQL
                         LogCatch(sqConnection.ConnectionString, "UpdateOrder");
                         return false;
                     }
-                    string isCloseString = isClosed ? "isClosed = 1 ," : "";
+                    string isCloseString = isClosed ? string.Format("isClosed = CASE WHEN id = {0} THEN 1 ELSE isClosed END ,", OrderId) : "";
                     // Putting an order in work sets inWork to 1 for that order and to 0 for every
                     // other order on the line, so at most one order per line is in work. Taking it
                     // out clears only that order; isClosed is set only when asked.
@@ -1248,22 +1248,22 @@ namespace DB_SQL
                 if (isAll)
                 {
                     query = OrderId <= 0 ?
-                     string.Format(@"SELECT * FROM sOrders where  isUse=1 and  LineId={0}  order by inWork desc, CreateDate desc", LineId)
-                     : string.Format(@"SELECT * FROM sOrders where  isUse=1 and ID = {0} and  LineId={1}", OrderId, LineId);
+                     string.Format(@"SELECT * FROM sOrders where  isUse=1 and  (LineId={0} or LineId=0)  order by inWork desc, CreateDate desc", LineId)
+                     : string.Format(@"SELECT * FROM sOrders where  isUse=1 and ID = {0} and  (LineId={1} or LineId=0)", OrderId, LineId);
                 }
                 else
                 {
                     query = OrderId <= 0 ?
-                     string.Format(@"SELECT * FROM sOrders where isClosed=0 and isUse=1 and  LineId={0}  order by inWork desc, CreateDate desc", LineId)
-                     : string.Format(@"SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and LineId={1}", OrderId, LineId);
+                     string.Format(@"SELECT * FROM sOrders where isClosed=0 and isUse=1 and  (LineId={0} or LineId=0)  order by inWork desc, CreateDate desc", LineId)
+                     : string.Format(@"SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and (LineId={1} or LineId=0)", OrderId, LineId);
                 }
             }
             else
             {
                 query = string.Format(@"SELECT * FROM sOrders where ID = {0}", OrderId);
             }
-            // One transaction serves all retry attempts. It is committed on success and rolled
-            // back after a database exception.
+            // Each attempt runs in a transaction. It is committed on success and rolled back after
+            // a database exception, and the next attempt begins a new one.
             var transaction = sqConnection.BeginTransaction((LineId >= 0) ? IsolationLevel.ReadCommitted : IsolationLevel.ReadUncommitted);
 
             int Cnt = 0;
@@ -1475,6 +1475,8 @@ namespace DB_SQL
                 {
                     this.LogCatch(ex1, "ReadOrders");
                     transaction.Rollback();
+                    if (Cnt < 3)
+                        transaction = sqConnection.BeginTransaction((LineId >= 0) ? IsolationLevel.ReadCommitted : IsolationLevel.ReadUncommitted);
                 }
                 catch (System.Exception ex)
                 {

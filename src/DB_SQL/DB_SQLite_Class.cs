@@ -938,7 +938,7 @@ namespace DB_SQL
                     return false;
                 }
                 // остановка заказа
-                var iq = isClosed ? "isClosed = 1 ," : "";
+                var iq = isClosed ? $"isClosed = CASE WHEN id = {OrderId} THEN 1 ELSE isClosed END ," : "";
                 // Starting work sets inWork = 1 on this order and 0 on every other order of the
                 // line in one statement, so only one order per line is in work. Stopping clears
                 // only this order. The optional text also closes it.
@@ -990,11 +990,11 @@ namespace DB_SQL
             if (LineId >= 0)
             {
                 if (isAll)
-                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where  isUse=1 and  LineId={0}  order by inWork desc, CreateDate desc", LineId) :
-                                            string.Format("SELECT * FROM sOrders where  isUse=1 and ID = {0} and  LineId={1}", OrderId, LineId);
+                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where  isUse=1 and  (LineId={0} or LineId=0)  order by inWork desc, CreateDate desc", LineId) :
+                                            string.Format("SELECT * FROM sOrders where  isUse=1 and ID = {0} and  (LineId={1} or LineId=0)", OrderId, LineId);
                 else
-                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and  LineId={0}  order by inWork desc, CreateDate desc", LineId) :
-                                            string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and  LineId={1}", OrderId, LineId);
+                    query = OrderId <= 0 ? string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and  (LineId={0} or LineId=0)  order by inWork desc, CreateDate desc", LineId) :
+                                            string.Format("SELECT * FROM sOrders where isClosed=0 and isUse=1 and ID = {0} and  (LineId={1} or LineId=0)", OrderId, LineId);
             }
             else
                 query = string.Format("SELECT * FROM sOrders where ID = {0}", OrderId);
@@ -1205,6 +1205,8 @@ namespace DB_SQL
                 {
                     LogCatch(sqex, "ReadOrders");
                     trans.Rollback();
+                    if (Count < 3)
+                        trans = sqConnection.BeginTransaction(LineId >= 0 ? System.Data.IsolationLevel.ReadCommitted : System.Data.IsolationLevel.ReadUncommitted);
                 }
                 catch (Exception ex) { LogCatch(ex, "ReadOrders"); Count = 4; }
             }
