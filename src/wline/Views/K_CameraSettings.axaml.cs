@@ -94,8 +94,8 @@ public partial class K_CameraSettings : Window
         float newgain = -1;
         if (camera_gain.Text != null)
         {
-            if (!Single.TryParse(camera_gain.Text.Replace('.', ','), out newgain))
-                if (!Single.TryParse(camera_gain.Text.Replace(',', '.'), out newgain))
+            if (!Single.TryParse(camera_gain.Text.Replace('.', ','), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out newgain))
+                if (!Single.TryParse(camera_gain.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out newgain))
                     newgain = -1;
         }
         if (newgain >= 0 && newgain <= 23)
