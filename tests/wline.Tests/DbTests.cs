@@ -130,6 +130,13 @@ namespace wline.Tests
             Assert.Equal(1, stat.items_full_reject);
             Assert.Equal(3, stat.items_full_count);
             Assert.Equal(1200, stat.items_full_weight);
+
+            // an order of line 0 that lists this line is offered here; its uuid codes are its own
+            db.Scalar("insert into sOrders (OrderNum, LineID, ListLines, OrderName, Production, isUse, isClosed) values (8, 0, '1, 3', 'Заказ 8', (select max(id) from sProduction), 1, 0)");
+            var order8 = Assert.Single(sql.GetProductsWithOrders(1, 0, false)!, o => o.order.OrderNum == 8);
+            db.Scalar("insert into sCripto (GTIN, LineId, OrderId, isUsed, uuid, isEnable) values ('04600000000017', 1, " + order + ", 0, 1, 1)");
+            var owners = sql.GetUuidCodes(order8, 2)!.Select(c => Convert.ToInt32(db.Scalar("select OrderId from sCripto where id = " + c.CriptoID)));
+            Assert.Equal(new[] { order8.order.ID, order8.order.ID }, owners);
             w.CloseAppNoAnswer();
         }
     }

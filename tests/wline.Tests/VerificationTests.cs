@@ -190,7 +190,8 @@ namespace wline.Tests
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("modes").EnumerateArray().Any(m => m.GetInt32() == 37)));
             Assert.True(Ui.Pump(() => calibrate.base_npv.SelectedIndex == 2));          // NPV 15 read from the EEPROM
             calibrate.base_npv.SelectedIndex = 3;                                        // 30 kg
-            calibrate.base_wcal.Text = "10";
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            calibrate.base_wcal.Text = "10.0";                                           // a dot as the decimal mark
             Line.Invoke(calibrate, "Calibrate_0_Clicked");
             // NPV is the fourth word of the CM7 block
             Assert.True(Ui.Pump(() => line.Plc.Command("state").GetProperty("cm7").GetString()!.Substring(12, 4) == "001e"));
