@@ -227,7 +227,7 @@ internal class Plk_Class
         // command.
         if ((Flags & ReadEepromCm7Flag) > 0)
             return false;
-        Flags |= ReadEepromCm7Flag;
+        Interlocked.Or(ref Flags, ReadEepromCm7Flag);
         return true;
     }
 
@@ -241,7 +241,7 @@ internal class Plk_Class
         // The info object is shared with the CM4 write. A later call to either method replaces it
         // before the queued frame is built.
         _scaleInfo = _info;
-        Flags |= StoreEepromCm7Flag;
+        Interlocked.Or(ref Flags, StoreEepromCm7Flag);
         return true;
     }
 
@@ -253,7 +253,7 @@ internal class Plk_Class
         if ((Flags & StoreEepromCm4Flag) > 0)
             return false;
         _scaleInfo = _info;
-        Flags |= StoreEepromCm4Flag;
+        Interlocked.Or(ref Flags, StoreEepromCm4Flag);
         return true;
     }
     /// <summary>
@@ -263,7 +263,7 @@ internal class Plk_Class
     {
         if ((Flags & StartFlag) > 0)
             return false;
-        Flags |= StartFlag;
+        Interlocked.Or(ref Flags, StartFlag);
         // Options are stored after the flag is raised. The frame is built later on the worker, so
         // it uses whatever values are current at that time.
         isCamEn = _isCamEn;
@@ -280,7 +280,7 @@ internal class Plk_Class
     {
         if ((Flags & StopFlag) > 0)
             return false;
-        Flags |= StopFlag;
+        Interlocked.Or(ref Flags, StopFlag);
         return true;
     }
 
@@ -291,7 +291,7 @@ internal class Plk_Class
     {
         if ((Flags & SetZeroFlag) > 0)
             return false;
-        Flags |= SetZeroFlag;
+        Interlocked.Or(ref Flags, SetZeroFlag);
         return true;
     }
 
@@ -307,10 +307,10 @@ internal class Plk_Class
         if ((Flags & GetGroupParamsFlags) > 0)
             return false;
         PlkParams = _params;
-        Flags |= SetupGroupParamsFlag;
+        Interlocked.Or(ref Flags, SetupGroupParamsFlag);
         // Setup comes before the read in the worker's priority chain, so the read-back sees the
         // new group.
-        Flags |= GetGroupParamsFlags;
+        Interlocked.Or(ref Flags, GetGroupParamsFlags);
         return true;
     }
 
@@ -323,7 +323,7 @@ internal class Plk_Class
             return false;
         // Only flag checks use this value. The frame itself comes from GetDataToSetMode(10).
         PlkParams = 16;
-        Flags |= SetMode10Flag;
+        Interlocked.Or(ref Flags, SetMode10Flag);
         return true;
     }
 
@@ -335,7 +335,7 @@ internal class Plk_Class
         if ((Flags & SetMode57Flag) > 0)
             return false;
         PlkParams = 87;
-        Flags |= SetMode57Flag;
+        Interlocked.Or(ref Flags, SetMode57Flag);
         return true;
     }
 
@@ -348,7 +348,7 @@ internal class Plk_Class
             return false;
         IdProdForCameraAccept = _prodId;
         valueForAccept = _val;
-        Flags |= AcceptCameraFlag;
+        Interlocked.Or(ref Flags, AcceptCameraFlag);
         return true;
     }
 
@@ -360,7 +360,7 @@ internal class Plk_Class
         if ((Flags & AcceptSplitterFlag) > 0)
             return false;
         IdProdForSplitter = _prodId;
-        Flags |= AcceptSplitterFlag;
+        Interlocked.Or(ref Flags, AcceptSplitterFlag);
         return true;
     }
 
@@ -375,10 +375,10 @@ internal class Plk_Class
         if ((Flags & GetGroupParamsFlags) > 0)
             return false;
         _timing = tm;
-        Flags |= SetGroupParamsValuesFlags;
+        Interlocked.Or(ref Flags, SetGroupParamsValuesFlags);
         // The values are sent first and then read back. The worker then raises onPlkParams with
         // the device's copy.
-        Flags |= GetGroupParamsFlags; // вернуть обратно
+        Interlocked.Or(ref Flags, GetGroupParamsFlags); // вернуть обратно
         return true;
     }
 
@@ -392,22 +392,22 @@ internal class Plk_Class
             case CalibrateStage.Enter:
                 if ((Flags & UserCalibrateInitFlag) > 0)
                     return false;
-                Flags |= UserCalibrateInitFlag;
+                Interlocked.Or(ref Flags, UserCalibrateInitFlag);
                 break;
             case CalibrateStage.Calibrate_0:
                 if ((Flags & UserCalibrateCal0Flag) > 0)
                     return false;
-                Flags |= UserCalibrateCal0Flag;
+                Interlocked.Or(ref Flags, UserCalibrateCal0Flag);
                 break;
             case CalibrateStage.Calibrate_Angle_1:
                 if ((Flags & UserCalibrateAngle1Flag) > 0)
                     return false;
-                Flags |= UserCalibrateAngle1Flag;
+                Interlocked.Or(ref Flags, UserCalibrateAngle1Flag);
                 break;
             case CalibrateStage.Calibrate_Angle_2:
                 if ((Flags & UserCalibrateAngle2Flag) > 0)
                     return false;
-                Flags |= UserCalibrateAngle2Flag;
+                Interlocked.Or(ref Flags, UserCalibrateAngle2Flag);
                 break;
             case CalibrateStage.CalibrateWeight:
                 if ((Flags & UserCalibrateCalWFlag) > 0)
@@ -416,18 +416,18 @@ internal class Plk_Class
                 // the device.
                 if (_calWeight == 0)
                     return false;
-                Flags |= UserCalibrateCalWFlag;
+                Interlocked.Or(ref Flags, UserCalibrateCalWFlag);
                 WeightCalibrate = _calWeight;
                 break;
             case CalibrateStage.StoreCalibrate:
                 if ((Flags & UserCalibrateStoreFlag) > 0)
                     return false;
-                Flags |= UserCalibrateStoreFlag;
+                Interlocked.Or(ref Flags, UserCalibrateStoreFlag);
                 break;
             case CalibrateStage.ExitWithoutStore:
                 if ((Flags & UserCalibrateExitWithoutStoreFlag) > 0)
                     return false;
-                Flags |= UserCalibrateExitWithoutStoreFlag;
+                Interlocked.Or(ref Flags, UserCalibrateExitWithoutStoreFlag);
                 // A stage not listed here still returns true without queuing anything.
                 break;
         }
@@ -441,7 +441,7 @@ internal class Plk_Class
     {
         if ((Flags & ErrorClearFlag) > 0)
             return false;
-        Flags |= ErrorClearFlag;
+        Interlocked.Or(ref Flags, ErrorClearFlag);
         return true;
     }
 
@@ -455,16 +455,16 @@ internal class Plk_Class
         ModeToSet = mode;
         if ((Flags & SetMode) > 0)
             return false;
-        Flags |= SetMode;
+        Interlocked.Or(ref Flags, SetMode);
         return true;
     }
 
 
     private volatile bool isGlobalStop = false;
     /// <summary>
-    /// A bit set of pending commands. It is written by callers and by the worker thread without
-    /// locking, through read-modify-write (|= and -=). The -= clears a bit only because each branch
-    /// first checks that the bit is set.
+    /// A bit set of pending commands. It is written by callers and by the worker thread, each
+    /// change atomic (Interlocked), so a bit set by one thread is not lost to the other's clear. A
+    /// bit is cleared by subtraction only because each branch first checks that it is set.
     /// </summary>
     private int Flags = 0;
     private const int StartFlag = 1;
@@ -687,7 +687,7 @@ internal class Plk_Class
                                             tryStep = 12;
                                             // Queues the acknowledgement of this MeasureID. It is
                                             // sent in a later part of the loop.
-                                            Flags |= AcceptWeightFlag;
+                                            Interlocked.Or(ref Flags, AcceptWeightFlag);
                                             if (onScaleResult != null)
                                                 onScaleResult(scaleData);
                                         }
@@ -729,7 +729,7 @@ internal class Plk_Class
                 // SendCollect
                 if ((Flags & ReadEepromCm7Flag) > 0)
                 {
-                    Flags -= ReadEepromCm7Flag;
+                    Interlocked.Add(ref Flags, -ReadEepromCm7Flag);
                     if (mTcp != null)
                     {
                         // CM7's decoder makes a new info: CM4 is read into it again, as at the start.
@@ -753,13 +753,13 @@ internal class Plk_Class
                     if ((Flags & SetupGroupParamsFlag) > 0)
                     {
                         tryStep = 78;
-                        Flags -= SetupGroupParamsFlag;
+                        Interlocked.Add(ref Flags, -SetupGroupParamsFlag);
                         dataToSend = GetDataToSetupGroupParams(PlkParams);
                     }
                     else if ((Flags & SetGroupParamsValuesFlags) > 0)
                     {
                         tryStep = 79;
-                        Flags -= SetGroupParamsValuesFlags;
+                        Interlocked.Add(ref Flags, -SetGroupParamsValuesFlags);
                         // With no timing stored the flag is still cleared and nothing is sent. The
                         // read-back that was queued with it still runs.
                         if(_timing!=null)
@@ -768,7 +768,7 @@ internal class Plk_Class
                     else if ((Flags & StartFlag) > 0)
                     {
                         tryStep = 80;
-                        Flags -= StartFlag;
+                        Interlocked.Add(ref Flags, -StartFlag);
                         // Start and stop use the same frame builder. Only the byte at offset 72
                         // differs between them.
                         dataToSend = GetDataToStartStop(true, isCamEn, isPrinterEn, isScaleEn, isStopModeNormal?0: mParam.StaticTime);
@@ -777,20 +777,20 @@ internal class Plk_Class
                     else if ((Flags & StopFlag) > 0)
                     {
                         tryStep = 81;
-                        Flags -= StopFlag;
+                        Interlocked.Add(ref Flags, -StopFlag);
                         dataToSend = GetDataToStartStop(false, isCamEn, isPrinterEn, isScaleEn, isStopModeNormal?0: mParam.StaticTime);
                             
                     }
                     else if ((Flags & AcceptWeightFlag) > 0)
                     {
                         tryStep = 82;
-                        Flags -= AcceptWeightFlag;
+                        Interlocked.Add(ref Flags, -AcceptWeightFlag);
                         dataToSend = GetDataToAcceptWeight(LastProductId);
                     }
                     else if ((Flags & GetGroupParamsFlags) > 0)
                     {
                         tryStep = 83;
-                        Flags -= GetGroupParamsFlags;
+                        Interlocked.Add(ref Flags, -GetGroupParamsFlags);
                         // Only this reply is decoded. Replies to other commands are read and then
                         // thrown away.
                         dataToSend = GetPlkParams();
@@ -799,91 +799,91 @@ internal class Plk_Class
                     else if ((Flags & SetMode10Flag) > 0)
                     {
                         tryStep = 84;
-                        Flags -= SetMode10Flag;
+                        Interlocked.Add(ref Flags, -SetMode10Flag);
                         dataToSend = GetDataToSetMode(10); // Перезагрузка параметров весов
                     }
                     else if ((Flags & SetMode57Flag) > 0)
                     {
                         tryStep = 841;
-                        Flags -= SetMode57Flag;
+                        Interlocked.Add(ref Flags, -SetMode57Flag);
                         dataToSend = GetDataToSetMode(57); // сохранение параметров, установленных пользователем
                     }
                     else if ((Flags & SetZeroFlag) > 0)
                     {
                         tryStep = 847;
-                        Flags -= SetZeroFlag;
+                        Interlocked.Add(ref Flags, -SetZeroFlag);
                         dataToSend = GetDataToSetZero(); // установка нуля
                     }
                     else if ((Flags & AcceptCameraFlag) > 0)
                     {
                         tryStep = 842;
-                        Flags -= AcceptCameraFlag;
+                        Interlocked.Add(ref Flags, -AcceptCameraFlag);
                         dataToSend = GetDataToAcceptCamera(IdProdForCameraAccept,valueForAccept); // подтверждение от камеры
                     }
                     else if ((Flags & AcceptSplitterFlag) > 0)
                     {
                         tryStep = 843;
-                        Flags -= AcceptSplitterFlag;
+                        Interlocked.Add(ref Flags, -AcceptSplitterFlag);
                         dataToSend = GetDataToAcceptSplitter(IdProdForSplitter); // подтверждение для сортировщика
                     }
                     else if ((Flags & UserCalibrateInitFlag) > 0)
                     {
-                        Flags -= UserCalibrateInitFlag;
+                        Interlocked.Add(ref Flags, -UserCalibrateInitFlag);
                         dataToSend = GetDataToSetMode(40); // начать калибровку
                     }
                     else if ((Flags & UserCalibrateCal0Flag) > 0)
                     {
-                        Flags -= UserCalibrateCal0Flag;
+                        Interlocked.Add(ref Flags, -UserCalibrateCal0Flag);
                         dataToSend = GetDataToSetMode(41); // калибровка 0
                     }
                     else if ((Flags & UserCalibrateAngle1Flag) > 0)
                     {
-                        Flags -= UserCalibrateAngle1Flag;
+                        Interlocked.Add(ref Flags, -UserCalibrateAngle1Flag);
                         dataToSend = GetDataToSetMode(42); // калибровка угла А
                     }
                     else if ((Flags & UserCalibrateAngle2Flag) > 0)
                     {
-                        Flags -= UserCalibrateAngle2Flag;
+                        Interlocked.Add(ref Flags, -UserCalibrateAngle2Flag);
                         dataToSend = GetDataToSetMode(43); // калибровка угла B
                     }
                     else if ((Flags & UserCalibrateCalWFlag) > 0)
                     {
-                        Flags -= UserCalibrateCalWFlag;
+                        Interlocked.Add(ref Flags, -UserCalibrateCalWFlag);
                         dataToSend = GetDataToSetMode44((double)WeightCalibrate); // калибровка веса
                     }
                     else if ((Flags & UserCalibrateStoreFlag) > 0)
                     {
-                        Flags -= UserCalibrateStoreFlag;
+                        Interlocked.Add(ref Flags, -UserCalibrateStoreFlag);
                         dataToSend = GetDataToSetMode(39); // сохранить калибровку
                     }
                     else if ((Flags & UserCalibrateExitWithoutStoreFlag) > 0)
                     {
-                        Flags -= UserCalibrateExitWithoutStoreFlag;
+                        Interlocked.Add(ref Flags, -UserCalibrateExitWithoutStoreFlag);
                         dataToSend = GetDataToSetMode(0); // вернуться в нормальный режим
                     }
                     else if ((Flags & ErrorClearFlag) > 0)
                     {
-                        Flags -= ErrorClearFlag;
+                        Interlocked.Add(ref Flags, -ErrorClearFlag);
                         dataToSend = GetDataToSetMode(11); // модификатор Nerr удалить
                     }
                     else if ((Flags & StoreEepromCm7Flag) > 0)
                     {
                         tryStep = 84;
-                        Flags -= StoreEepromCm7Flag;
+                        Interlocked.Add(ref Flags, -StoreEepromCm7Flag);
                         dataToSend = GetDataToSetEepromCm7(_scaleInfo);
-                        Flags |= ReadEepromCm7Flag;   // read back what the controller holds
+                        Interlocked.Or(ref Flags, ReadEepromCm7Flag);   // read back what the controller holds
                     }
                     else if ((Flags & StoreEepromCm4Flag) > 0)
                     {
                         tryStep = 84;
-                        Flags -= StoreEepromCm4Flag;
+                        Interlocked.Add(ref Flags, -StoreEepromCm4Flag);
                         dataToSend = GetDataToSetEepromCm4(_scaleInfo);
-                        Flags |= ReadEepromCm7Flag;   // read back what the controller holds
+                        Interlocked.Or(ref Flags, ReadEepromCm7Flag);   // read back what the controller holds
                     }
                     else if ((Flags & SetMode) > 0)
                     {
                         tryStep = 84;
-                        Flags -= SetMode;
+                        Interlocked.Add(ref Flags, -SetMode);
                         dataToSend = GetDataToSetMode(ModeToSet);
                     }
 
