@@ -22,8 +22,7 @@ public class F_ProductionSelectModel : ReactiveObject
     
     public F_ProductionSelectModel()
     {
-        var __order = new List<OrderData>();
-        Orders = new ObservableCollection<OrderData>(__order);
+        Orders = new ObservableCollection<OrderData>();
     }
 
     public void AddData(OrderData _data)
@@ -44,12 +43,12 @@ public class F_ProductionSelectModel : ReactiveObject
     {
         if (SelectedOrder == null || Orders.Count == 0) return;
         // An order missing from Orders gives index -1, so next moves to the first order.
-        var __index = Orders.IndexOf(SelectedOrder);
+        var index = Orders.IndexOf(SelectedOrder);
 
         // At the last order the selection wraps to the first.
-        if (__index < Orders.Count - 1)
+        if (index < Orders.Count - 1)
         {
-            SelectedOrder = Orders[__index + 1];
+            SelectedOrder = Orders[index + 1];
         }
         else
         {
@@ -60,11 +59,11 @@ public class F_ProductionSelectModel : ReactiveObject
     public void SelectPreviousOrder()
     {
         if (SelectedOrder == null || Orders.Count == 0) return;
-        var __index = Orders.IndexOf(SelectedOrder);
+        var index = Orders.IndexOf(SelectedOrder);
         // Index 0 or -1 wraps the selection to the last order.
-        if (__index > 0)
+        if (index > 0)
         {
-            SelectedOrder = Orders[__index - 1];
+            SelectedOrder = Orders[index - 1];
         }
         else
         {
