@@ -706,6 +706,10 @@ namespace Common
                             mParametrs.mCommonParameters.isTestMode = parts[1] == "1";
                             break;
 
+                        case "SQL":
+                            mParametrs.mCommonParameters.isSqlExternal = parts[1] == "1";
+                            break;
+
                         case "LOGDATA":
 
                             if (parts[1] != "1")
@@ -846,7 +850,7 @@ namespace Common
                 // magnitude in hundredths and a non-zero byte 5 makes it negative. For example,
                 // byte5=1 and byte7=25 give dCorrect = -0.25, and byte5=0 and byte7=25 give 0.25.
                 // A shorter file leaves dCorrect unchanged.
-                if (File.Exists("clbi.ini"))
+                if (File.Exists(Path.Combine(mParametrs.InitDirectory, "clbi.ini")))
                 {
                     byte[] clbi_ini = File.ReadAllBytes(Path.Combine(mParametrs.InitDirectory, "clbi.ini"));
 
@@ -1218,14 +1222,13 @@ namespace Common
             K_MessageBox mMessageBox = new K_MessageBox(msg, caption, btn, er);
             mMessageBox.ShowDialog(_parent);
 
-            // With isWait set, the calling thread polls every 100 ms until dataResult is no longer
-            // None. If that thread is the UI thread, the dialog cannot run to change the result.
+            // With isWait set, the UI thread runs a nested frame until the dialog closes, so the
+            // dialog can take the user's answer and that answer is returned.
             if (isWait)
             {
-                do
-                {
-                    Thread.Sleep(100);
-                } while (mMessageBox.dataResult == MessageBoxResult.None);
+                var frame = new Avalonia.Threading.DispatcherFrame();
+                mMessageBox.Closed += (s, e) => frame.Continue = false;
+                Avalonia.Threading.Dispatcher.UIThread.PushFrame(frame);
             }
 
             return mMessageBox.dataResult;

@@ -12,7 +12,7 @@ namespace wline.Tests
         [AvaloniaFact]
         public void EachPage_StoredAndReadBack_ThroughStoreConfigAndLoadConfig()
         {
-            using var dir = new LineFolder("ID=1\nSQL_EN=0\nCAMERA_ENABLE=0\nSCREENMODE=1\nPLC=127.0.0.1:1111\nPHOTOLENGTH=300\n");
+            using var dir = new LineFolder("ID=1\nSQL_EN=0\nSQL=0\nCAMERA_ENABLE=0\nSCREENMODE=1\nPLC=127.0.0.1:1111\nPHOTOLENGTH=300\n");
             var w = Ui.Started();
             var cfg = new F_ConfigWindow(w, new MainParameters(dir.Dir));
             // DB
@@ -49,9 +49,14 @@ namespace wline.Tests
                 Assert.True((bool)typeof(F_ConfigWindow).GetMethod(page, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(cfg, args)!, page);
             Assert.True(Common_Class.StoreConfig((MainParameters)args[0]));
 
+            // the correction file beside wline.cfg is read when the line's folder is not the working directory
+            File.WriteAllBytes(Path.Combine(dir.Dir, "clbi.ini"), new byte[] { 0, 0, 0, 0, 0, 1, 0, 25 });
+            Directory.SetCurrentDirectory(Path.GetTempPath());
             var p = new MainParameters(dir.Dir);
             Assert.True(Common_Class.LoadConfig(ref p));
             Assert.True(p.mCommonParameters.isDataBaseEn);
+            Assert.False(p.mCommonParameters.isSqlExternal);       // SQL=0 survives a save
+            Assert.Equal(-0.25, p.mScaleParam.dCorrect);
             Assert.Equal("PGSQL", p.mSqlInfo.DBType);
             Assert.Equal("", p.mSqlInfo.LocalDBase);               // an empty value is not read from its comment
             Assert.Equal(("127.0.0.1", "wline", "op", "pw"), (p.mSqlInfo.Server, p.mSqlInfo.DBase, p.mSqlInfo.Login, p.mSqlInfo.PWD));

@@ -51,6 +51,14 @@ namespace wline.Tests
             w.Show();
             Assert.True(Ui.Pump(() => Ui.Owned<K_MessageBox>(w) != null));
             Assert.True(File.Exists(Path.Combine(dir.Dir, "WLine.key")));
+            // a question over the shown window, waited for, gives the user's answer
+            Avalonia.Threading.DispatcherTimer.RunOnce(() =>
+            {
+                var q = w.OwnedWindows.OfType<K_MessageBox>().Single(m => m.Title == "?");
+                q.dataResult = K_MessageBox.MessageBoxResult.No;
+                q.Close();
+            }, TimeSpan.FromMilliseconds(300));
+            Assert.Equal(K_MessageBox.MessageBoxResult.No, Common.Common_Class.MessageBoxShow(w, "?", "?", K_MessageBox.MessageBoxButtons.YesNo, K_MessageBox.MessageBoxType.Question, true));
             Ui.Owned<K_MessageBox>(w)!.Close();
             Assert.True(Ui.Pump(() => closed, 8000));
             // Refused, the program made no database and opened no link to the controller
