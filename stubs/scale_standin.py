@@ -2,7 +2,8 @@
 """STAND-IN for the Prot100 serial scale, which cannot be had here.
 
 Opens a pty and links its program side to --link (default /tmp/wline-scale-tty; the path must
-contain "tty" so that ScalesSyrifenLocal takes it as a serial port). Answers the frames
+contain "tty" so that ScalesSyrifenLocal takes it as a serial port), or with --port listens on
+127.0.0.1:--port for the program's ip:port connection instead. Answers the frames
 ScalesSyrifenLocal sends (F8 55 CE, length, command, payload, CRC-16/0x1021 from the command on):
 41 scale info, 0x00 device info, 117 metrology, 35 weight, 114 zero. The control port
 (127.0.0.1:--control, default 1113) takes one command a line and answers one JSON line:
@@ -94,6 +95,8 @@ def serve_port(scale, master):
             chunk = os.read(master, 4096)
         except OSError:
             return
+        if not chunk:
+            return
         buf += chunk
         while True:
             cmd, buf = decode(buf)
@@ -131,18 +134,26 @@ def main():
     ap = argparse.ArgumentParser()
     ap.add_argument("--link", default="/tmp/wline-scale-tty")
     ap.add_argument("--control", type=int, default=1113)
+    ap.add_argument("--port", type=int, default=0)
     a = ap.parse_args()
-    master, slave = pty.openpty()
-    tty.setraw(slave)
-    if os.path.lexists(a.link):
-        os.remove(a.link)
-    os.symlink(os.ttyname(slave), a.link)
     scale = Scale()
     srv = socket.socket()
     srv.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
     srv.bind(("127.0.0.1", a.control))
     srv.listen(4)
     threading.Thread(target=control, args=(scale, srv), daemon=True).start()
+    if a.port:
+        tcp = socket.create_server(("127.0.0.1", a.port))
+        print("scale stand-in on 127.0.0.1:%d" % a.port, flush=True)
+        while True:
+            conn, _ = tcp.accept()
+            with conn:
+                serve_port(scale, conn.fileno())
+    master, slave = pty.openpty()
+    tty.setraw(slave)
+    if os.path.lexists(a.link):
+        os.remove(a.link)
+    os.symlink(os.ttyname(slave), a.link)
     print("scale stand-in on %s" % a.link, flush=True)
     serve_port(scale, master)
 

@@ -307,8 +307,8 @@ namespace TalriRix
         }
         /// <summary>
         /// Sends one frame and, unless _wait is 0, tries to read one reply after a fixed 50 ms
-        /// pause. Any nonzero _wait behaves the same. The path shown writes only to the serial
-        /// port. If anything goes wrong it returns 1.
+        /// pause. Any nonzero _wait behaves the same. It writes to the serial port, or to the TCP
+        /// stream when the connection is ip:port. If anything goes wrong it returns 1.
         /// </summary>
         private int SendDataLocalMain(Byte[] mdata, int _wait)
         {
@@ -317,21 +317,25 @@ namespace TalriRix
             int RecLen = 0;
             try
             {
-                if (mSerialPort.IsOpen)
+                if (mSerialPort != null ? mSerialPort.IsOpen : mTCP_Port.Connected)
                 {
-                    mSerialPort.WriteTimeout = 200; 
-                    mSerialPort.Write(mdata, 0, mdata.Length);
+                    if (mSerialPort != null)
+                    {
+                        mSerialPort.WriteTimeout = 200; 
+                        mSerialPort.Write(mdata, 0, mdata.Length);
+                    }
+                    else stream.Write(mdata, 0, mdata.Length);
                     Thread.Sleep(50);
                     if (_wait == 0)
                         return 0;
 
                     // 8 bytes is the smallest possible frame. If fewer bytes have arrived after 50
                     // ms, the call returns 1 without reading anything.
-                    if (mSerialPort.BytesToRead >= 8)
+                    if ((mSerialPort != null ? mSerialPort.BytesToRead : mTCP_Port.Available) >= 8)
                     {
                         // A single Read is made. If the reply is split across reads, DecodeData
                         // rejects it with 10 and this method returns 1.
-                        clen = mSerialPort.Read(bdata_read, RecLen, 500 - RecLen);
+                        clen = mSerialPort != null ? mSerialPort.Read(bdata_read, RecLen, 500 - RecLen) : stream.Read(bdata_read, RecLen, 500 - RecLen);
                         RecLen += clen;
                         int t1 = DecodeData(bdata_read, RecLen);
                         if (t1 == 0)

@@ -47,10 +47,12 @@ namespace wline.Tests
             Assert.False(cmd.isPlkWorking());
         }
 
-        [Fact]
-        public async Task Prot100Scale_StableWeightAbovePmin_RaisesOneResult()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]   // SCALE=ip:port
+        public async Task Prot100Scale_StableWeightAbovePmin_RaisesOneResult(bool tcp)
         {
-            using var scale = StandIn.Scale(out string link);
+            using var scale = StandIn.Scale(out string link, tcp);
             var p = PlcParams();
             p.mCommonParameters.isPlkEnable = false;
             p.mScaleParam.PMin = 50;

@@ -45,12 +45,12 @@ namespace wline.Tests
             return new StandIn("plc_standin.py", $"--port {p} --control {c}", p, c);
         }
 
-        /// <summary>The Prot100 scale on a pty; Link is the serial port name the program opens.</summary>
-        public static StandIn Scale(out string link)
+        /// <summary>The Prot100 scale on a pty, or with tcp on 127.0.0.1; Link is the port name the program opens.</summary>
+        public static StandIn Scale(out string link, bool tcp = false)
         {
-            int c = FreePort();
-            link = Path.Combine(Path.GetTempPath(), "wline-scale-tty-" + Guid.NewGuid().ToString("N"));
-            return new StandIn("scale_standin.py", $"--link {link} --control {c}", 0, c);
+            int c = FreePort(), p = tcp ? FreePort() : 0;
+            link = tcp ? $"127.0.0.1:{p}" : Path.Combine(Path.GetTempPath(), "wline-scale-tty-" + Guid.NewGuid().ToString("N"));
+            return new StandIn("scale_standin.py", tcp ? $"--port {p} --control {c}" : $"--link {link} --control {c}", p, c);
         }
 
         /// <summary>The hand scanner on a pty; Link is the port name for SCANNER=.</summary>
