@@ -666,9 +666,9 @@ namespace Common
 		{
 			return (Rejecting)st.Clone();
 		}
-		public Rejecting Copy()
+		public Boxing Copy()
 		{
-			return (Rejecting)this.Clone();
+			return (Boxing)this.Clone();
 		}
 		/// <summary>
 		/// Stores a list of Rejecting items in the same way and file naming as Rejecting.Store.

@@ -41,12 +41,12 @@ namespace Common
         }
 
         /// <summary>
-        /// Only WeightOutOfRange counts as a gate reject; the below and above range codes 7 and 8
-        /// do not.
+        /// The below and above range codes 7 and 8, which the Min and Max gate faults map to, count
+        /// as gate rejects, as does WeightOutOfRange.
         /// </summary>
         public static bool IsGateRejectCode(int rejectCode)
         {
-            return rejectCode == WeightOutOfRange;
+            return rejectCode == WeightBelowRange || rejectCode == WeightAboveRange || rejectCode == WeightOutOfRange;
         }
 
         public static bool IsCameraReadRejectCode(int rejectCode)

@@ -981,9 +981,9 @@ namespace WLine_V1
                 }
 
                 isOvf = false;
-                // Shifts down one bin before converting back to weight, e.g. bin 3001 at NPV 15000
-                // gives 15000.
-                return (indexMAX - 1) * NPV / 3000;
+                // Bins were rounded half-up, so bin i stands for i divisions, e.g. bin 3000 at
+                // NPV 15000 gives 15000.
+                return indexMAX * NPV / 3000;
             }
 
         }
